@@ -911,6 +911,23 @@ public static partial class VereinEvents
             new JsonObject { ["name"] = OpRestore.Name, ["args"] = Full(e) });
     }
 
+    /// <summary>
+    /// The undo of event.create: removes the event with its replies; an event that is already
+    /// gone answers skipped.
+    /// </summary>
+    static async Task<JsonNode?> RemoveOpAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
+    {
+        if (args is not JsonObject o || o["id"] is not JsonValue raw || !raw.TryGetValue<long>(out long id))
+            return Answer("failed", "id fehlt.");
+
+        var store = new VereinStore(ctx.Data);
+        if (await store.EventAsync(id, ct) is not { } e) return Answer("skipped", "Termin gibt es nicht mehr.");
+        // Die Rückmeldungen zuerst, wie beim Löschen in der Verwaltung.
+        await store.Replies.DeleteWhereAsync(DataQuery.Everything.Eq("event_id", id), ct);
+        await store.Events.DeleteAsync(id, ct);
+        return Answer("applied", "Termin „" + e.Title + "“ entfernt.");
+    }
+
     static async Task<JsonNode?> RestoreOpAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         // Same id rule as the update: it must be a JSON number that fits a long.

@@ -1243,6 +1243,19 @@ public static partial class VereinOps
         return Answer("applied", "Vorlage „" + t.Name + "“ gelöscht.", null, Undo(TemplateRecreate, full));
     }
 
+    /// <summary>
+    /// The undo of meeting.create: removes the meeting with its RSVPs; a meeting that is already
+    /// gone answers skipped.
+    /// </summary>
+    private static async Task<JsonNode?> MeetingRemoveAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
+    {
+        var store = new VereinStore(ctx.Data);
+        if (await store.MeetingAsync(Long(args, "id"), ct) is not { } m) return Answer("skipped", "Die Sitzung gibt es nicht mehr.", null, null);
+        await store.Rsvps.DeleteWhereAsync(DataQuery.Everything.Eq("meeting_id", m.Id), ct);
+        await store.Meetings.DeleteAsync(m.Id, ct);
+        return Answer("applied", "Sitzung entfernt.", null, null);
+    }
+
     private static async Task<JsonNode?> TemplateRemoveAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var store = new VereinStore(ctx.Data);

@@ -230,7 +230,7 @@ public sealed class VereinPlugin : IPlugin
         // those first 500 therefore never appears. The kind comparison ignores case, so turnier
         // matches an event of kind Turnier. With an empty kind, the first count events are kept in
         // the order the store returns them.
-        var events = (await new VereinStore(ctx.Data).UpcomingAsync(V.Today, includeCancelled: true, limit: 500, ct))
+        var events = (await new VereinStore(ctx.Data).UpcomingAsync(V.Today, publicOnly: true, max: 500, ct))
             .Where(e => kind.Length == 0 || string.Equals(e.Kind, kind, StringComparison.OrdinalIgnoreCase))
             .Take(count)
             .ToList();
@@ -550,13 +550,13 @@ public sealed class VereinPlugin : IPlugin
         if (Get("intro").Trim() is { Length: > 0 } intro) sb.Append("<p>").Append(V.H(intro)).Append("</p>");
         // When no events are left after filtering, the block shows its own empty text, or ctx.T
         // with verein.block.emptyText when that field is blank. Otherwise VereinPublic.EventList
-        // renders the events with showKind and from both false. The links to the full list at
+        // renders the events without the internal badge and without member links. The links to the full list at
         // /verein/termine and to the iCalendar feed at /verein/termine.ics are appended in both
         // cases, so an empty block still offers them.
         sb.Append("</div>")
             .Append(events.Count == 0
                 ? "<p class=\"vm-muted\" style=\"text-align:center\">" + V.H(Get("empty").Trim() is { Length: > 0 } e ? e : ctx.T("verein.block.emptyText")) + "</p>"
-                : VereinPublic.EventList(ctx, events, showKind: false, from: false))
+                : VereinPublic.EventList(ctx, events, internalBadge: false, memberLinks: false))
             .Append("<p class=\"verein-more\"><a href=\"").Append("/verein/termine").Append("\"><i class=\"ti ti-list\" aria-hidden=\"true\"></i> ").Append(V.H(ctx.T("verein.events.all"))).Append("</a> · <a href=\"").Append("/verein/termine.ics").Append("\"><i class=\"ti ti-calendar-plus\" aria-hidden=\"true\"></i> ").Append(V.H(ctx.T("verein.block.subscribe"))).Append("</a></p>")
             .Append("</div></section>");
         // The markup is returned as a fragment and is not wrapped in a full page.

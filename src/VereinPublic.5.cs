@@ -51,10 +51,10 @@ public static partial class VereinPublic
         // the date with leading zeros trimmed, so "09:30" becomes "9:30". It also shows a status
         // badge and the member's RSVP word, where null is passed when the member has not answered.
         if (upcoming.Count == 0) sb.Append("<p class=\"vm-muted\">").Append(V.H(ctx.T("verein.pub.noMeeting"))).Append("</p>");
-        else sb.Append("<div class=\"vm-rows\">").Append(string.Concat(upcoming.Select(m => "<a class=\"vm-row\" href=\"" + Base + "/sitzungen/" + m.Id + "\"><div class=\"vm-num\"><span>" + DateTime.ParseExact(m.Starts[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString(ctx.Culture.DateTimeFormat.MonthDayPattern, ctx.Culture) + "</span><strong>" + V.H(m.Starts.Substring(11).TrimStart('0')) + "</strong></div><div><strong>" + V.H(m.Title) + "</strong> " + Badge(ctx, m.Status, m.Kind) + "<small>" + (m.Place.Length > 0 ? V.H(m.Place) + " · " : "") + RsvpWord(ctx, rsvps.TryGetValue(m.Id, out var a) ? a : null) + "</small></div><i class=\"ti ti-chevron-right\"></i></a>"))).Append("</div>");
+        else sb.Append("<div class=\"vm-rows\">").Append(string.Concat(upcoming.Select(m => "<a class=\"vm-row\" href=\"" + Base + "/sitzungen/" + m.Id + "\"><div class=\"vm-num\"><span>" + DateTime.ParseExact(m.Starts[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString(ctx.Culture.DateTimeFormat.MonthDayPattern, ctx.Culture) + "</span><strong>" + V.H(m.Starts.Length > 11 ? m.Starts.Substring(11).TrimStart('0') : "") + "</strong></div><div><strong>" + V.H(m.Title) + "</strong> " + Badge(ctx, m.Status, m.Kind) + "<small>" + (m.Place.Length > 0 ? V.H(m.Place) + " · " : "") + RsvpWord(ctx, rsvps.TryGetValue(m.Id, out var a) ? a : null) + "</small></div><i class=\"ti ti-chevron-right\"></i></a>"))).Append("</div>");
         // Past meetings show only the date, the title and the kind label, with no time, badge or
         // RSVP.
-        if (past.Count > 0) sb.Append("<h3>").Append(V.H(ctx.T("verein.pub.pastMeetings"))).Append("</h3><div class=\"vm-rows\">").Append(string.Concat(past.Select(m => "<a class=\"vm-row past\" href=\"" + Base + "/sitzungen/" + m.Id + "\"><div class=\"vm-num\"><span>" + DateTime.ParseExact(m.Starts[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString(ctx.Culture.DateTimeFormat.MonthDayPattern, ctx.Culture) + "</span></div><div><strong>" + V.H(m.Title) + "</strong><small>" + V.H(ctx.T("verein.kind." + m.Kind)) + "</small></div></a>"))).Append("</div>");
+        if (past.Count > 0) sb.Append("<h3>").Append(V.H(ctx.T("verein.pub.pastMeetings"))).Append("</h3><div class=\"vm-rows\">").Append(string.Concat(past.Select(m => "<a class=\"vm-row past\" href=\"" + Base + "/sitzungen/" + m.Id + "\"><div class=\"vm-num\"><span>" + DateTime.ParseExact(m.Starts[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString(ctx.Culture.DateTimeFormat.MonthDayPattern, ctx.Culture) + "</span></div><div><strong>" + V.H(m.Title) + "</strong><small>" + V.H(VereinAdmin.MeetingKindLabel(ctx, m.Kind)) + "</small></div></a>"))).Append("</div>");
         sb.Append("</section>");
         return await ShellAsync(ctx, who, "dates", ctx.T("verein.pub.datesMeetings"), sb.ToString(), ct);
     }
@@ -154,6 +154,18 @@ public static partial class VereinPublic
 
         return await ShellAsync(ctx, who, "dates", e.Title, sb.ToString(), ct);
     }
+
+    /// <summary>Status-Badge einer Sitzung: abgesagt, stattgefunden oder sonst ihre Art ("" ohne Art).</summary>
+    private static string Badge(IPluginContext ctx, string status, string kind) => status switch
+    {
+        "cancelled" => "<span class=\"vm-badge err\">" + V.H(ctx.T("verein.pub.cancelled")) + "</span>",
+        "held" => "<span class=\"vm-badge\">" + V.H(ctx.T("verein.admin.mstatus.held")) + "</span>",
+        _ => kind.Length > 0 ? "<span class=\"vm-badge\">" + V.H(VereinAdmin.MeetingKindLabel(ctx, kind)) + "</span>" : "",
+    };
+
+    /// <summary>Die eigene Rückmeldung zur Sitzung, ohne Antwort „noch keine Rückmeldung“; schon maskiert.</summary>
+    private static string RsvpWord(IPluginContext ctx, string? answer) =>
+        V.H(answer is null ? ctx.T("verein.pub.noReplyYet") : AnswerLabel(ctx, answer));
 
     /// <summary>Antwortwort eines Mitglieds zum Termin.</summary>
     internal static string ReplyLabel(IPluginContext ctx, string a) => ctx.T(a switch { "yes" => "verein.pub.reply.yes", "no" => "verein.pub.reply.no", _ => "verein.pub.reply.maybe" });

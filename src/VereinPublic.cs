@@ -155,7 +155,7 @@ public static partial class VereinPublic
     }
 
     /// <summary>Jeder Login mit aktivem Personendatensatz. Ohne Login: Anmeldung, ohne Datensatz: kein Zugang.</summary>
-    private static async Task<(Who, PluginResult)> GateAsync(IPluginContext ctx, CancellationToken ct)
+    private static async Task<(Who Who, PluginResult? Result)> GateAsync(IPluginContext ctx, CancellationToken ct)
     {
         // Exactly one tuple element is non-null. Callers must return the result whenever it is
         // set, before they touch Who.
@@ -183,8 +183,16 @@ public static partial class VereinPublic
                 "/anmelden/sicherheit?pflicht=1&returnUrl=" + System.Uri.EscapeDataString(Base)));
         }
 
-        return (new Who(person, isBoard), null)!;
+        return (new Who(person, isBoard), null);
     }
+
+    /// <summary>
+    /// Whose birthday this viewer may see: with seeAll everyone, otherwise the viewer, the
+    /// viewer's own children and the holders of a board role, as the directory shows them.
+    /// </summary>
+    private static bool ShowsBirthday(Person x, Who who, IReadOnlyList<string> boardRoles, bool seeAll) =>
+        seeAll || x.Id == who.Person.Id || x.Guardians.Contains(who.Person.Id)
+        || x.Roles.Any(r => boardRoles.Contains(r, System.StringComparer.OrdinalIgnoreCase));
 
     /// <summary>
     /// Ob die Zweitfaktor-Bestätigung vorliegt. Die Eigenschaft kommt vom Kern; fehlt sie
