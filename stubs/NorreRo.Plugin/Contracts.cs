@@ -108,6 +108,8 @@ public sealed record SettingSpec(string Key, string LabelKey, SettingKind Kind)
     public string? AddLabel { get; init; }
     /// <summary>Label of the per-line tick of <see cref="SettingKind.FlaggedLines"/>.</summary>
     public string? FlagLabel { get; init; }
+    /// <summary>Text key of the hint shown in an empty line of <see cref="SettingKind.FlaggedLines"/>.</summary>
+    public string? Placeholder { get; init; }
     /// <summary>Choices of a choice setting.</summary>
     public IReadOnlyList<SettingOption>? Options { get; init; }
 }
