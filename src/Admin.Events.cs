@@ -22,7 +22,7 @@ public static partial class VereinAdmin
     /// Anreise.
     /// </summary>
     /// <param name="ctx">Kontext des Seitenmoduls.</param><param name="ct">Signalisiert den Abbruch.</param>
-    public static async Task<PluginResult> HandleEventsAsync(
+    public static async Task<PluginResult> EventAsync(
         IPluginContext ctx,
         CancellationToken ct)
     {
@@ -291,7 +291,7 @@ public static partial class VereinAdmin
                             variant: UiButtonKind.Secondary, icon: "ti-brand-instagram")),
                 creating ? null
                     : Ui.Card(ctx.T("verein.admin.delete"),
-                        Act(ctx.T("verein.admin.ev.delete"), "delete", variant: UiButtonKind.Danger,
+                        Act(ctx.T("verein.admin.ev.delete"), "delete", kind: UiButtonKind.Danger,
                             confirm: ctx.T("verein.admin.ev.deleteConfirm"), icon: "ti-trash"))),
             creating ? ctx.T("verein.admin.ev.new") : current!.Title);
     }

@@ -29,7 +29,7 @@ public static partial class VereinAdmin
         MemberInviteResult invite = await ctx.Members.InviteAsync(p.Email.Trim(), p.Name, "/mitglied", ct);
         // The method stops before any write, so an invalid address never leaves a half-linked
         // person.
-        if (invite.Status == MemberInviteStatus.InvalidEmail || invite.Account == null)
+        if (invite.Status == MemberInviteStatus.Invalid || invite.Account == null)
             return PluginResult.Redirect(back, ctx.T("verein.admin.err.emailInvalid"), true);
         Person? holder = await store.PersonOfMemberAsync(invite.Account.Id, ct);
         // If the account already belongs to a different person, the method refuses, because one
@@ -57,7 +57,7 @@ public static partial class VereinAdmin
         // An initial password is only set when one was entered and the account is new, so an
         // existing member's password is never replaced here. A false result from SetPasswordAsync
         // shows the too-short notice instead.
-        if (initpw != null && initpw.Length > 0 && invite.Status != MemberInviteStatus.AlreadyMember)
+        if (initpw != null && initpw.Length > 0 && invite.Status != MemberInviteStatus.Existing)
             notice += " " + (await ctx.Members.SetPasswordAsync(invite.Account.Id, initpw, ct)
                 ? ctx.T("verein.admin.pw.initialSetShort") : ctx.T("verein.admin.pw.initialTooShortShort"));
         // The welcome mail is optional. The notice reports it as sent only when no recipient was
@@ -162,7 +162,7 @@ public static partial class VereinAdmin
         var store = new VereinStore(ctx.Data);
         // The literal route id new is checked before Id parses the route, so it opens the creation
         // form instead of a lookup.
-        if (ctx.Request.R("id") == "new") return await NewDocAsync(ctx, store, ct);
+        if (ctx.Request.R("id") == "new") return await NewDoc(ctx, ct, store);
         Doc? d = await store.DocAsync(Id(ctx), ct);
         if (d == null) return PluginResult.NotFound();
         IReadOnlyList<string> board = VereinSettings.BoardList(ctx);
@@ -315,16 +315,16 @@ public static partial class VereinAdmin
         IReadOnlyList<Person> people = await store.PeopleAsync(ct);
         Dictionary<long, Answer> answers = (await store.AnswersOfDocAsync(d.Id, ct)).ToDictionary(a => a.MemberId);
         // The byte order mark lets spreadsheet programs recognise UTF-8. Rows end with CRLF and
-        // fields are joined with semicolons after passing through Cell.
+        // fields are joined with semicolons after passing through CsvCell.
         var sb = new StringBuilder("\uFEFF" + ctx.T("verein.admin.csv.docHeader") + "\r\n");
         // Rows follow the audience order as returned, unsorted, and include open entries. Answers
         // from members outside the audience are left out.
         foreach (Person p in VereinStore.Audience(people, d.Audience, VereinSettings.BoardList(ctx)))
         {
             answers.TryGetValue(p.MemberId, out Answer? a);
-            sb.Append(string.Join(";", Cell(p.Name), Cell(p.Email),
-                Cell(a == null ? ctx.T("verein.admin.ans.open") : a.Status == "accepted" ? ctx.T("verein.admin.yes") : ctx.T("verein.admin.ans.declined")),
-                Cell(a?.Signature ?? ""), Cell(V.Stamp(ctx, a?.At)), Cell(a?.Ip ?? ""))).Append("\r\n");
+            sb.Append(string.Join(";", CsvCell(p.Name), CsvCell(p.Email),
+                CsvCell(a == null ? ctx.T("verein.admin.ans.open") : a.Status == "accepted" ? ctx.T("verein.admin.yes") : ctx.T("verein.admin.ans.declined")),
+                CsvCell(a?.Signature ?? ""), CsvCell(V.Stamp(ctx, a?.At)), CsvCell(a?.Ip ?? ""))).Append("\r\n");
         }
         return PluginResult.File(Encoding.UTF8.GetBytes(sb.ToString()), "text/csv; charset=utf-8", V.SafeName(d.Title) + ".csv");
     }

@@ -44,17 +44,17 @@ public static partial class VereinAdmin
         AudienceLabel(ctx, m.Audience),
         rows_.Count == 0
           ? Ui.Muted("–")
-          : Ui.Badge(ctx.T("verein.admin.rsvp.counts", rows_.Count(x => x.Answer == "yes"), rows_.Count(x => x.Answer == "no")), UiTone.Done),
+          : Ui.Badge(ctx.T("verein.admin.rsvp.counts", rows_.Count(x => x.Answer == "yes"), rows_.Count(x => x.Answer == "no")), UiTone.Success),
         m.Status switch
         {
           "held" => Ui.Badge(ctx.T("verein.admin.mstatus.held"), UiTone.Info),
           "cancelled" => Ui.Badge(ctx.T("verein.admin.mstatus.cancelled"), UiTone.Danger),
-          _ => Ui.Badge(ctx.T("verein.admin.mstatus.planned"), UiTone.Done),
+          _ => Ui.Badge(ctx.T("verein.admin.mstatus.planned"), UiTone.Success),
         },
         m.MinutesStatus == "final"
-          ? Ui.Badge(ctx.T("verein.admin.minutes.published"), UiTone.Ok)
+          ? Ui.Badge(ctx.T("verein.admin.minutes.published"), UiTone.Success)
           : m.Minutes.Length > 0
-            ? Ui.Badge(ctx.T("verein.admin.minutes.draft"), UiTone.Warn)
+            ? Ui.Badge(ctx.T("verein.admin.minutes.draft"), UiTone.Warning)
             : Ui.Text("–")));
     }
 
@@ -106,24 +106,7 @@ public static partial class VereinAdmin
 
     var rows = new List<UiTableRow>();
     foreach (var e in list)
-    {
-      // Replies are filtered per event by scanning the full reply list, so the work grows with
-      // events times replies.
-      var rows_ = replies.Where(x => x.EventId == e.Id).ToList();
-      rows.Add(Ui.RowFor(
-        e.Title + " " + (e.Kind.Length == 0 ? e.Name : e.Kind) + " " + KindLabel(ctx, e.Kind),
-        Ui.Link(e.Title, "/admin/p/verein/events/" + e.Id),
-        V.When(ctx, e.Starts),
-        KindLabel(ctx, e.Kind),
-        e.Place.Length == 0 ? Ui.Muted("–") : Ui.Text(e.Place),
-        Ui.Inline(
-          Ui.Badge(ctx.T("verein.admin.rep.yes", rows_.Count(x => x.Answer == Answers.Yes)), UiTone.Done),
-          Ui.Badge(ctx.T("verein.admin.rep.no", rows_.Count(x => x.Answer == Answers.No)), UiTone.Muted),
-          rows_.Count(x => x.Answer == Answers.Open) is var open && open > 0
-            ? Ui.Badge(ctx.T("verein.admin.rep.openCount", open), UiTone.Warn)
-            : null),
-        NotOnPhone(Ui.Badge(e.Visible ? ctx.T("verein.admin.visible") : ctx.T("verein.admin.hidden"), e.Visible ? UiTone.Done : UiTone.Muted))));
-    }
+      rows.Add(EventRow(ctx, replies, people, board, kinds, e));
 
     return Page(Ui.Stack(
       Ui.Tabs(Ui.Tab(ctx.T("verein.admin.ev.upcoming"), "/admin/p/verein/events", !past),
@@ -152,26 +135,12 @@ public static partial class VereinAdmin
     // ToDictionary throws if the store returns two replies with the same member id.
     var replies = (await store.RepliesAsync(e.Id, ct)).ToDictionary(r => r.MemberId);
     var open = asked.Count(p => !replies.ContainsKey(p.MemberId));
-    int CountOf(string answer) => replies.Values.Count(r => r.Answer == answer);
+    int CountOf(string answer) => CountAnswer(asked, replies, answer);
 
     var choices = new[] { Ui.Option("", ctx.T("verein.admin.rep.openOpt")), Ui.Option("yes", ctx.T("verein.admin.rep.yes")), Ui.Option("maybe", ctx.T("verein.admin.rep.maybe")), Ui.Option("no", ctx.T("verein.admin.rep.no")) };
     var table = Ui.Table(
       [Ui.Column(ctx.T("verein.admin.col.name")), Ui.Column(ctx.T("verein.admin.col.answer")), Ui.Column(ctx.T("verein.admin.col.remark")), NotOnPhone(Ui.Column(ctx.T("verein.admin.col.when"))), Ui.Column(ctx.T("verein.admin.col.enter"), false, true)],
-      asked.OrderBy(p => p.Child).ThenBy(p => p.Last).ThenBy(p => p.First).Select(p =>
-      {
-        // A null reply means the person has not answered; the picker then starts on the empty
-        // "open" option.
-        var mine = replies.ContainsKey(p.MemberId) ? replies[p.MemberId] : null;
-        // The picker posts to the plugin like every other edit; the
-        // remark is not editable here — while it is "open" there is none.
-        return Ui.RowFor(
-          AgePilz(p),
-          PersonLabel(p),
-          mine is null ? Ui.Badge(ctx.T("verein.admin.ans.open"), UiTone.Warn) : Ui.Text(ReplyLabel(ctx, mine.Answer)),
-          mine is not null && VereinStore.NoteOf(mine).Length > 0 ? Ui.Muted(VereinStore.NoteOf(mine)) : Ui.Text(""),
-          mine is null ? Ui.Text("") : Ui.Muted(V.Stamp(ctx, mine.At)),
-          ctx.ActRow("reply", Ui.ChoicesField("answer", ctx.T("verein.admin.col.answer"), choices) with { Placeholder = ctx.T("verein.admin.f.pickAnswer") }).Value(mine?.Answer).On(x => x.AtRow(p.Id.ToString())));
-      }),
+      asked.OrderBy(p => p.Child).ThenBy(p => p.Last).ThenBy(p => p.First).Select(p => ReplyRow(ctx, replies, byId, choices, p)),
       ctx.T("verein.admin.searchNames"), 0, ctx.T("verein.admin.rep.nobodyAsked"));
     // The ask button only shows while e.ReplyOpen(V.Today) holds. It reads "send" until AskedAt is
     // set and "remind" after that, matching SendAskAsync, which only mails people who have not yet
@@ -366,23 +335,10 @@ public static partial class VereinAdmin
     // approve-all button show the same number in both views.
     var list = all.Where(x => !pendingOnly || !x.Approved).ToList();
     var pendingCount = all.Count(x => !x.Approved);
-    // This maps member id to name for Who.
+    // This maps member id to name for the "from" column.
     var people = (await store.PeopleAsync(ct)).ToDictionary(p => p.MemberId, p => p.Name);
     var events = (await store.EventsAsync(ct)).ToDictionary(e => e.Id);
-    var rows = list.Select(u => Ui.RowFor(
-      u.Content + " " + u.Name + " " + u.Note + " " + Who(people, u),
-      Ui.Inline(Ui.Text(u.Name), UploadMedia(ctx, u), u.Note.Length > 0 ? Ui.Muted(u.Note) : null),
-      Ui.Text(Who(people, u)),
-      NotOnPhone(Ui.Muted(V.Stamp(ctx, u.At))),
-      u.EventId is not 0 && events.TryGetValue(u.EventId, out var ev)
-        ? Ui.Link(ev.Title, "/admin/p/verein/events/" + ev.Id)
-        : Ui.Text(""),
-      u.Approved ? Ui.Text("") : Ui.Badge(ctx.T("verein.admin.badge.waiting"), UiTone.Warn),
-      Ui.Inline(
-        Act(ctx.T("verein.admin.up.confirm"), new Dictionary<string, string> { ["action"] = "approve", ["id"] = u.Id.ToString() }, UiButtonKind.Primary, null, "ti-check"),
-        Act(u.Shared ? ctx.T("verein.admin.up.unshare") : ctx.T("verein.admin.up.share"), new Dictionary<string, string> { ["action"] = "share", ["id"] = u.Id.ToString() }, UiButtonKind.Secondary, null, u.Shared ? "ti-eye-off" : "ti-eye"),
-        Act(u.EventId is 0 ? ctx.T("verein.admin.up.assign") : ctx.T("verein.admin.up.reassign"), new Dictionary<string, string> { ["action"] = "event", ["id"] = u.Id.ToString() }, UiButtonKind.Secondary, null, "ti-calendar-event"),
-        Act("", new Dictionary<string, string> { ["action"] = "delete", ["id"] = u.Id.ToString() }, UiButtonKind.Danger, ctx.T("verein.admin.up.deleteConfirm"), "ti-trash"))));
+    var rows = list.Select(u => UploadRow(ctx, events, people, pendingOnly, u));
     return Page(Ui.Stack(
       Ui.PageHead(null, ctx.T("verein.admin.nav.uploads"), pendingCount > 0 ? Act(ctx.T("verein.admin.up.approveAll", pendingCount), new Dictionary<string, string> { ["action"] = "approveall" }, UiButtonKind.Primary, ctx.T("verein.admin.up.approveAllConfirm"), "ti-check") : null),
       Ui.Tabs(Ui.Tab(ctx.T("verein.admin.tab.all"), "/admin/p/verein/uploads", !pendingOnly), Ui.Tab(ctx.T("verein.admin.up.pendingTab", pendingCount), "/admin/p/verein/uploads?status=offen", pendingOnly)),

@@ -13,6 +13,9 @@ namespace NorreRo.Plugin.Verein;
 
 public static partial class VereinAdmin
 {
+    /// <summary>Invariant culture for ids and numbers in URLs, form values and query strings.</summary>
+    private static readonly CultureInfo C = CultureInfo.InvariantCulture;
+
     /// <summary>Fails open: a plain column on the phone is worse presentation, not a broken panel.</summary>
     private static UiColumn NotOnPhone(UiColumn c)
     {
@@ -71,8 +74,7 @@ public static partial class VereinAdmin
     private static async Task<PluginResult> EventLookupAsync(IPluginContext ctx, CancellationToken ct)
     {
         var today = V.Today;
-        // Lowercasing is only for splitting into words, because each match below ignores case
-        // anyway.
+        // Lowercased because MatchesAll compares each word ordinally with a lowercased search text.
         var query = (ctx.Request.Q("q") ?? "").Trim().ToLowerInvariant();
         var words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // skip is read first and a page above 1 overrides it, so page=3 gives skip 60.
@@ -81,30 +83,23 @@ public static partial class VereinAdmin
         if (int.TryParse(ctx.Request.Q("page"), NumberStyles.None, C, out var page) && page > 1) skip = (page - 1) * 30;
         var upcomingOnly = ctx.Request.Q("scope") == "upcoming";
 
-        // Every word must occur in the title, the location or the formatted date, so an empty
-        // query matches everything. The date check uses plain Contains, which is case-sensitive.
-        bool Match(Event e) => words.All(w => e.Title.Contains(w, StringComparison.OrdinalIgnoreCase)
-            || e.Location.Contains(w, StringComparison.OrdinalIgnoreCase) || V.Date(ctx, e.Starts).Contains(w));
-
         var all = await new VereinStore(ctx.Data).EventsAsync(ct);
-        var matching = all.Where(Match).ToList();
-        // Events whose Starts sorts before today's value followed by "T99" count as past, newest
-        // first. The rest come soonest first. Past events are dropped entirely for scope=upcoming.
+        var matching = all.Where(e => MatchesAll(ctx, words, e)).ToList();
+        // Events whose last day is before today count as past, newest first. The rest, today's
+        // included, come soonest first. Past events are dropped entirely for scope=upcoming.
         var past = upcomingOnly ? new List<Event>() :
-            matching.Where(e => e.Starts.CompareTo(today + "T99") < 0)
+            matching.Where(e => !IsUpcoming(today, e))
                     .OrderByDescending(e => e.Starts).ToList();
-        var coming = matching.Where(e => e.Starts.CompareTo(today + "T99") >= 0)
+        var coming = matching.Where(e => IsUpcoming(today, e))
                              .OrderBy(e => e.Starts).ToList();
         // A page can begin anywhere in PAST + COMING, so both are merged before slicing.
-        var merged = past.Select(e => (e, s: "abgeschlossen"))
-            .Concat(coming.Select(e => (e, s: Status(ctx, e.Starts, e.Title)))).ToList();
+        var merged = past.Select(e => Labelled(ctx, e, false))
+            .Concat(coming.Select(e => Labelled(ctx, e, true))).ToList();
         // With 45 past and 20 coming events and skip 30, items 30 to 59 are returned: 15 past and
         // 15 coming. The more flag is 65 > 60, so true. Math.Max keeps a negative skip from
         // reaching Skip.
         return PluginResult.Lookup(merged.Skip(Math.Max(0, skip)).Take(30)
-            .Select(t => new UiLookupItem(t.e.Id.ToString(C),
-                (t.s.Length > 0 ? t.s + " · " : "") + V.Date(ctx, t.e.Starts) + " " + t.e.Title,
-                t.s == "" ? V.Date(ctx, t.e.Starts) : t.s)).ToList(), merged.Count > skip + 30);
+            .Select(t => EventLookupItem(ctx, t)).ToList(), merged.Count > skip + 30);
     }
 
     /// <summary>Every field of every record.</summary>
@@ -202,5 +197,5 @@ public static partial class VereinAdmin
         return "\"" + s.Replace("\"", "\"\"") + "\"";
     }
 
-    internal static string Id(Upload x) => x.Id.ToString(C);
+    internal static string IdOf(Upload x) => x.Id.ToString(C);
 }

@@ -124,9 +124,9 @@ public static partial class VereinAdmin
             : Ui.Badge(ctx.T("verein.admin.ev.internal"), UiTone.Muted))
         with
         {
-            // An unknown kind makes FindIndex return -1, which is clamped to 0, so it shares tag
-            // "k0" with the first kind.
-            Tags = "k" + Math.Max(0, kinds.FindIndex(k => string.Equals(k, e.Kind, StringComparison.OrdinalIgnoreCase))),
+            // An empty or unknown kind makes FindIndex return -1; tag "k-1" matches no filter key,
+            // so such an event shows only under "all kinds".
+            Tags = "k" + kinds.FindIndex(k => string.Equals(k, e.Kind, StringComparison.OrdinalIgnoreCase)),
         };
 
     private static Func<EventReply, bool> RepliedBy(long who) => r => r.MemberId == who;

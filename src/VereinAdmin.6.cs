@@ -44,10 +44,10 @@ public static partial class VereinAdmin
 
             var first = V.Clip(ctx.Request.F("first"), 80);
             var last = V.Clip(ctx.Request.F("last"), 80);
-            // Duplicates are collapsed and entries that don't parse or aren't positive are
-            // dropped, so "3, x, 3,0" gives [3].
+            // The field posts adults' names; each is matched to an adult ignoring case, names
+            // that match no adult are dropped and duplicates collapse.
             var guardians = ctx.Request.F("guardians").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Select(g => long.TryParse(g, out var id) ? id : 0L).Where(g => g > 0).Distinct().ToList();
+                .Select(g => adults.FirstOrDefault(a => string.Equals(a.Name, g, StringComparison.OrdinalIgnoreCase))?.Id ?? 0L).Where(g => g > 0).Distinct().ToList();
 
             // Failed validation saves nothing and returns to the same form with an error.
             if (first.Length == 0)
@@ -101,7 +101,7 @@ public static partial class VereinAdmin
             person is null ? null : FormerBox(ctx, person),
             Ui.FormActions(
                 Ui.Submit(isNew ? ctx.T("verein.admin.add") : ctx.T("verein.admin.save")),
-                Ui.Button(ctx.T("verein.admin.back"), "/admin/p/verein/members?status=kinder", UiButtonKind.Secondary)));
+                Ui.Button(ctx.T("verein.admin.back"), "/admin/p/verein/members?tab=kinder", UiButtonKind.Secondary)));
 
         // A new child gets only the form, because the photo and remove cards need a stored id.
         if (isNew) return Page(Ui.Card(form), ctx.T("verein.admin.members.addChild"));

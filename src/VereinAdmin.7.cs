@@ -35,12 +35,7 @@ public static partial class VereinAdmin
             {
                 var (sent, no_mail) = await VereinMail.SendAsync(ctx, "verein.meeting",
                     VereinStore.Audience(await store.PeopleAsync(ct), m.Audience, board),
-                    p => new Dictionary<string, string>
-                    {
-                        ["firstname"] = p.First, ["lastname"] = p.Last, ["anrede"] = p.Anrede,
-                        ["title"] = m.Title, ["date"] = V.GermanDate(m.Starts), ["time"] = V.GermanTime(m.Starts),
-                        ["place"] = m.Place, ["agenda"] = m.Agenda, ["link"] = Link(ctx, m)
-                    }, ct);
+                    MeetingValuesFor(ctx, m), ct);
                 // invited_at is stamped after sending, whatever the counts were. Sending again
                 // overwrites it, and the edit page then shows the button as "invite again".
                 await store.Meetings.UpdateAsync(m.Id,
@@ -70,12 +65,7 @@ public static partial class VereinAdmin
                 {
                     var (sent, no_mail) = await VereinMail.SendAsync(ctx, "verein.minutes",
                         VereinStore.Audience(await store.PeopleAsync(ct), m.Audience, board),
-                        p => new Dictionary<string, string>
-                        {
-                            ["firstname"] = p.First, ["lastname"] = p.Last, ["anrede"] = p.Anrede,
-                            ["title"] = m.Title, ["date"] = V.GermanDate(m.Starts), ["time"] = V.GermanTime(m.Starts),
-                            ["place"] = m.Place, ["minutes"] = m.Minutes, ["link"] = Link(ctx, m)
-                        }, ct);
+                        MeetingValuesFor(ctx, m), ct);
                     done += " " + Sent(ctx, sent, no_mail);
                 }
                 return PluginResult.Redirect($"/admin/p/verein/meetings/{m.Id}", done, false);
@@ -96,12 +86,13 @@ public static partial class VereinAdmin
             if (title.Length < 3 || starts.Length == 0)
                 return PluginResult.Redirect($"/admin/p/verein/meetings/{(new_ ? "new" : m!.Id)}",
                     ctx.T("verein.admin.err.titleAndDate", []), true);
-            // Each choice field is checked against its allowed values. An unknown kind or audience
-            // becomes "board", and any status other than held or cancelled becomes planned.
+            // Each choice field is checked against its allowed values. An unknown kind becomes the
+            // first meeting kind, an unknown audience "board", and any status other than held or
+            // cancelled becomes planned.
             var values = new Dictionary<string, object?>
             {
                 ["title"] = title,
-                ["kind"] = MeetingKinds.Contains(ctx.Request.F("kind")) ? ctx.Request.F("kind") : "board",
+                ["kind"] = MeetingKinds.Contains(ctx.Request.F("kind")) ? ctx.Request.F("kind") : MeetingKinds[0],
                 ["starts"] = starts,
                 ["place"] = V.Clip(ctx.Request.F("place"), 200),
                 ["agenda"] = V.Clip(ctx.Request.F("agenda"), 20000),
@@ -135,7 +126,7 @@ public static partial class VereinAdmin
             Ui.Input("title", ctx.T("verein.admin.col.title", []), m?.Title ?? (template == null ? "" : V.Fill(template.Title, ctx))),
             Ui.Grid(220,
                 Ui.Select("kind", ctx.T("verein.admin.col.kind", []), m?.Kind ?? MeetingKinds[0],
-                    MeetingKinds.Select(k => Ui.Option(k, ctx.T("verein.admin.kind." + k, []))).ToArray()),
+                    MeetingKinds.Select(k => MeetingKindOption(ctx, k)).ToArray()),
                 Ui.Input("starts", ctx.T("verein.admin.f.starts", []), m?.Starts ?? "", UiInputType.DateTime),
                 Ui.Input("place", ctx.T("verein.admin.f.place", []), m?.Place ?? "")),
             Ui.Grid(220,
@@ -158,7 +149,7 @@ public static partial class VereinAdmin
             [Ui.Card(ctx.T("verein.admin.agendaFromTpl", []),
                 templates.Count != 0
                     ? Ui.Stack(templates.Select(t =>
-                        Ui.Link(t.Title, "/admin/p/verein/meetings/new?vorlage=" + t.Id)).ToArray())
+                        TemplateButton(t, template, "/admin/p/verein/meetings/new")).ToArray())
                     : Ui.Muted(ctx.T("verein.admin.tpl.none", [])))])), ctx.T("verein.admin.meetings.new", []));
 
         var rsvps = await store.RsvpsAsync(m!.Id, ct);
@@ -203,17 +194,9 @@ public static partial class VereinAdmin
                         Ui.Button(ctx.T("verein.admin.meeting.minutesPdf", []), $"/admin/p/verein/meetings/{m.Id}/pdf?teil=protokoll", UiButtonKind.Secondary, "ti-printer", true))),
                 Ui.Card(ctx.T("verein.admin.col.replies", []),
                     Ui.Table([Ui.Column(ctx.T("verein.admin.col.name", [])), Ui.Column(ctx.T("verein.admin.col.answer", []))],
-                        audience.OrderBy(p => p.Last).Select(p =>
-                        {
-                            // Each audience member is matched to their reply by person id, and
-                            // anyone without one shows as no reply. Replies from people no longer
-                            // in the audience are never listed.
-                            var r = rsvps.FirstOrDefault(r => r.Person == p.Id);
-                            return Ui.Row(
-                                Ui.Cell(VereinStore.Name(p), Ui.Link(VereinStore.Name(p), "/admin/p/verein/personen/" + p.Id)),
-                                Ui.Cell(r == null ? Ui.Badge(ctx.T("verein.admin.noreply", []), "muted")
-                                    : Ui.Badge(ctx.T("verein.admin.answer." + r.Answer, []), r.Answer == "yes" ? "accent" : "muted")));
-                        }), emptyMessage: ctx.T("verein.admin.meeting.nobodyInvited", []))),
+                        // Replies from people no longer in the audience are never listed.
+                        audience.OrderBy(p => p.Last).Select(p => RsvpRow(ctx, rsvps, p)),
+                        emptyText: ctx.T("verein.admin.meeting.nobodyInvited", []))),
                 Ui.Card(ctx.T("verein.admin.delete", []), Act(ctx.T("verein.admin.meeting.delete", []),
                     "delete", null, UiButtonKind.Danger, ctx.T("verein.admin.meeting.deleteConfirm", []), "ti-trash"))
             ])), m.Title);

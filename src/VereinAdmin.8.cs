@@ -62,12 +62,12 @@ public static partial class VereinAdmin
                 var invite = await ctx.Members.InviteAsync(person.Email, person.Name, "/mitglied", ct);
                 var lost = await SendInviteAsync(ctx, person, invite.Link, ct);
                 return PluginResult.Redirect("/admin/p/verein/members/" + person.Id,
-                    lost.Lost > 0
+                    lost.Refused > 0
                         ? ctx.T("verein.admin.invite.failed")
                         : invite.Link == null
                             ? ctx.T("verein.admin.invite.reminded")
                             : ctx.T("verein.admin.invite.resent"),
-                    lost.Lost > 0);
+                    lost.Refused > 0);
             }
 
             // Zwei-Faktor-Anmeldung ausschalten und melden, was geschehen ist.
@@ -218,7 +218,7 @@ public static partial class VereinAdmin
                     // The invite uses created.Link from the InviteAsync call above, so no second
                     // invitation is created.
                     var lost = await SendInviteAsync(ctx, saved!, created.Link, ct);
-                    notice += " " + (lost.Lost == 0 ? ctx.T("verein.admin.invite.sent") : ctx.T("verein.admin.invite.notSent"));
+                    notice += " " + (lost.Refused == 0 ? ctx.T("verein.admin.invite.sent") : ctx.T("verein.admin.invite.notSent"));
                 }
                 ctx.Log("Mitglied " + saved!.Name + " angelegt von " + ctx.User.Name);
                 return PluginResult.Redirect("/admin/p/verein/members/" + personId, notice);
@@ -306,7 +306,7 @@ public static partial class VereinAdmin
 
         // A card that does not apply is left as null in this list: the two-factor card without a
         // login and the password card without an account. The 2FA card shows the "offRequired"
-        // warning when TwoFactorRequired holds for someone with a role in WorkerRoles. It offers
+        // warning when TwoFactorRequired holds for someone with a board role. It offers
         // the switch-off button only while two-factor is on. In the access card, a parkable email
         // shows no submit button, so access cannot be set up from there. The confirmations are
         // listed newest first by At.
@@ -317,7 +317,7 @@ public static partial class VereinAdmin
             login == null ? null : Ui.Card(ctx.T("verein.admin.twofa"),
                 twoFactor
                     ? Ui.Badge(ctx.T("verein.admin.twofa.on"), UiTone.Success)
-                    : Ui.Badge(VereinSettings.TwoFactorRequired(ctx, person.Roles.Any(r => VereinSettings.WorkerRoles.Contains(r)))
+                    : Ui.Badge(VereinSettings.TwoFactorRequired(ctx, person.Roles.Any(r => VereinSettings.BoardList(ctx).Contains(r, StringComparer.OrdinalIgnoreCase)))
                         ? ctx.T("verein.admin.twofa.offRequired") : ctx.T("verein.admin.twofa.off"), UiTone.Warning),
                 twoFactor ? Ui.Muted(ctx.T("verein.admin.twofa.lostPhone")) : Ui.Muted(ctx.T("verein.admin.twofa.onlyMember")),
                 twoFactor ? Act(ctx.T("verein.admin.twofa.switchOff"), "reset2fa", confirm: ctx.T("verein.admin.twofa.switchOffConfirm", person.Name), kind: UiButtonKind.Danger, icon: "ti-shield-off") : null),
@@ -345,7 +345,7 @@ public static partial class VereinAdmin
                 answers.Count == 0
                     ? Ui.Muted(ctx.T("verein.admin.noneYet"))
                     : Ui.Table(new[] { Ui.Column(ctx.T("verein.admin.col.doc")), Ui.Column(ctx.T("verein.admin.col.answer")), Ui.Column(ctx.T("verein.admin.col.when")) },
-                        answers.OrderByDescending(a => a.At).Select(a => Row(ctx, a, docs)))),
+                        answers.OrderByDescending(a => a.At).Select(a => AnswerRow(ctx, docs, a)))),
             Ui.Card(ctx.T("verein.admin.remove"), Ui.Form(
                 Ui.Checkbox("deleteAccount", ctx.T("verein.admin.deleteAccount"), false),
                 Ui.FormActions(Ui.Submit(ctx.T("verein.admin.removeFromClub"), UiButtonKind.Danger, "action", "remove", ctx.T("verein.admin.member.removeConfirm", person.Name))))),
@@ -361,4 +361,11 @@ public static partial class VereinAdmin
 
         return Page(body, person.Name);
     }
+
+    /// <summary>Eine Zeile der Kinder-Karte: Name als Link, Alter und bei Ausgetretenen der
+    ///  Austrittsgrund.</summary>
+    private static UiNode Child(IPluginContext ctx, Person c)
+        => Ui.Inline(Ui.Link(c.Name, "/admin/p/verein/children/" + c.Id),
+            Age(c.Born) is { } y ? Ui.Badge(ctx.T("verein.admin.years", y), UiTone.Info) : null,
+            c.Active ? null : Ui.Badge(InactiveLabel(ctx, c), UiTone.Muted));
 }

@@ -2,7 +2,7 @@
  * Serves two admin pages of the club plugin. NewDoc shows a document form on GET, optionally
  * prefilled from a stored template chosen by the vorlage query value. On POST it validates the
  * fields, stores an optional attachment, inserts the document and can mail the chosen audience.
- * Template shows, creates, updates or deletes one template, switching to create mode when the
+ * TemplateAsync shows, creates, updates or deletes one template, switching to create mode when the
  * route id is the literal "new". Every POST ends in a redirect with a flash message whose last
  * argument is true for the error cases; those send the user back to an empty form, so typed values
  * are lost.
@@ -47,7 +47,7 @@ public static partial class VereinAdmin
                         Ui.File("file", ctx.T("verein.admin.f.attach")),
                         Ui.Checkbox("notify", ctx.T("verein.admin.f.notifyAll"), true),
                         Ui.FormActions(Ui.Submit(ctx.T("verein.admin.doc.publish")), Ui.Button(ctx.T("verein.admin.cancel"), "/admin/p/verein/docs", UiButtonKind.Secondary))) with { Upload = true }])],
-                     [Ui.Card(ctx.T("verein.admin.tpl.use"), templates.Count == 0 ? Ui.Muted(ctx.T("verein.admin.tpl.none")) : Ui.Stack([.. templates.Select(t => Ui.Button(t.Title, $"/admin/p/verein/docs/new?vorlage={t.Id}", UiButtonKind.Secondary))]), Ui.Link(ctx.T("verein.admin.tpl.edit"), "/admin/p/verein/templates"))]),
+                     [Ui.Card(ctx.T("verein.admin.tpl.use"), templates.Count == 0 ? Ui.Muted(ctx.T("verein.admin.tpl.none")) : Ui.Stack([.. templates.Select(t => TemplateButton(t, tpl, "/admin/p/verein/docs/new"))]), Ui.Link(ctx.T("verein.admin.tpl.edit"), "/admin/p/verein/templates"))]),
                     ctx.T("verein.admin.docs.new"));
             }
         }
@@ -103,7 +103,7 @@ public static partial class VereinAdmin
         if (path.Length > 0)
             await store.Docs.UpdateAsync(id, new Dictionary<string, object?> { ["file"] = path, ["file_name"] = name, ["file_type"] = type }, ct);
 
-        // The row is read back, so the mail below uses the stored Audience, Subject and Text.
+        // The row is read back, so the mail below uses the stored Audience, Title, Kind and Due.
         var doc = await store.DocAsync(id, ct);
         var message = ctx.T("verein.admin.doc.published");
 
@@ -113,7 +113,7 @@ public static partial class VereinAdmin
             // from the settings passed in for that filtering.
             var people = VereinStore.Audience(await store.PeopleAsync(ct), doc!.Audience, VereinSettings.BoardList(ctx));
             var (sent, failed) = await VereinMail.SendAsync(ctx, "verein.document", people,
-                p => VHtml.Merge(ctx, doc.Subject, doc.Text, p, doc: doc), ct);
+                DocValuesFor(ctx, doc), ct);
 
             // Sent turns the sent and failed counts into text appended to the success message.
             message += " " + Sent(ctx, sent, failed);
@@ -125,7 +125,7 @@ public static partial class VereinAdmin
     }
 
     /// <summary>Vorlagen pflegen: Name, Art, Betreff und Text.</summary>
-    public static async Task<PluginResult> Template(IPluginContext ctx, CancellationToken ct)
+    public static async Task<PluginResult> TemplateAsync(IPluginContext ctx, CancellationToken ct)
     {
         // Unlike NewDoc, which receives its store, this method builds one from ctx.Data.
         var store = new VereinStore(ctx.Data);

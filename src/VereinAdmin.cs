@@ -40,7 +40,7 @@ public static partial class VereinAdmin
             .Page("dashboard", null, VereinDashboard.PageAsync)
             .Page("members", null, MembersAsync)
             .Page("members/csv", null, MembersCsvAsync)
-            .Page("members/{id}", null, MemberAsync)
+            .Page("members/{id}", null, Members)
             .Page("members/{id}/photo", null, PhotoAsync) // privates Mitgliedsfoto (angemeldet)
             .Page("children/{id}", null, ChildAsync)
             .Page("docs", null, DocsAsync)
@@ -115,7 +115,7 @@ public static partial class VereinAdmin
         // person.
         return fields.Count == 0 ? null
             : Ui.Grid(220, fields.Select((f, i) =>
-                Ui.Text("x_" + i, f.Label, p != null && p.Fields.TryGetValue(f.Label, out var v) ? v : "")).ToArray());
+                ExtraFieldInput(ctx, p, f, i)).ToArray());
     }
 
     /// <summary>Rollen-Feld mit Vorschlägen: frei tippbare Merkmale, vom Admin hinterlegt.</summary>
@@ -217,7 +217,7 @@ public static partial class VereinAdmin
         ];
         // FirstOrDefault on a tuple array returns a default tuple whose Key is null, so an unknown
         // or missing "tab" parameter falls back to the first tab, which shows active members.
-        var tab = tabs.FirstOrDefault(t => t.Key == ctx.Request.P("tab")) is { Key: not null } chosen ? chosen : tabs[0];
+        var tab = tabs.FirstOrDefault(t => t.Key == ctx.Request.Q("tab")) is { Key: not null } chosen ? chosen : tabs[0];
         // Only the chosen tab's rows go into the table, while the counts in the page head always
         // use all people.
         var rows = people.Where(tab.Rows).ToList();
@@ -233,7 +233,7 @@ public static partial class VereinAdmin
         // "f2-0" for the first value of the third configured field even when earlier fields were
         // left out.
         var filterFields = fields.Select((f, i) => (Field: f, Index: i,
-            Values: people.SelectMany(p => p.Fields.TryGetValue(f.Label, out var v) ? S.Split(v) : [])
+            Values: people.SelectMany(p => p.Extra.TryGetValue(f.Label, out var v) ? VereinStore.SplitRoles(v) : [])
                 .Concat(f.Options).Distinct(StringComparer.OrdinalIgnoreCase).Take(40).ToList()))
             .Where(x => x.Values.Count is > 0 and <= 12).ToList();
         // Filterliste: ein Eintrag je Rolle und je Wert eines Profilfelds
@@ -260,32 +260,33 @@ public static partial class VereinAdmin
             {
                 // Only called for inactive members, where a passive member still shows the passive
                 // label instead of the leaving reason from the note.
-                string State() => p.Passive ? ctx.T("verein.admin.passive")
+                string State() => p.Passive ? ctx.T("verein.admin.badge.passive")
                     : p.Active ? "" // aktiv ist der Regelfall
                     : InactiveLabel(ctx, p);
-                // The name cell collects badges for passive status, enabled two-factor sign-in
+                // The name cell collects badges for passive status
                 // and, for children, the age when the birth date parses or a plain child badge
                 // otherwise. Membership years show year and month from the first seven characters
-                // of the since and until values, and the status cell joins the inactive state with
+                // of the joined date, and the status cell joins the inactive state with
                 // the remaining field values and an account marker, leaving out empty parts.
-                // Children get an empty phone cell and show their guardian instead.
-                return new UiTableRow(p.Id.ToString(), Ui.Inline([Ui.Text(p.Name),
-                        .. (p.Passive ? new[] { Ui.Badge(ctx.T("verein.admin.passive")) } : [])
-                        .Concat(p.HasAccount ? new[] { TwoFactorOf(p.Account!) ? Ui.Badge(ctx.T("verein.admin.twoFactor")) : null } : [])
+                // Children get an empty phone cell and show their guardians' names instead.
+                return Ui.RowFor(p.Name, [Ui.Inline([Ui.Text(p.Name),
+                        .. (p.Passive ? new[] { Ui.Badge(ctx.T("verein.admin.badge.passive")) } : [])
                         // Kind = Altersbadge, sobald der Geburtstag gepflegt ist
-                        .Append(p.Child ? (Age(p.BirthDate) is { } a ? Ui.Badge(a + " " + ctx.T("verein.admin.years"), null, UiTone.Info) : Ui.Badge(ctx.T("verein.admin.child"))) : null)]),
-                        [RoleChips(ctx, roles, p.Roles), .. fields.Take(1).Select(f => Ui.Text(VJoin(p.Fields, f.Label), UiTone.Muted))],
-                        [Ui.Text(PlusCodeExtras.AgeOn(p.BirthDate, V.Today, ctx) ?? "")],
+                        .Append(p.Child ? (Age(p.Born) is { } a ? Ui.Badge(ctx.T("verein.admin.years", a), UiTone.Info) : Ui.Badge(ctx.T("verein.admin.badge.child"))) : null)]),
+                        RoleChips(ctx, roles, p.Roles), .. fields.Take(1).Select(f => Ui.Text(VJoin(p.Extra, f.Label), UiTone.Muted)),
+                        Ui.Text(Age(p.Born) is { } y ? ctx.T("verein.admin.years", y) : ""),
                         // Jahr und Monat reichen für die Mitgliedsjahre
-                        [Ui.Text((p.MemberSince is { Length: >= 7 } j ? j[..7] : "") + (p.MemberUntil is { Length: >= 7 } u ? " – " + u[..7] : ""), UiTone.Muted)],
-                        [NotOnPhone(Ui.Text(p.Child ? VereinBirthday.ToText(p.Guardian) : p.Phone, UiTone.Muted))],
-                        [Ui.Text(string.Join(" · ", new[] { p.Active ? "" : State(), string.Join(", ", fields.Skip(1).Select(f => VJoin(p.Fields, f.Label))
-                            .Concat(p.HasAccount ? new[] { ctx.T("verein.admin.hasAccount") } : [])) }
-                            .Where(x => x.Length > 0)), UiTone.Muted)], p.Name) with
+                        Ui.Text(p.Joined is { Length: >= 7 } j ? j[..7] : "", UiTone.Muted),
+                        Ui.Text(p.Child ? string.Join(", ", p.Guardians.Select(g => byId.TryGetValue(g, out var gp) ? gp.Name : "").Where(n => n.Length > 0)) : p.Phone, UiTone.Muted),
+                        Ui.Text(string.Join(" · ", new[] { p.Active ? "" : State(), string.Join(", ", fields.Skip(1).Select(f => VJoin(p.Extra, f.Label))
+                            .Concat(p.HasAccount ? new[] { ctx.T("verein.admin.badge.access") } : [])) }
+                            .Where(x => x.Length > 0)), UiTone.Muted)]) with
                 {
                     Href = "members/" + p.Id,
                     Cells = new Dictionary<string, string> { ["phone"] = p.Child ? "" : p.Phone },
-                    Filters = [.. p.Roles, .. fields.Take(12).Select(f => VJoin(p.Fields, f.Label))],
+                    Filters = [.. roles.Select((r, i) => p.Has(r) ? "r" + i : "")
+                        .Concat(filterFields.SelectMany(x => x.Values.Select((v, j) => VJoin(p.Extra, x.Field.Label).Split(", ").Contains(v, StringComparer.OrdinalIgnoreCase) ? "f" + x.Index + "-" + j : "")))
+                        .Where(k => k.Length > 0)],
                 };
             }).ToArray(),
             ctx.T("verein.admin.members.search"), 50,
@@ -320,8 +321,18 @@ public static partial class VereinAdmin
                     + (people.Count > activeCount ? " · " + ctx.T("verein.admin.members.nFormer", people.Count - activeCount) : ""),
                 ctx.T("verein.admin.nav.members"),
                 [Ui.Button(ctx.T("verein.admin.members.csv"), "/admin/p/verein/members/csv", UiButtonKind.Secondary, "ti-file-spreadsheet")]),
-            Ui.Tabs(tabs.Select(t => new UiTab(t.Title, t.Key)).ToArray()), table), ctx.T("verein.admin.nav.members"));
+            Ui.Tabs(tabs.Select(t => Ui.Tab(t.Title, "/admin/p/verein/members?tab=" + t.Key, t.Key == tab.Key)).ToArray()), table), ctx.T("verein.admin.nav.members"));
     }
+
+    /// <summary>Rollen einer Zeile als Abzeichen: in der Reihenfolge der Einstellungen, unbekannte
+    ///  dahinter; „–“ ohne Rolle.</summary>
+    private static UiNode RoleChips(IPluginContext ctx, IReadOnlyList<string> roles, IReadOnlyList<string> held)
+        => held.Count == 0 ? Ui.Muted("–")
+            : Ui.Inline([.. roles.Where(r => !NotIn(held, r)).Concat(held.Where(h => NotIn(roles, h))).Select(r => Ui.Badge(r))]);
+
+    /// <summary>Wert eines Profilfelds, mehrere Werte mit ", " verbunden; leer ohne Eintrag.</summary>
+    private static string VJoin(IReadOnlyDictionary<string, string> fields, string label)
+        => fields.TryGetValue(label, out var v) ? string.Join(", ", VereinStore.SplitRoles(v)) : "";
 
     /// <summary>Geburtsdatum (JJJJ-MM-TT) → Alter "heute"; null bei unbekanntem Datum
     ///  oder informellem Alter ("ca.").</summary>

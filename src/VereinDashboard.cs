@@ -130,10 +130,10 @@ public static class VereinDashboard
                     // as open, and the badge turns red as soon as anyone is open.
                     var open = asked.Count(p => !mine.ContainsKey(p.MemberId));
                     return Ui.Row(
-                        Ui.Inline(Ui.Link(e.Title, R + "events/" + e.Id), e.Public ? null : Ui.Badge(ctx.T("verein.dash.internal"), UiTone.Amber)),
+                        Ui.Inline(Ui.Link(e.Title, R + "events/" + e.Id), e.Public ? null : Ui.Badge(ctx.T("verein.dash.internal"), UiTone.Warning)),
                         V.When(ctx, e.Starts, true) + (e.Place.Length > 0 ? " · " + e.Place : ""),
                         e.Ask ? Ui.Badge(ctx.T("verein.dash.inOpen", asked.Count(p => mine.TryGetValue(p.MemberId, out var a) && a == "yes"), open),
-                                 open > 0 ? UiTone.Red : UiTone.Green) : Ui.Muted("–"));
+                                 open > 0 ? UiTone.Danger : UiTone.Success) : Ui.Muted("–"));
                 })),
             Ui.Button(ctx.T("verein.dash.allEvents"), R + "events")));
         // The meeting card is left out when no upcoming planned meeting exists. The invitation row
@@ -161,7 +161,7 @@ public static class VereinDashboard
 
         right.Add(newest.Count == 0 ? null : Ui.Card(ctx.T("verein.dash.newest"),
             Ui.Stack(newest.Select(p => Ui.Inline(Ui.Link(p.Name, R + (p.Child ? "children/" : "members/") + p.Id),
-                p.Child ? Ui.Badge(ctx.T("verein.dash.child"), UiTone.Amber) : null, Ui.Muted(V.Day(ctx, p.Created)))).ToArray())));
+                p.Child ? Ui.Badge(ctx.T("verein.dash.child"), UiTone.Warning) : null, Ui.Muted(V.Day(ctx, p.Created)))).ToArray())));
 
         // The member stat notes children and passive members only when their counts are nonzero.
         // For example, 1 child and 3 passive give child1 plus passive(3) joined by a comma. When
@@ -174,9 +174,9 @@ public static class VereinDashboard
                     new[] { people.Count(p => p.Child) is var c && c > 0 ? c == 1 ? ctx.T("verein.dash.child1") : ctx.T("verein.dash.children", c) : null,
                             people.Count(p => p.Passive) is var pa && pa > 0 ? ctx.T("verein.dash.passive", pa) : null }.Where(x => x != null).ToList() is { Count: > 0 } v
                         ? ctx.T("verein.dash.ofWhich", string.Join(", ", v)) : null, href: R + "members"),
-                Ui.Stat(ctx.T("verein.dash.noAccess"), people.Count(p => !p.Child && !p.HasAccount).ToString(System.Globalization.CultureInfo.InvariantCulture), href: R + "members?status=ohne-zugang"),
-                Ui.Stat(ctx.T("verein.dash.openConfirmations"), open.ToString(System.Globalization.CultureInfo.InvariantCulture), tone: open > 0 ? UiTone.Red : UiTone.Green, href: R + "docs"),
-                Ui.Stat(ctx.T("verein.dash.uploadsWaiting"), pending.ToString(System.Globalization.CultureInfo.InvariantCulture), tone: pending > 0 ? UiTone.Red : UiTone.Gray, href: R + "uploads?status=offen")),
+                Ui.Stat(ctx.T("verein.dash.noAccess"), people.Count(p => !p.Child && !p.HasAccount).ToString(System.Globalization.CultureInfo.InvariantCulture), href: R + "members?tab=ohne-zugang"),
+                Ui.Stat(ctx.T("verein.dash.openConfirmations"), open.ToString(System.Globalization.CultureInfo.InvariantCulture), tone: open > 0 ? UiTone.Danger : UiTone.Success, href: R + "docs"),
+                Ui.Stat(ctx.T("verein.dash.uploadsWaiting"), pending.ToString(System.Globalization.CultureInfo.InvariantCulture), tone: pending > 0 ? UiTone.Danger : UiTone.Muted, href: R + "uploads?status=offen")),
             Ui.Card(ctx.T("verein.dash.quickAdd"), Ui.Inline(
                 Ui.Button(ctx.T("verein.dash.add.member"), R + "members/new", UiButtonKind.Primary, "ti-user-plus", false),
                 Ui.Button(ctx.T("verein.dash.add.child"), R + "children/new", UiButtonKind.Secondary, "ti-mood-kid", false),

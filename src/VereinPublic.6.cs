@@ -278,15 +278,14 @@ public static partial class VereinPublic
         // The board section is always shown; search, the full adult list and the children list
         // need board rights or directoryForAll.
         var showAll = who.Board || ctx.Settings.GetBool("directoryForAll");
-        // Sorted by the board-list position of the first of the person's roles that is a board
-        // role; with board [Chair, Treasurer], a person with roles [Treasurer] sorts at index 1.
+        // Sorted by BoardRank, the board-list position of the first office the person holds.
         var boardList = adults.Where(p => p.Roles.Intersect(board, StringComparer.OrdinalIgnoreCase).Any())
-            .OrderBy(p => board.ToList().IndexOf(p.Roles.Intersect(board, StringComparer.OrdinalIgnoreCase).First())).ToList();
+            .OrderBy(p => BoardRank(p, board)).ToList();
         var fields = VereinSettings.Fields(ctx);
         // Address and birthday visibility are separate settings, both always on for the board.
         var seeAddress = who.Board || ctx.Settings.GetBool("addressForAll");
         var seeBirthday = who.Board || ctx.Settings.GetBool("birthdayForAll");
-        string Card(Person p) => VereinPhoto.Card(p, $"{Base}/foto/{p.Id}", Initials(p), ctx, fields, seeAddress, seeBirthday);
+        string Card(Person p) => VereinPhoto.Card(p, $"{Base}/foto/{p.Id}", Initials(p), ctx, fields, seeAddress, seeBirthday, who.Board);
 
         var sb = new StringBuilder();
         // The inline script hides every .vm-person card whose text lacks the typed text, compared
@@ -338,8 +337,20 @@ public static partial class VereinPublic
         return allowed ? await VereinPhoto.ServeAsync(ctx, p, ct) : PluginResult.NotFound();
     }
 
+    /// <summary>In welchem Vorstands-Gremium eine Person sitzt (Reihenfolge auf der Seite).</summary>
+    private static int BoardRank(Person p, IReadOnlyList<string> board)
+    {
+        // FindIndex walks the board list in order and returns the index of the first office
+        // the person holds, or -1 if they hold none. For example, board [Vorsitz, Kasse] with
+        // roles [kasse] gives 1, because the comparison ignores case.
+        return board.ToList().FindIndex(new System.Predicate<string>(r =>
+        {
+            return Enumerable.Contains<string>((System.Collections.Generic.IEnumerable<string>)p.Roles, r, (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
+        }));
+    }
+
     /// <summary>Telefonnummern klickbar machen (tel:).</summary>
-    private static string PhoneLinks(string phone) =>
+    internal static string PhoneLinks(string phone) =>
         string.Concat(phone.Split(new[] { " · ", ";" }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(n => "<a href=\"tel:" + V.H(new string(n.Where(c => char.IsDigit(c) || c == '+').ToArray())) + "\">" + V.H(n) + "</a>"));
 
