@@ -131,7 +131,7 @@ internal sealed class HostContext : IPluginContext
         Language = req.Query.TryGetValue("lang", out var l) && l == "en"
                    || (req.AcceptLanguage ?? "").TrimStart().StartsWith("en", StringComparison.OrdinalIgnoreCase) ? "en" : "de";
         Culture = CultureInfo.GetCultureInfo(Language == "en" ? "en-GB" : "de-DE");
-        Members = new RequestMembers(host.Accounts, session);
+        Members = new RequestMembers(host.Accounts, session, req.Origin);
         Site = new HostSite(req.Origin, host.Files);
     }
 

@@ -428,7 +428,7 @@ public sealed partial class PluginHost
 
     // ── Frames ─────────────────────────────────────────────────────────────────
 
-    internal static string E(string? s) => WebUtility.HtmlEncode(s ?? "");
+    internal static string E(string? s) => UiHtml.E(s);
 
     private static string FlashHtml(HostSession session)
     {

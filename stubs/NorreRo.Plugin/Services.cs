@@ -274,12 +274,18 @@ public sealed class MemberAccounts(SqliteData db)
     }
 }
 
-/// <summary>The members service of one request: the accounts plus the request's session.</summary>
-internal sealed class RequestMembers(MemberAccounts accounts, HostSession session) : IPluginMembers
+/// <summary>The members service of one request: the accounts plus the request's session.
+/// The set-password link of an invite is made absolute with the request's origin, as it goes into a mail.</summary>
+internal sealed class RequestMembers(MemberAccounts accounts, HostSession session, string origin) : IPluginMembers
 {
     public Task<MemberAccount?> FindAsync(long memberId, CancellationToken ct = default) => accounts.FindAsync(memberId, ct);
-    public Task<MemberInviteResult> InviteAsync(string email, string displayName, string returnUrl, CancellationToken ct = default) =>
-        accounts.InviteAsync(email, displayName, returnUrl, ct);
+
+    public async Task<MemberInviteResult> InviteAsync(string email, string displayName, string returnUrl, CancellationToken ct = default)
+    {
+        var r = await accounts.InviteAsync(email, displayName, returnUrl, ct);
+        return r.Link is null ? r : r with { Link = origin.TrimEnd('/') + r.Link };
+    }
+
     public Task<bool> SetPasswordAsync(long memberId, string password, CancellationToken ct = default) => accounts.SetPasswordAsync(memberId, password, ct);
     public Task<bool> ChangePasswordAsync(long memberId, string currentPassword, string newPassword, CancellationToken ct = default) =>
         accounts.ChangePasswordAsync(memberId, currentPassword, newPassword, ct);
