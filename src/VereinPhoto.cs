@@ -75,7 +75,7 @@ public static class VereinPhoto
             // Fields not marked ForAll are shown only when the viewer is on the board.
             if (board || field.ForAll)
             {
-                string str;
+                string? str;
                 // Values are looked up by the field's label, and missing or empty values are
                 // skipped.
                 if (p.Extra.TryGetValue(field.Label, out str) && str.Length > 0)
