@@ -23,6 +23,23 @@ public sealed class TestSite : IDisposable
         Admin = Host.NewSession();
     }
 
+    /// <summary>A site around another plugin object, e.g. one that wraps VereinPlugin to reach the context the host makes.</summary>
+    public TestSite(IPlugin plugin)
+    {
+        Host = new PluginHost(plugin, Folder);
+        Admin = Host.NewSession();
+    }
+
+    /// <summary>The same site started again: a new PluginHost on this data folder, whose OnLoad hooks run once more.</summary>
+    public TestSite Restart() => new(Folder);
+
+    private TestSite(string folder)
+    {
+        Folder = folder;
+        Host = new PluginHost(new VereinPlugin(), Folder);
+        Admin = Host.NewSession();
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(Folder, true); } catch (IOException) { }
