@@ -117,8 +117,6 @@ internal static class V
     /// <summary>The site speaks English: the "verein.lang" text is the language code itself.</summary>
     public static bool En(IPluginContext ctx) => ctx.T("verein.lang") == "en";
 
-    private static readonly string[] MonthsDe = ["Januar", "Februar", "März", "April", "Mai", "Juni",
-        "Juli", "August", "September", "Oktober", "November", "Dezember"];
     private static readonly string[] MonthsEn = ["January", "February", "March", "April", "May", "June",
         "July", "August", "September", "October", "November", "December"];
     private static readonly string[] ShortMonthsDe = ["Jan", "Feb", "Mär", "Apr", "Mai", "Jun",
@@ -132,7 +130,7 @@ internal static class V
     private static readonly string[] ShortDaysEn = ["Sun", "Mon", "Tue", "Wed", "Thu", "Fri", "Sat"];
 
     /// <summary>The twelve month names in the site language, index 0 = January.</summary>
-    public static IReadOnlyList<string> MonthNames(IPluginContext ctx) => En(ctx) ? MonthsEn : MonthsDe;
+    public static IReadOnlyList<string> MonthNames(IPluginContext ctx) => En(ctx) ? MonthsEn : VereinInstagram.MonthNames;
 
     // ── Time zone and parsing ───────────────────────────────────────────────
 
