@@ -13,7 +13,8 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using NorreRo.Plugin;
-using UglyToad.PdfPig;
+
+using static Verein.Tests.TestSite;
 
 namespace Verein.Tests;
 
@@ -23,7 +24,6 @@ public class AdminDocsMeetingsTests
 
     private const string A = "/admin/p/verein/";
 
-    private static Dictionary<string, string> Form(params (string Key, string Value)[] fields) => fields.ToDictionary(f => f.Key, f => f.Value);
 
     /// <summary>The id at the end of a redirect to ".../{id}".</summary>
     private static long IdOf(HostResponse r)
@@ -51,12 +51,6 @@ public class AdminDocsMeetingsTests
         var mail = Assert.Single(mails, m => m.StartsWith("To: " + address + "\n"));
         Assert.DoesNotContain("{{", mail);
         return mail;
-    }
-
-    private static string PdfText(byte[] pdf)
-    {
-        using var doc = PdfDocument.Open(pdf);
-        return string.Concat(doc.GetPages().Select(p => p.Text)).Replace(" ", "");
     }
 
     private static void PdfHas(HostResponse r, params string[] texts)

@@ -12,7 +12,8 @@ using System.Net;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using NorreRo.Plugin;
-using UglyToad.PdfPig;
+
+using static Verein.Tests.TestSite;
 
 namespace Verein.Tests;
 
@@ -22,7 +23,6 @@ public class AdminEventsUploadsTests
 
     private const string Admin = "/admin/p/verein/";
 
-    private static Dictionary<string, string> Form(params (string Key, string Value)[] fields) => fields.ToDictionary(f => f.Key, f => f.Value);
 
     /// <summary>The club's today (Europe/Berlin); Day moves it by some days, as yyyy-MM-dd.</summary>
     private static DateTime Today => TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin")).Date;
@@ -70,12 +70,6 @@ public class AdminEventsUploadsTests
         var r = await site.Get(Admin + "events/lookup" + query);
         Assert.Equal(200, r.Status);
         return JsonNode.Parse(r.Text)!.AsObject();
-    }
-
-    private static string PdfText(byte[] pdf)
-    {
-        using var doc = PdfDocument.Open(pdf);
-        return string.Concat(doc.GetPages().Select(p => p.Text)).Replace(" ", "");
     }
 
     // ── J22 dashboard, card, badge, attention ────────────────────────────────

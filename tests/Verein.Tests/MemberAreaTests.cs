@@ -10,7 +10,8 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using NorreRo.Plugin;
-using UglyToad.PdfPig;
+
+using static Verein.Tests.TestSite;
 
 namespace Verein.Tests;
 
@@ -24,14 +25,6 @@ public class MemberAreaTests
     private static async Task<long> NewMeeting(TestSite site, string title, string starts, string audience = "all") =>
         (long)(await site.Op("meeting.create", new JsonObject { ["title"] = title, ["starts"] = starts, ["audience"] = audience, ["place"] = "Vereinsheim", ["agenda"] = "1. Begrüßung" }.ToJsonString()))["data"]!["id"]!;
 
-    private static Dictionary<string, string> Form(params (string Key, string Value)[] fields) => fields.ToDictionary(f => f.Key, f => f.Value);
-
-    /// <summary>The text of all pages of a PDF, without blanks (the extractor may split words).</summary>
-    private static string PdfText(byte[] pdf)
-    {
-        using var doc = PdfDocument.Open(pdf);
-        return string.Concat(doc.GetPages().Select(p => p.Text)).Replace(" ", "");
-    }
 
     private static void PdfHas(byte[] pdf, string text) => Assert.Contains(text.Replace(" ", ""), PdfText(pdf));
 

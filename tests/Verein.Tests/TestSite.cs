@@ -116,6 +116,16 @@ public sealed class TestSite : IDisposable
         return session;
     }
 
+    /// <summary>A form from (name, value) pairs.</summary>
+    public static Dictionary<string, string> Form(params (string Key, string Value)[] fields) => fields.ToDictionary(f => f.Key, f => f.Value);
+
+    /// <summary>The text of all pages of a PDF, without blanks (the extractor may split words).</summary>
+    public static string PdfText(byte[] pdf)
+    {
+        using var doc = UglyToad.PdfPig.PdfDocument.Open(pdf);
+        return string.Concat(doc.GetPages().Select(p => p.Text)).Replace(" ", "");
+    }
+
     /// <summary>The mails written to the outbox so far.</summary>
     public string[] Outbox() => Directory.Exists(Path.Combine(Folder, "outbox"))
         ? Directory.GetFiles(Path.Combine(Folder, "outbox")).Order().Select(File.ReadAllText).ToArray()
