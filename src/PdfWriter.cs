@@ -19,8 +19,8 @@ namespace NorreRo.Plugin.Verein;
 /// </summary>
 public sealed class PdfWriter
 {
-    /// <summary>A4 portrait in points.</summary>
-    internal const double PageWidth = 595, PageHeight = 842;
+    /// <summary>A4 portrait height in points.</summary>
+    internal const double PageHeight = 842;
 
     private readonly List<PdfPage> _pages = [];
     private readonly List<PdfImage> _images = [];

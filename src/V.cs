@@ -4,9 +4,9 @@
  * "yyyy-MM-ddTHH:mm", and compared ordinally, so CleanDate, Today and the one-argument Stamp always
  * write that fixed-width, year-first form. Timestamps are UTC; Local turns them into the club's
  * wall-clock time (Europe/Berlin). The display forms follow the site language, German or English
- * (En); the one-argument Date and When give fixed German text for mails and CSV. Month and weekday
- * names are kept here rather than taken from a culture, so the output does not depend on the
- * globalisation data of the machine.
+ * (En); the one-argument Date and When give fixed German text for mails and CSV. Weekday names and
+ * the English month names are kept here, the German month names come from VereinInstagram.MonthNames;
+ * none is taken from a culture, so the output does not depend on the globalisation data of the machine.
  */
 using System.Globalization;
 using System.Text;
@@ -134,17 +134,8 @@ internal static class V
 
     // ── Time zone and parsing ───────────────────────────────────────────────
 
-    /// <summary>The club's time zone, Europe/Berlin ("W. Europe Standard Time" where only Windows ids exist).</summary>
-    public static TimeZoneInfo Zone { get; } = FindZone();
-
-    private static TimeZoneInfo FindZone()
-    {
-        foreach (var id in new[] { "Europe/Berlin", "W. Europe Standard Time" })
-            try { return TimeZoneInfo.FindSystemTimeZoneById(id); }
-            catch (TimeZoneNotFoundException) { }
-            catch (InvalidTimeZoneException) { }
-        return TimeZoneInfo.Utc;
-    }
+    /// <summary>The club's time zone, Europe/Berlin.</summary>
+    public static TimeZoneInfo Zone { get; } = TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin");
 
     /// <summary>A UTC time as wall-clock time in <see cref="Zone"/> (kind Unspecified).</summary>
     public static DateTime Local(DateTime utc)
@@ -340,8 +331,8 @@ internal static class V
 
     /// <summary>
     /// A file name safe for downloads: control characters, quotes and \ / : * ? &lt; &gt; | become
-    /// "_" (so a title such as "2024/25" keeps both parts), dots and spaces are trimmed from the
-    /// ends, and a long name is cut to 120 characters keeping its extension. Nothing left gives "datei".
+    /// "_" (so a title such as "2024/25" keeps both parts), and dots and spaces are trimmed from the
+    /// ends. Nothing left gives "datei".
     /// </summary>
     public static string SafeName(string? name)
     {
@@ -349,11 +340,6 @@ internal static class V
         foreach (var c in name ?? "")
             sb.Append(char.IsControl(c) || c is '"' or '\\' or '/' or ':' or '*' or '?' or '<' or '>' or '|' ? '_' : c);
         var s = sb.ToString().Trim(' ', '.');
-        if (s.Length > 120)
-        {
-            var ext = Path.GetExtension(s);
-            s = ext.Length is > 1 and <= 10 ? Cut(s, 120 - ext.Length).TrimEnd(' ', '.') + ext : Cut(s, 120).TrimEnd(' ', '.');
-        }
         return s.Length > 0 ? s : "datei";
     }
 }

@@ -137,7 +137,7 @@ public static class VereinExport
     /// <summary>
     /// Reads the selection from the posted form, or from the query on GET. A missing or invalid
     /// date keeps the season default (VereinInstagram.DefaultSeason with the configured season
-    /// kind), and a reversed window is swapped. The public filter is off unless ticked or
+    /// kind); a reversed window selects nothing. The public filter is off unless ticked or
     /// oeffentlich=1, so the plan also lists internal events, marked as such.
     /// </summary>
     static Selection Read(IPluginContext ctx)
@@ -146,7 +146,6 @@ public static class VereinExport
         var (defFrom, defTo, _) = VereinInstagram.DefaultSeason(ctx, ctx.Settings.Get(VereinInstagram.SeasonKind) ?? "");
         string from = V.CleanDate(P("von")) is { Length: 10 } f ? f : defFrom;
         string to = V.CleanDate(P("bis")) is { Length: 10 } b ? b : defTo;
-        if (string.CompareOrdinal(to, from) < 0) (from, to) = (to, from);
         return new Selection(from, to, P("art").Trim(), V.Checked(P("oeffentlich")));
     }
 

@@ -28,8 +28,8 @@ public static class VereinSettings
     private const string DefaultLoginIntro =
         "Hier geht es zum internen Bereich unseres Vereins. Die Zugangsdaten bekommst du vom Vorstand.";
 
-    /// <summary>Largest upload in MB when nothing usable is set, and the bounds a setting is held to.</summary>
-    private const int DefaultMaxUpload = 20, MinMaxUpload = 1, MaxMaxUpload = 256;
+    /// <summary>Largest upload in MB when nothing usable is set.</summary>
+    private const int DefaultMaxUpload = 20;
 
     /// <summary>A custom member field: Label is the key in Person.Extra; without ForAll only the board sees it.
     /// Options are preset values for the member-list filter; no setting holds them, so they are empty.</summary>
@@ -150,11 +150,11 @@ public static class VereinSettings
             _ => false,
         };
 
-    /// <summary>The largest upload in bytes: maxUpload in MB (20 when unset or unreadable, held to 1–256) × 1 048 576.</summary>
+    /// <summary>The largest upload in bytes: maxUpload in MB (20 when unset, unreadable or not positive) × 1 048 576.</summary>
     public static long MaxBytes(IPluginContext ctx)
     {
-        var raw = (ctx.Settings.Get("maxUpload") ?? "").Trim().Replace(',', '.');
+        var raw = (ctx.Settings.Get("maxUpload") ?? "").Trim();
         double mb = double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) && n > 0 ? n : DefaultMaxUpload;
-        return (long)(Math.Clamp(mb, MinMaxUpload, MaxMaxUpload) * 1048576);
+        return (long)(mb * 1048576);
     }
 }

@@ -78,11 +78,6 @@ public sealed class HostResponse
     public string? Header(string name) =>
         Headers.FirstOrDefault(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
 
-    /// <summary>The session cookie value this answer sets, or null.</summary>
-    public string? SessionCookie =>
-        Headers.Where(h => h.Key == "Set-Cookie" && h.Value.StartsWith(SessionStore.Cookie + "=", StringComparison.Ordinal))
-            .Select(h => h.Value[(SessionStore.Cookie.Length + 1)..].Split(';')[0]).FirstOrDefault();
-
     public static HostResponse Html(string html, int status = 200) => new() { Status = status, Body = Encoding.UTF8.GetBytes(html) };
 }
 

@@ -81,18 +81,6 @@ public sealed partial class PluginHost
     /// <summary>The antiforgery token of a session, for the "__RequestVerificationToken" form field.</summary>
     public string AntiforgeryToken(string session) => sessions.Find(session)?.Token ?? "";
 
-    /// <summary>Runs an operation as the admin and returns its answer.</summary>
-    public async Task<JsonNode?> OperationAsync(string name, JsonNode? args, CancellationToken ct = default)
-    {
-        var op = rec.Operations.FirstOrDefault(o => o.Spec.Name == name) ?? throw new KeyNotFoundException("Unknown operation: " + name);
-        var req = new HostRequest { Method = "POST", Path = "/api/ops/" + name, Body = args?.ToJsonString() };
-        return await op.Handler(NewContext(req, sessions.Create()), args, ct);
-    }
-
-    /// <summary>Raises a host event: the answer of a request/answer handler, {} when only fire-and-forget handlers ran.</summary>
-    public Task<JsonNode?> RaiseAsync(string eventName, JsonNode? payload, CancellationToken ct = default) =>
-        RaiseAsync(NewContext(new HostRequest { Method = "POST", Path = "/api/events/" + eventName }, sessions.Create()), eventName, payload, ct);
-
     private async Task<JsonNode?> RaiseAsync(HostContext ctx, string eventName, JsonNode? payload, CancellationToken ct)
     {
         var fire = rec.Events.Where(e => e.Name == eventName).ToList();

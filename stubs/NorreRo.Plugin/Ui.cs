@@ -75,7 +75,6 @@ public abstract record UiField(string Name, string Label) : UiNode
 public sealed record UiInput(string Name, string Label, string Value, UiInputType Type) : UiField(Name, Label);
 public sealed record UiTextArea(string Name, string Label, string Value, int Rows) : UiField(Name, Label);
 public sealed record UiSelect(string Name, string Label, string Value, IReadOnlyList<UiOption> Options) : UiField(Name, Label);
-public sealed record UiChoices(string Name, string Label, IReadOnlyList<UiOption> Choices) : UiField(Name, Label);
 public sealed record UiCheckbox(string Name, string Label, bool Checked) : UiField(Name, Label);
 public sealed record UiTags(string Name, string Label, string Value, IReadOnlyList<string> Suggestions) : UiField(Name, Label);
 public sealed record UiFile(string Name, string Label, string? Accept) : UiField(Name, Label);
@@ -184,7 +183,6 @@ public static class Ui
     public static UiSelect Select(string name, string label, string value, params UiOption[] options) =>
         new(name, label, value, options);
     public static UiOption Option(string value, string label) => new(value, label);
-    public static UiChoices ChoicesField(string name, string label, UiOption[] choices) => new(name, label, choices);
     public static UiCheckbox Checkbox(string name, string label, bool isChecked) => new(name, label, isChecked);
     public static UiTags Tags(string name, string label, string value, IEnumerable<string> suggestions) =>
         new(name, label, value, suggestions.ToArray());

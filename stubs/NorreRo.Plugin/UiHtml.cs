@@ -218,12 +218,6 @@ public static class UiHtml
                 foreach (var o in s.Options) Option(sb, o, o.Value == s.Value);
                 sb.Append("</select>");
                 break;
-            case UiChoices c:
-                sb.Append("<select").Append(Attrs(c)).Append('>');
-                if (c.Placeholder != null) sb.Append("<option value=\"\">").Append(E(c.Placeholder)).Append("</option>");
-                foreach (var o in c.Choices) Option(sb, o, false);
-                sb.Append("</select>");
-                break;
             case UiTags t:
                 var list = "dl-" + t.Name;
                 sb.Append("<input type=\"text\"").Append(Attrs(t)).Append(" value=\"").Append(E(t.Value)).Append("\" list=\"").Append(E(list)).Append("\">")
