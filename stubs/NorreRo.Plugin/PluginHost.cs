@@ -3,7 +3,8 @@
  * against a recording builder, creates the declared tables, runs the OnLoad hooks once, and then
  * dispatches transport-neutral requests (HostRequest → HostResponse) to what was registered:
  * public routes, admin pages in a plain admin frame, the settings page, blocks, page roles,
- * operations, host events, menus, the sitemap, link targets and the sign-in stand-in (/anmelden).
+ * operations, host events, menus, the sitemap, link targets and the sign-in stand-in (/anmelden,
+ * with its set-password, password-forgotten and two-step pages).
  */
 using System.Globalization;
 using System.Net;
@@ -141,6 +142,8 @@ public sealed partial class PluginHost
             "<ul><li><a href=\"/verein/termine\">/verein/termine</a></li><li><a href=\"/mitglied\">/mitglied</a></li><li><a href=\"/admin\">/admin</a></li></ul>"));
         if (path == "/anmelden" && req.IsPost) return await SignInAsync(req, session, ct);
         if (path == "/anmelden/passwort") return await SetPasswordPageAsync(ctx, ct);
+        if (path == "/anmelden/vergessen") return await ForgotPageAsync(ctx, ct);
+        if (path == "/anmelden/sicherheit") return await SecurityPageAsync(ctx, ct);
         if (path == "/admin") return HostResponse.Html(await DashboardAsync(ctx, ct));
         if (path == admin + "/_settings") return SettingsPage(ctx);
         if (path.StartsWith(admin + "/", StringComparison.Ordinal)) return await AdminAsync(req, session, path[(admin.Length + 1)..], ct);
@@ -310,15 +313,24 @@ public sealed partial class PluginHost
         else if (await Accounts.CheckPasswordAsync(req.Form.GetValueOrDefault("username") ?? "", req.Form.GetValueOrDefault("password") ?? "", ct) is { } account)
         {
             session.MemberId = account.Id;
-            var back = req.Form.GetValueOrDefault("returnUrl") ?? "";
-            target = back.StartsWith('/') && !back.StartsWith("//", StringComparison.Ordinal) && !back.StartsWith("/\\", StringComparison.Ordinal) ? back : "/mitglied";
+            target = LocalOr(req.Form.GetValueOrDefault("returnUrl"));
             Log($"Anmeldung: {account.Email}");
         }
         else target = "/mitglied?fehler=1";
+        return Redirect(target);
+    }
+
+    /// <summary>A redirect to url.</summary>
+    private static HostResponse Redirect(string url)
+    {
         var res = new HostResponse { Status = 302 };
-        res.Headers.Add(new("Location", target));
+        res.Headers.Add(new("Location", url));
         return res;
     }
+
+    /// <summary>back when it is a local path, else /mitglied.</summary>
+    private static string LocalOr(string? back) =>
+        back is { } b && b.StartsWith('/') && !b.StartsWith("//", StringComparison.Ordinal) && !b.StartsWith("/\\", StringComparison.Ordinal) ? b : "/mitglied";
 
     /// <summary>The set-password page behind the invite link: GET shows the form, POST sets the password.</summary>
     private async Task<HostResponse> SetPasswordPageAsync(HostContext ctx, CancellationToken ct)
@@ -333,10 +345,9 @@ public sealed partial class PluginHost
         {
             if (await Accounts.SetPasswordAsync(id.Value, req.Form.GetValueOrDefault("password") ?? "", ct))
             {
+                await Accounts.UseInviteAsync(id.Value, ct);
                 ctx.Session.MemberId = id;
-                var res = new HostResponse { Status = 302 };
-                res.Headers.Add(new("Location", back.StartsWith('/') && !back.StartsWith("//", StringComparison.Ordinal) ? back : "/mitglied"));
-                return res;
+                return Redirect(LocalOr(back));
             }
             error = "<p class=\"flash error\">Mindestens 8 Zeichen.</p>";
         }
@@ -345,6 +356,48 @@ public sealed partial class PluginHost
             $"<input type=\"hidden\" name=\"token\" value=\"{E(token)}\"><input type=\"hidden\" name=\"returnUrl\" value=\"{E(back)}\">" +
             "<p><label>Passwort <input type=\"password\" name=\"password\" minlength=\"8\" required></label></p>" +
             "<p><button type=\"submit\">Speichern</button></p></form>"));
+    }
+
+    /// <summary>Password forgotten: POST mails a fresh set-password link to an active account; the answer is the same for any address.</summary>
+    private async Task<HostResponse> ForgotPageAsync(HostContext ctx, CancellationToken ct)
+    {
+        var note = "";
+        if (ctx.Req.IsPost)
+        {
+            var email = ctx.Req.Form.GetValueOrDefault("email") ?? "";
+            if (await Accounts.ResetLinkAsync(email, ct) is { } link)
+                await Mail.WriteAsync([email.Trim()], "Passwort festlegen",
+                    "Hier kannst du ein neues Passwort festlegen:\n" + (ctx.Site.Origin ?? "").TrimEnd('/') + link, ct: ct);
+            note = "<p class=\"flash\">Wenn es zu dieser Adresse ein Konto gibt, ist eine E-Mail mit einem Link unterwegs.</p>";
+        }
+        return HostResponse.Html(SiteFrame(ctx, "Passwort vergessen",
+            "<h1>Passwort vergessen</h1>" + note + "<form method=\"post\">" + ctx.Antiforgery +
+            "<p><label>E-Mail <input type=\"email\" name=\"email\" required></label></p>" +
+            "<p><button type=\"submit\">Link schicken</button></p></form>"));
+    }
+
+    /// <summary>
+    /// The two-step sign-in page of a signed-in account: shows whether it is on, and POST switches it and
+    /// returns to returnUrl. A stand-in for the host's sign-in service: it keeps only the account's flag,
+    /// no real one-time codes.
+    /// </summary>
+    private async Task<HostResponse> SecurityPageAsync(HostContext ctx, CancellationToken ct)
+    {
+        var req = ctx.Req;
+        if (ctx.Member is not { } member) return Redirect("/mitglied");
+        var back = (req.IsPost ? req.Form.GetValueOrDefault("returnUrl") : req.Query.GetValueOrDefault("returnUrl")) ?? "/mitglied";
+        if (req.IsPost)
+        {
+            await Accounts.SetTwoFactorAsync(member.Id, req.Form.GetValueOrDefault("on") == "1", ct);
+            return Redirect(LocalOr(back));
+        }
+        var on = member.TwoFactorEnabled;
+        return HostResponse.Html(SiteFrame(ctx, "Zwei-Faktor-Anmeldung",
+            "<h1>Zwei-Faktor-Anmeldung</h1>" +
+            (req.Query.GetValueOrDefault("pflicht") == "1" ? "<p class=\"flash error\">Für dein Konto ist die Zwei-Faktor-Anmeldung Pflicht.</p>" : "") +
+            $"<p>Die Zwei-Faktor-Anmeldung ist {(on ? "eingeschaltet" : "ausgeschaltet")}.</p><form method=\"post\">" + ctx.Antiforgery +
+            $"<input type=\"hidden\" name=\"returnUrl\" value=\"{E(back)}\"><input type=\"hidden\" name=\"on\" value=\"{(on ? "0" : "1")}\">" +
+            $"<p><button type=\"submit\">{(on ? "Ausschalten" : "Einschalten")}</button></p></form>"));
     }
 
     // ── Blocks, page roles, providers ─────────────────────────────────────────

@@ -117,17 +117,23 @@ public sealed class OutboxMail(string folder, IReadOnlyDictionary<string, MailTe
     {
         if (!templates.TryGetValue(template, out var spec)) return new MailResult(false, "Unknown mail template: " + template);
         string Fill(string s) => Regex.Replace(s, @"\{\{\s*([\w.]+)\s*\}\}", m => values.TryGetValue(m.Groups[1].Value, out var v) ? v : "");
-        var subject = Fill(spec.Subject);
+        await WriteAsync(to, Fill(spec.Subject), Fill(spec.Body), template, replyTo, ct);
+        return new MailResult(true);
+    }
+
+    /// <summary>Writes one message into outbox/; the host's own mails (password forgotten) come without a template.</summary>
+    public async Task WriteAsync(IReadOnlyList<string> to, string subject, string body, string? template = null, string? replyTo = null, CancellationToken ct = default)
+    {
         var text = new StringBuilder()
             .Append("To: ").Append(string.Join(", ", to)).Append('\n');
         if (!string.IsNullOrWhiteSpace(replyTo)) text.Append("Reply-To: ").Append(replyTo).Append('\n');
-        text.Append("Subject: ").Append(subject).Append('\n').Append("X-Template: ").Append(template).Append("\n\n")
-            .Append(Fill(spec.Body)).Append('\n');
+        text.Append("Subject: ").Append(subject).Append('\n');
+        if (template is not null) text.Append("X-Template: ").Append(template).Append('\n');
+        text.Append('\n').Append(body).Append('\n');
         Directory.CreateDirectory(folder);
         var name = $"{DateTime.UtcNow:yyyyMMdd-HHmmss-fff}-{Interlocked.Increment(ref counter):D4}.eml";
         await File.WriteAllTextAsync(Path.Combine(folder, name), text.ToString(), ct);
         log($"Mail „{subject}“ an {string.Join(", ", to)} → outbox/{name}");
-        return new MailResult(true);
     }
 }
 
@@ -223,7 +229,7 @@ public sealed class MemberAccounts(SqliteData db)
         email = email.Trim();
         if (!MailAddress.TryCreate(email, out var parsed) || parsed.Address != email || !email.Contains('.', StringComparison.Ordinal))
             return new MemberInviteResult(MemberInviteStatus.Invalid, null, null);
-        var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
+        var token = NewToken();
         var link = "/anmelden/passwort?token=" + token + "&returnUrl=" + Uri.EscapeDataString(returnUrl);
         if (await OneAsync("email", email, r => (Account(r), HasPassword: !r.IsDBNull(5)), ct) is ({ } existing, var hasPassword))
         {
@@ -237,12 +243,28 @@ public sealed class MemberAccounts(SqliteData db)
         return new MemberInviteResult(MemberInviteStatus.Created, await FindByEmailAsync(email, ct), link);
     }
 
+    private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
+
+    /// <summary>A fresh set-password link for an active account (password forgotten), or null.</summary>
+    public async Task<string?> ResetLinkAsync(string email, CancellationToken ct = default)
+    {
+        if (await FindByEmailAsync(email, ct) is not { IsActive: true } account) return null;
+        var token = NewToken();
+        await ExecAsync("UPDATE host_members SET invite_token = @t WHERE id = @id", ct, ("@t", token), ("@id", account.Id));
+        return "/anmelden/passwort?token=" + token;
+    }
+
+    /// <summary>Sets the password; an open set-password link stays good until the set-password page uses it up.</summary>
     public async Task<bool> SetPasswordAsync(long memberId, string password, CancellationToken ct = default)
     {
         if (password.Length < 8) return false;
-        return await ExecAsync("UPDATE host_members SET password_hash = @h, invite_token = NULL WHERE id = @id", ct,
+        return await ExecAsync("UPDATE host_members SET password_hash = @h WHERE id = @id", ct,
             ("@h", Hash(password)), ("@id", memberId)) > 0;
     }
+
+    /// <summary>Uses up the set-password link of an account.</summary>
+    public Task UseInviteAsync(long memberId, CancellationToken ct = default) =>
+        ExecAsync("UPDATE host_members SET invite_token = NULL WHERE id = @id", ct, ("@id", memberId));
 
     public async Task<bool> ChangePasswordAsync(long memberId, string currentPassword, string newPassword, CancellationToken ct = default)
     {
@@ -251,8 +273,11 @@ public sealed class MemberAccounts(SqliteData db)
         return await SetPasswordAsync(memberId, newPassword, ct);
     }
 
-    public Task ResetTwoFactorAsync(long memberId, CancellationToken ct = default) =>
-        ExecAsync("UPDATE host_members SET two_factor = 0 WHERE id = @id", ct, ("@id", memberId));
+    public Task ResetTwoFactorAsync(long memberId, CancellationToken ct = default) => SetTwoFactorAsync(memberId, false, ct);
+
+    /// <summary>Switches the two-step sign-in flag of an account (the stand-in's security page; no real one-time codes).</summary>
+    public Task SetTwoFactorAsync(long memberId, bool on, CancellationToken ct = default) =>
+        ExecAsync("UPDATE host_members SET two_factor = @on WHERE id = @id", ct, ("@on", on ? 1 : 0), ("@id", memberId));
 
     public Task DeleteAsync(long memberId, CancellationToken ct = default) =>
         ExecAsync("DELETE FROM host_members WHERE id = @id", ct, ("@id", memberId));

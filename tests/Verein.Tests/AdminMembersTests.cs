@@ -119,8 +119,8 @@ public class AdminMembersTests
     public async Task MemberPage_ResetTwoFactor_SwitchesItOff()
     {
         using var site = new TestSite();
-        var (id, _) = await site.Member("Anna", "Muster");
-        await TwoFactorOn(site, "anna.muster@example.org");
+        var (id, anna) = await site.Member("Anna", "Muster");
+        await TwoFactorOn(site, anna);
         Assert.Contains(">eingeschaltet</span>", await site.Html(M + "/" + id));
 
         var html = await Follow(site, await site.Post(M + "/" + id, new() { ["action"] = "reset2fa" }));
@@ -468,13 +468,7 @@ public class AdminMembersTests
         return r.Header("Location") == "/mitglied";
     }
 
-    /// <summary>The member has switched two-factor sign-in on (the host's security pages, which the stand-in lacks).</summary>
-    private static async Task TwoFactorOn(TestSite site, string email)
-    {
-        using var c = site.Host.Data.Open();
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = "UPDATE host_members SET two_factor = 1 WHERE email = @e";
-        cmd.Parameters.AddWithValue("@e", email);
-        Assert.Equal(1, await cmd.ExecuteNonQueryAsync());
-    }
+    /// <summary>The member switches two-factor sign-in on, on the stand-in's security page.</summary>
+    private static async Task TwoFactorOn(TestSite site, string session) =>
+        Assert.Equal(302, (await site.Post("/anmelden/sicherheit", new() { ["on"] = "1" }, session)).Status);
 }

@@ -687,7 +687,7 @@ public class MemberAreaTests
     }
 
     [Fact]
-    public async Task TwoFactorRequiredForTheBoard_SendsOnlyTheBoardToTheSetup()
+    public async Task TwoFactorRequiredForTheBoard_SendsOnlyTheBoardToTheSetup_UntilItIsOn()
     {
         using var site = new TestSite();
         var (_, mia) = await site.Member("Mia", "Moll");
@@ -696,5 +696,9 @@ public class MemberAreaTests
 
         Assert.Equal("/anmelden/sicherheit?pflicht=1&returnUrl=%2Fmitglied", (await site.Get("/mitglied/dokumente", vera)).Header("Location"));
         Assert.Equal(200, (await site.Get("/mitglied/dokumente", mia)).Status);
+
+        var on = await site.Post("/anmelden/sicherheit", new() { ["on"] = "1", ["returnUrl"] = "/mitglied" }, vera);
+        Assert.Equal("/mitglied", on.Header("Location"));
+        Assert.Contains(">eingeschaltet</span>", await site.Html("/mitglied/profil", vera));
     }
 }
