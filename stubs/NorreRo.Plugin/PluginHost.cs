@@ -245,8 +245,7 @@ public sealed partial class PluginHost
                 break;
             case PluginResult.Kinds.Redirect:
                 if (!string.IsNullOrEmpty(r.Message)) ctx.Session.Flash = (r.Message, r.Error);
-                res = new HostResponse { Status = 302 };
-                res.Headers.Add(new("Location", r.Url ?? "/"));
+                res = Redirect(r.Url ?? "/");
                 break;
             case PluginResult.Kinds.NotFound:
                 res = NotFoundPage(ctx);

@@ -235,7 +235,7 @@ public sealed class MemberAccounts(SqliteData db)
         {
             // An account that never got a password gets a fresh set-password link; one with a password none.
             if (hasPassword) return new MemberInviteResult(MemberInviteStatus.Existing, existing, null);
-            await ExecAsync("UPDATE host_members SET invite_token = @t WHERE id = @id", ct, ("@t", token), ("@id", existing.Id));
+            await InviteTokenAsync(existing.Id, token, ct);
             return new MemberInviteResult(MemberInviteStatus.Existing, existing, link);
         }
         await ExecAsync("INSERT INTO host_members (email, display_name, active, invite_token) VALUES (@e, @n, 1, @t)", ct,
@@ -245,12 +245,16 @@ public sealed class MemberAccounts(SqliteData db)
 
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
 
+    /// <summary>Stores the account's set-password token; null uses the link up.</summary>
+    private Task<int> InviteTokenAsync(long memberId, string? token, CancellationToken ct) =>
+        ExecAsync("UPDATE host_members SET invite_token = @t WHERE id = @id", ct, ("@t", token), ("@id", memberId));
+
     /// <summary>A fresh set-password link for an active account (password forgotten), or null.</summary>
     public async Task<string?> ResetLinkAsync(string email, CancellationToken ct = default)
     {
         if (await FindByEmailAsync(email, ct) is not { IsActive: true } account) return null;
         var token = NewToken();
-        await ExecAsync("UPDATE host_members SET invite_token = @t WHERE id = @id", ct, ("@t", token), ("@id", account.Id));
+        await InviteTokenAsync(account.Id, token, ct);
         return "/anmelden/passwort?token=" + token;
     }
 
@@ -263,8 +267,7 @@ public sealed class MemberAccounts(SqliteData db)
     }
 
     /// <summary>Uses up the set-password link of an account.</summary>
-    public Task UseInviteAsync(long memberId, CancellationToken ct = default) =>
-        ExecAsync("UPDATE host_members SET invite_token = NULL WHERE id = @id", ct, ("@id", memberId));
+    public Task UseInviteAsync(long memberId, CancellationToken ct = default) => InviteTokenAsync(memberId, null, ct);
 
     public async Task<bool> ChangePasswordAsync(long memberId, string currentPassword, string newPassword, CancellationToken ct = default)
     {

@@ -27,9 +27,7 @@ public sealed partial class PluginHost
             Settings.Save(values);
             Log($"Einstellungen gespeichert ({values.Count} Werte).");
             ctx.Session.Flash = (en ? "Settings saved." : "Einstellungen gespeichert.", false);
-            var res = new HostResponse { Status = 302 };
-            res.Headers.Add(new("Location", self));
-            return res;
+            return Redirect(self);
         }
 
         var html = new StringBuilder("<form method=\"post\" class=\"ui-form\" action=\"").Append(self).Append("\">").Append(ctx.Antiforgery);
