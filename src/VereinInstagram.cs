@@ -559,19 +559,19 @@ public static class VereinInstagram
             // The date square shrinks with the row and keeps a 22-pixel gap to the next one.
             int square = Math.Min(140, row - 22);
             s.Append("<rect x=\"80\" y=\"").Append(y).Append("\" width=\"").Append(square).Append("\" height=\"").Append(square).Append("\" rx=\"20\" fill=\"#fff\"/>");
-            s.Append("<text x=\"").Append(80 + square / 2).Append("\" y=\"").Append(y + square * .52).Append("\" text-anchor=\"middle\" font-family=\"").Append(Head).Append("\" font-size=\"").Append((int)(square * .42)).Append("\" fill=\"").Append(color).Append("\">").Append(X(day)).Append("</text>");
-            s.Append("<text x=\"").Append(80 + square / 2).Append("\" y=\"").Append(y + square * .80).Append("\" text-anchor=\"middle\" font-family=\"").Append(Body).Append("\" font-size=\"").Append((int)(square * .20)).Append("\" font-weight=\"800\" fill=\"").Append(color).Append("\">").Append(X(month.ToUpperInvariant() + " · " + weekday)).Append("</text>");
+            s.Append("<text x=\"").Append(80 + square / 2).Append("\" y=\"").Append((y + square * .52).ToString(CultureInfo.InvariantCulture)).Append("\" text-anchor=\"middle\" font-family=\"").Append(Head).Append("\" font-size=\"").Append((int)(square * .42)).Append("\" fill=\"").Append(color).Append("\">").Append(X(day)).Append("</text>");
+            s.Append("<text x=\"").Append(80 + square / 2).Append("\" y=\"").Append((y + square * .80).ToString(CultureInfo.InvariantCulture)).Append("\" text-anchor=\"middle\" font-family=\"").Append(Body).Append("\" font-size=\"").Append((int)(square * .20)).Append("\" font-weight=\"800\" fill=\"").Append(color).Append("\">").Append(X(month.ToUpperInvariant() + " · " + weekday)).Append("</text>");
             int x = 80 + square + 34;
             // Characters per line for the title: for width 1080 and a 140-pixel square, (1080 −
             // 254 − 70) / 26 = 29.
             int hw = (w - x - 70) / 26;
             string title = Wrap(e.Title, hw, 1)[0];
-            s.Append("<text x=\"").Append(x).Append("\" y=\"").Append(y + square * .45).Append("\" font-family=\"").Append(Head).Append("\" font-size=\"44\" fill=\"#fff\">").Append(X(title)).Append("</text>");
+            s.Append("<text x=\"").Append(x).Append("\" y=\"").Append((y + square * .45).ToString(CultureInfo.InvariantCulture)).Append("\" font-family=\"").Append(Head).Append("\" font-size=\"44\" fill=\"#fff\">").Append(X(title)).Append("</text>");
             // Keeps only the text after the first ", " of the formatted start, and is empty when
             // there is no such part.
             string when = V.When(ctx, e.Starts, false).Split(", ").Skip(1).FirstOrDefault() ?? "";
             string meta = string.Join(" · ", new[] { when, e.Place }.Where(x => x.Length > 0));
-            s.Append("<text x=\"").Append(x).Append("\" y=\"").Append(y + square * .80).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"32\" fill=\"#fff\" opacity=\".85\">").Append(X(Wrap(meta, hw + 6, 1).FirstOrDefault() ?? "")).Append("</text>");
+            s.Append("<text x=\"").Append(x).Append("\" y=\"").Append((y + square * .80).ToString(CultureInfo.InvariantCulture)).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"32\" fill=\"#fff\" opacity=\".85\">").Append(X(Wrap(meta, hw + 6, 1).FirstOrDefault() ?? "")).Append("</text>");
             y += row;
         }
         s.Append("<text x=\"80\" y=\"").Append(h - (h >= 1900 ? 220 : 70)).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"30\" font-weight=\"700\" fill=\"#fff\" opacity=\".85\">").Append(X(footer)).Append("</text>");

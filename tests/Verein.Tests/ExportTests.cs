@@ -4,6 +4,7 @@
  * plan PDF, the CSV of the selection (from the CSV tab's own download link), the old address
  * /admin/p/verein/instagram, and that the CSV defuses formula cells.
  */
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -67,6 +68,11 @@ public class ExportTests
         Assert.Contains("Sommerfest", image);
         Assert.Contains("Maibaumstellen", image);
         Assert.DoesNotContain("Herbstmarkt", image);
+
+        // Under a German culture the fractional coordinates still take a decimal point.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        var german = Assert.Single(Svgs(await site.Html(Export + "?ansicht=instagram&vorlage=liste&" + March)));
+        Assert.DoesNotMatch("y=\"\\d+,", german);
     }
 
     [Fact]
