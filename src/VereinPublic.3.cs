@@ -250,15 +250,15 @@ public static partial class VereinPublic
         // dates tile shows the date of the first upcoming event, or no subtitle when there is
         // none.
         sb.Append("<nav class=\"vm-tiles\" aria-label=\"" + V.H(ctx.T("verein.pub.area")) + "\">")
-          .Append(oh(Base + "/dokumente", "file-check", ctx.T("verein.pub.docs"),
+          .Append(Tile(Base + "/dokumente", "file-check", ctx.T("verein.pub.docs"),
               open.Count > 0 ? ctx.T("verein.pub.nOpen", open.Count) : ctx.T("verein.pub.allDone"), open.Count > 0))
-          .Append(oh(Base + "/termine", "calendar", ctx.T("verein.pub.dates"), events.Count > 0 ? ctx.T("verein.pub.nextDate", V.Date(ctx, events[0].Starts)) : null, false))
-          .Append(oh(Base + "/hochladen", "photo-up", ctx.T("verein.pub.uploadPhotos"), null, false))
-          .Append(oh(Base + "/dateien", "photo", ctx.T("verein.pub.files"), null, false))
-          .Append(oh(Base + "/mitglieder", "users", ctx.T("verein.pub.members"), null, false))
-          .Append(oh(Base + "/profil", "user", ctx.T("verein.pub.myProfile"), null, false));
+          .Append(Tile(Base + "/termine", "calendar", ctx.T("verein.pub.dates"), events.Count > 0 ? ctx.T("verein.pub.nextDate", V.Date(ctx, events[0].Starts)) : null, false))
+          .Append(Tile(Base + "/hochladen", "photo-up", ctx.T("verein.pub.uploadPhotos"), null, false))
+          .Append(Tile(Base + "/dateien", "photo", ctx.T("verein.pub.files"), null, false))
+          .Append(Tile(Base + "/mitglieder", "users", ctx.T("verein.pub.members"), null, false))
+          .Append(Tile(Base + "/profil", "user", ctx.T("verein.pub.myProfile"), null, false));
         // The board tile is added only for board members.
-        if (who.Board) sb.Append(oh(Base + "/vorstand", "clipboard-list", ctx.T("verein.pub.board"), null, false));
+        if (who.Board) sb.Append(Tile(Base + "/vorstand", "clipboard-list", ctx.T("verein.pub.board"), null, false));
         sb.Append("</nav>");
 
         // zwei Spalten: Aufgaben und Sitzungen

@@ -262,7 +262,7 @@ public static partial class VereinPublic
 	}
 
 	/// <summary>One tile of the overview grid: icon, label and an optional note.</summary>
-	internal static string oh(string href, string icon, string label, string? note = null, bool hot = false)
+	internal static string Tile(string href, string icon, string label, string? note = null, bool hot = false)
 		=> $"<a class=\"vm-tile{(hot ? " hot" : "")}\" href=\"{href}\"><i class=\"ti ti-{icon}\" aria-hidden=\"true\"></i><strong>{V.H(label)}</strong>{(note is null ? "" : $"<small>{V.H(note)}</small>")}</a>";
 
 	/// <summary>The logged-in person and whether they belong to the board.</summary>
