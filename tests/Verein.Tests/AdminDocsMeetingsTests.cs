@@ -85,7 +85,7 @@ public class AdminDocsMeetingsTests
         IdOf(await site.Post(A + "meetings/new", Form(("title", title), ("kind", "Jahreshauptversammlung"),
             ("starts", "2099-03-14T19:30"), ("place", "Vereinsheim"), ("agenda", "1. Begrüßung\n2. Wahlen"), ("audience", "all"))));
 
-    // ── J26 documents ────────────────────────────────────────────────────────
+    // ── documents ────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task DocList_CurrentAndArchive_ArchiveMovesADocument()
@@ -190,7 +190,7 @@ public class AdminDocsMeetingsTests
         PdfHas(proof, "Nachweis (1 von 2 geantwortet)", "Anna Berg", "Bernd Kassner");
     }
 
-    // ── J27 meetings ─────────────────────────────────────────────────────────
+    // ── meetings ─────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Meeting_CreateFromAgendaTemplate_Edit_ShowsInList()
@@ -283,7 +283,7 @@ public class AdminDocsMeetingsTests
         Assert.DoesNotContain("Entwurf", PdfText(minutes.Body));
     }
 
-    // ── J32 templates ────────────────────────────────────────────────────────
+    // ── templates ────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Templates_ListCreateEditDelete()

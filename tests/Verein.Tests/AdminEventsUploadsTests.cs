@@ -72,7 +72,7 @@ public class AdminEventsUploadsTests
         return JsonNode.Parse(r.Text)!.AsObject();
     }
 
-    // ── J22 dashboard, card, badge, attention ────────────────────────────────
+    // ── dashboard, card, badge, attention ────────────────────────────────────
 
     [Fact]
     public async Task Dashboard_CountsNextEventsAndBirthdays()
@@ -132,7 +132,7 @@ public class AdminEventsUploadsTests
         Assert.Contains("Bilder & Material<span class=\"badge\">2</span>", await site.Html(Admin + "events"));
     }
 
-    // ── J28 events ───────────────────────────────────────────────────────────
+    // ── events ───────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task EventsList_UpcomingAndPastTabs_KindTags_ReplyCounts()
@@ -315,7 +315,7 @@ public class AdminEventsUploadsTests
         Assert.Equal(["Sommerfest"], (await Lookup(site, "?q=Sommer"))["items"]!.AsArray().Select(i => (string)i!["label"]!));
     }
 
-    // ── J30 admin calendar ───────────────────────────────────────────────────
+    // ── admin calendar ───────────────────────────────────────────────────────
 
     [Fact]
     public async Task AdminCalendar_HasEventsMeetingsBirthdaysAndAnniversaries()
@@ -352,7 +352,7 @@ public class AdminEventsUploadsTests
         return JsonNode.Parse(json)!.AsArray().Select(i => i!.AsObject()).ToList();
     }
 
-    // ── J31 uploads ──────────────────────────────────────────────────────────
+    // ── uploads ──────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Uploads_AllAndPendingTabs_ApproveOne_ThenAll()

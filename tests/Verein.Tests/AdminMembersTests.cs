@@ -1,9 +1,9 @@
 /*
- * Admin members: the member list with its tabs, role and field filters and the CSV export (J23);
+ * Admin members: the member list with its tabs, role and field filters and the CSV export;
  * the member page: create and edit with roles and own fields, access with welcome mail and
  * initial password, inviting again, two-factor reset, setting a password, the photo, removing a
- * member and the account, the name check (J24); the child page with two guardians who then see
- * the child in their profile (J25); the settings page (J33). Then the rules and error paths of
+ * member and the account, the name check; the child page with two guardians who then see
+ * the child in their profile; the settings page. Then the rules and error paths of
  * these pages: guardians by name, child and adult pages kept apart, access and invite refusals,
  * one address never linked twice, the account's address kept on edit, leaving the club, keeping
  * the account on removal, the photo type, the CSV cell guard, a too short initial password and the

@@ -49,7 +49,7 @@ public class MemberAreaTests
     private static Task<HostResponse> Upload(TestSite site, string session, string kind, HostFile file, string eventId = "0") =>
         site.Post("/mitglied/dateien", Form(("action", "upload"), ("kind", kind), ("event", eventId)), session, file);
 
-    // ── J10 sign-in, sign out ────────────────────────────────────────────────
+    // ── sign-in, sign out ────────────────────────────────────────────────────
 
     [Fact]
     public async Task SignIn_PageForVisitor_WrongPasswordShowsError_SignOutEndsSession()
@@ -75,7 +75,7 @@ public class MemberAreaTests
         Assert.Equal("/mitglied", (await site.Get("/mitglied/profil", again)).Header("Location"));
     }
 
-    // ── J11 overview ─────────────────────────────────────────────────────────
+    // ── overview ─────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Overview_ShowsTiles_OpenDocs_NextMeetingWithMyAnswer_NextEvents_RecentPhotos()
@@ -104,7 +104,7 @@ public class MemberAreaTests
         Assert.Contains("alt=\"fest\"", home);
     }
 
-    // ── J12 documents ────────────────────────────────────────────────────────
+    // ── documents ────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Documents_ListReadAcceptDeclineSign_WrongNameRefused()
@@ -161,7 +161,7 @@ public class MemberAreaTests
         PdfHas(pdf.Body, "Bestätigt am");
     }
 
-    // ── J13 events and replies ───────────────────────────────────────────────
+    // ── events and replies ───────────────────────────────────────────────────
 
     [Fact]
     public async Task Events_ListAndPage_ReplyForMeAndMyChildWithNote_RefusedAfterLastDay()
@@ -193,7 +193,7 @@ public class MemberAreaTests
         Assert.Contains("Anna Berg: <strong>keine Rückmeldung</strong>", await site.Html($"/mitglied/termine/{old}", anna));
     }
 
-    // ── J14 calendar ─────────────────────────────────────────────────────────
+    // ── calendar ─────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Calendar_MonthGridAndList_WithBirthdaysTheViewerMaySee()
@@ -224,7 +224,7 @@ public class MemberAreaTests
         Assert.Contains("Anna Berg wird 109", list);
     }
 
-    // ── J15 meeting ──────────────────────────────────────────────────────────
+    // ── meeting ──────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Meeting_PageRsvp_InvitationAndMinutesPdf()
@@ -252,7 +252,7 @@ public class MemberAreaTests
         PdfHas(minutes.Body, "Beschluss: Sommerfest findet statt.");
     }
 
-    // ── J16 files ────────────────────────────────────────────────────────────
+    // ── files ────────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Files_UploadWithApproval_BoardApproves_OthersThenSee_OwnerDeletes()
@@ -316,7 +316,7 @@ public class MemberAreaTests
         Assert.Equal(ev, (long)u["event_id"]!);
     }
 
-    // ── J17 directory and photos ─────────────────────────────────────────────
+    // ── directory and photos ─────────────────────────────────────────────────
 
     [Fact]
     public async Task Directory_BoardFirstInConfiguredOrder_BoardOnlyFieldsHiddenFromOthers()
@@ -365,7 +365,7 @@ public class MemberAreaTests
         Assert.Equal(200, (await site.Get($"/mitglied/foto/{miaId}", carl)).Status);
     }
 
-    // ── J18 profile ──────────────────────────────────────────────────────────
+    // ── profile ──────────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Profile_DetailsPhotoCalendarTokenAndPassword()
@@ -400,7 +400,7 @@ public class MemberAreaTests
         await site.SignIn("anna.berg@example.org", "neuesPasswort");
     }
 
-    // ── J19 board page ───────────────────────────────────────────────────────
+    // ── board page ───────────────────────────────────────────────────────────
 
     [Fact]
     public async Task BoardPage_ShowsWhoAnswered_NotFoundForOthers()
@@ -418,7 +418,7 @@ public class MemberAreaTests
         Assert.Equal(404, (await site.Get("/mitglied/vorstand", mia)).Status);
     }
 
-    // ── J20 header menu ──────────────────────────────────────────────────────
+    // ── header menu ──────────────────────────────────────────────────────────
 
     [Fact]
     public async Task HeaderMenu_MembersBranchWithOpenDocumentsBadge_NothingForVisitors()
@@ -440,7 +440,7 @@ public class MemberAreaTests
         Assert.Empty(JsonNode.Parse((await site.Get("/api/menu/header", site.Host.NewSession())).Text)!.AsArray());
     }
 
-    // ── J21 page roles, slot block, no access ────────────────────────────────
+    // ── page roles, slot block, no access ────────────────────────────────────
 
     [Fact]
     public async Task PageRoles_AreaAndSignIn_RenderThroughSlotBlocks()
