@@ -224,7 +224,7 @@ public static class VereinCss
 /* last, so it wins over the rules above: the head's picture keeps its size, the hint loses its icon on a phone */
 .vm .vm-me{flex:none}.vm .vm-tile{align-content:start}
 @media (max-width:600px){.vm .vm-hint .vm-hint-icon{display:none}.vm .vm-head h1{font-size:1.6rem}}
-/* ---- 1.13: the member area on a phone ---- */
+/* ---- the member area on a phone ---- */
 /* a field never sticks out of its card: its padding and border are part of its width */
 .vm input,.vm select,.vm textarea,.vm button{box-sizing:border-box;max-width:100%}
 .vm .vm-head h1{overflow-wrap:break-word;hyphens:auto}

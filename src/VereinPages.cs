@@ -377,7 +377,7 @@ internal static class VereinPages
       + "/* last, so it wins over the rules above: the head's picture keeps its size, the hint loses its icon on a phone */\r\n"
       + ".vm .vm-me{flex:none}.vm .vm-tile{align-content:start}\r\n"
       + "@media (max-width:600px){.vm .vm-hint .vm-hint-icon{display:none}.vm .vm-head h1{font-size:1.6rem}}\r\n"
-      + "/* ---- 1.13: the member area on a phone ---- */\r\n"
+      + "/* ---- the member area on a phone ---- */\r\n"
       + "/* a field never sticks out of its card: its padding and border are part of its width */\r\n"
       + ".vm input,.vm select,.vm textarea,.vm button{box-sizing:border-box;max-width:100%}\r\n"
       + ".vm .vm-head h1{overflow-wrap:break-word;hyphens:auto}\r\n"

@@ -449,7 +449,7 @@ public sealed class VereinPlugin : IPlugin
                 // Last, so it beats the rules above: the member picture keeps its size and the hint loses its icon on a phone.
                 + ".vm .vm-me{flex:none}.vm .vm-tile{align-content:start}\n"
                 + "@media (max-width:600px){.vm .vm-hint .vm-hint-icon{display:none}.vm .vm-head h1{font-size:1.6rem}}\n"
-                // ---- 1.13: Mitgliederbereich auf dem Telefon ----
+                // ---- Mitgliederbereich auf dem Telefon ----
                 // Ein Feld ragt nie über seine Karte: Polsterung und Rahmen gehören zur Breite dazu.
                 + ".vm input,.vm select,.vm textarea,.vm button{box-sizing:border-box;max-width:100%}\n"
                 + ".vm .vm-head h1{overflow-wrap:break-word;hyphens:auto}\n"

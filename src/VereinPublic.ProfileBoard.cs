@@ -24,7 +24,7 @@ namespace NorreRo.Plugin.Verein;
 public static partial class VereinPublic
 {
 	/// <summary>"Subscribe to my own calendar" card on the profile: the private feed for the
-	/// logged-in member (tokens from V3), a create button the first time, and a token rotation
+	/// logged-in member, a create button the first time, and a token rotation
 	/// for when the webcal URL has leaked. The webcal:// URLs open the device's calendar app
 	/// directly; the https:// URL shows right away as the copy-and-paste fallback.</summary>
 	static string CalendarCard(IPluginContext ctx, Person p)
@@ -145,7 +145,7 @@ public static partial class VereinPublic
 		// Joined and Born are optional; an empty string leaves the row out.
 		if (p.Joined.Length > 0) sb.Append($"<dt>{V.H(ctx.T("verein.pub.memberSince"))}</dt><dd>{V.H(V.Date(ctx, p.Joined))}</dd>");
 		if (p.Born.Length > 0) sb.Append($"<dt>{V.H(ctx.T("verein.pub.birthday"))}</dt><dd>{V.H(V.Date(ctx, p.Born))}</dd>");
-		// Board-defined extra fields (V12): only the ones that actually hold a value – an
+		// Board-defined extra fields: only the ones that actually hold a value – an
 		// empty list reads more cleanly than a wall of blanks.
 		foreach (VereinSettings.Field f in VereinSettings.Fields(ctx))
 			if (p.Extra.TryGetValue(f.Label, out string? v) && v.Length > 0)
@@ -165,10 +165,10 @@ public static partial class VereinPublic
 			+ $"<label class=\"vm-field\"><span>{V.H(ctx.T("verein.pub.pwNew"))}</span><input name=\"new\" type=\"password\" autocomplete=\"new-password\" minlength=\"8\" required></label>"
 			+ $"<label class=\"vm-field\"><span>{V.H(ctx.T("verein.pub.pwRepeat"))}</span><input name=\"repeat\" type=\"password\" autocomplete=\"new-password\" minlength=\"8\" required></label>"
 			+ $"<button class=\"vm-btn\" type=\"submit\">{V.H(ctx.T("verein.pub.changePassword"))}</button></form></section></div>");
-		// V3 – personal calendar feed: subscribe once, read forever.
+		// Personal calendar feed: subscribe once, read forever.
 		sb.Append(CalendarCard(ctx, p));
 
-		// V26 – two-factor login (TOTP): status plus the link to the security page.
+		// Two-factor login (TOTP): status plus the link to the security page.
 		bool tfaOn = HasTwoFactor(ctx.Member);
 		// tfaOn switches the badge, its text, the button style (ghost when on) and the button
 		// label. returnUrl is escaped, so /mitglied/profil is sent as %2Fmitglied%2Fprofil.

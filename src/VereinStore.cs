@@ -21,7 +21,7 @@ using NorreRo.Plugin.Abstractions;
 
 namespace NorreRo.Plugin.Verein;
 
-/// <summary>Der Vereins‑Schrank (o7/ember/008): was verwaltet wird – Mitglieder
+/// <summary>Der Vereins‑Schrank: was verwaltet wird – Mitglieder
 /// beim Namen, Dokumente und alle Stimmen darauf, was die Mitglieder
 /// abgeben. Nur die Stelle, die Tabellen weiß.</summary>
 public sealed class VereinStore
@@ -59,7 +59,7 @@ public sealed class VereinStore
     public const string Photo = "photo";
     /// <summary>Lesematerial: Texte, Lesungs‑ und Andachtsvorschläge,
     /// Kindergottesdienst‑Hefte – ein Publikum darf zugreifen, eines darf
-    /// laden (Haus 23525).</summary>
+    /// laden.</summary>
     public const string Material = "material";
 
     /// <summary>
@@ -126,21 +126,21 @@ public sealed class VereinStore
             .Bool(AudienceActive, defaultValue: "1")
             .Text("note")
             .Timestamp("created")
-            // Erwachsener oder Kind (o7/4d68/001): das Kind hat keinen eigenen
+            // Erwachsener oder Kind: das Kind hat keinen eigenen
             // Konto- und Verzeichnis-Eintrag, seine Zugänge laufen über
             // `guardians` – reine Zahlen, Komma dazwischen.
             .Bool("child", defaultValue: "0")
             .Text("guardians")
-            // Pflichtdaten (o7/ember/013) und mehr (o7/ember/014): `born` ISO,
+            // Pflichtdaten und mehr: `born` ISO,
             // Adresse einzeln prüfbar; das übrige – Telefon 2, Ansprache … –
             // eine JSON‑Hülle, in der das Büro hinzufügt, was ihm nützt.
             .Text("born").Text("street").Text("zip").Text("city")
             .Json("extra")
             // Geheimnis des Terminverzeichnisses: wer Mitglied ist, trägt seine
-            // Ereignisse lesend in den eigenen Kalender (o7/ember/027).
+            // Ereignisse lesend in den eigenen Kalender.
             .Text("cal_token")
-            .Text(Photo)     // freiwilliges Eintrittsfoto (o7/ember/018)
-            // Wenig sichtbar (o7/4d68/031).
+            .Text(Photo)     // freiwilliges Eintrittsfoto
+            // Wenig sichtbar.
             .Bool("passive", defaultValue: "0")
             .UniqueIndex("member_id"));
 
@@ -175,14 +175,14 @@ public sealed class VereinStore
             .Text("title")
             .Text("file", required: true)
             .Text("file_name").Text("file_type")
-            .Int("size", defaultValue: "0")   // Speicheranzeige (o7/ember/001)
+            .Int("size", defaultValue: "0")   // Speicheranzeige
             .Bool("shared", defaultValue: "1")
             .Timestamp("created")
-            // Freigabe durch das Büro (o7/ember/027): die öffentliche Galerie
+            // Freigabe durch das Büro: die öffentliche Galerie
             // zeigt nur bestätigte Fotos.
             .Bool("approved", defaultValue: "1")
-            .Int("event_id", defaultValue: "0")   // Veranstaltung: Fotos der Mitglieder (o7/ember/002)
-            .Text("taken")                        // Aufnahmezeit, ISO (o7/ember/014)
+            .Int("event_id", defaultValue: "0")   // Veranstaltung: Fotos der Mitglieder
+            .Text("taken")                        // Aufnahmezeit, ISO
             .Index("member_id").Index("kind").Index("event_id"));
 
         // Sitzungen/Versammlungen.
@@ -214,14 +214,14 @@ public sealed class VereinStore
             .Bool(Cancelled, defaultValue: "0")
             .Timestamp("created")
             .Bool(Draft, defaultValue: "0")       // Entwurf ist nicht öffentlich
-            .Text("meeting")                      // wo die Leute sich treffen (o7/ember/014)
-            .Text("parking")                      // Parkplatz + Stellenzahl (o7/ember/014)
+            .Text("meeting")                      // wo die Leute sich treffen
+            .Text("parking")                      // Parkplatz + Stellenzahl
             .Text("notes")                        // Hinweise: Kleidung, Wegstrecke …
             .Text("schedule")                     // Ablauf, kommagetrennt
-            .Bool("ask", defaultValue: "0")        // nachfragen: wer kommt mit? (o7/ember/021)
+            .Bool("ask", defaultValue: "0")        // nachfragen: wer kommt mit?
             .Text("ask_audience")                  // wen: Wort wie am Dokument (leer = alle)
             .Text("ask_due")                       // Rückmeldung bis, ISO
-            .Bool("ask_required", defaultValue: "0") // muss antworten (o7/ember/022)
+            .Bool("ask_required", defaultValue: "0") // muss antworten
             .Timestamp("asked_at")
             .Index("starts"));
 
@@ -232,19 +232,19 @@ public sealed class VereinStore
             .Int("event_id", required: true)
             .Int("member_id", required: true)
             .Text("answer", required: true)     // yes/no/maybe
-            .Text("note")                      // vom Büro eingetragen (o7/4d68/001)
+            .Text("note")                      // vom Büro eingetragen
             .Int("by", defaultValue: "0")
             .Timestamp("at")
             .UniqueIndex("event_id","member_id")
             .Index("member_id"));
 
-        // Name/Wert‑Paare des Vereins (o7/ember/004).
+        // Name/Wert‑Paare des Vereins.
         b.Table(TMeta, t => t
             .Text("name", required: true)
             .Text("value")
             .UniqueIndex("name"));
 
-        // Vorlagen für Dokumente und Termine (o7/ember/005).
+        // Vorlagen für Dokumente und Termine.
         b.Table(TTemplates, t => t
             .Text("name", required: true)
             .Text("kind", required: true)     // document/event
@@ -269,7 +269,7 @@ public sealed class VereinStore
     public IDataTable Replies => data.Table(TReplies);
 
     /// <summary>Rollen einer Datenzelle: doppelte gibt es nur einmal, leere
-    /// Einträge fallen weg (o7/4d68/031).</summary>
+    /// Einträge fallen weg.</summary>
     public static IReadOnlyList<string> SplitRoles(string csv) =>
         csv.Split(',', System.StringSplitOptions.RemoveEmptyEntries |
             System.StringSplitOptions.TrimEntries).Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();
@@ -291,14 +291,14 @@ public sealed class VereinStore
         r.Text("born"), r.Text("street"), r.Text("zip"), r.Text("city"),
         ReadExtra(r), r.Text("cal_token"), r.Text(Photo), r.Bool("passive"));
 
-    /// <summary>Wenig sichtbar (o7/4d68/031): das Häkchen auf‑ und
+    /// <summary>Wenig sichtbar: das Häkchen auf‑ und
     /// zuschalten.</summary>
     public Task<int> SetPassiveAsync(long id, bool passive,
         CancellationToken ct = default) =>
         People.UpdateAsync(id, new Dictionary<string, object?>
             { ["passive"] = passive }, ct);
 
-    /// <summary>Übernahme (o7/4d68/031): wer die Passivität noch in einem
+    /// <summary>Übernahme: wer die Passivität noch in einem
     /// Zusatzfeld trug, bekommt das Häkchen „Wenig sichtbar". Wo der Eintrag so
     /// lautet, wird der Vermerk aus dem Feld genommen und das Häkchen gesetzt;
     /// daneben stehender Text bleibt stehen.</summary>
@@ -339,7 +339,7 @@ public sealed class VereinStore
             await SaveDetailsAsync(p.Id, p.Born, p.Street, p.Zip, p.City, rehomed, ct);
             // The note leaves the fields before the flag is set, and the flag is written only when
             // it is not already on.
-            if (!p.Passive) await SetPassiveAsync(p.Id, true, ct); // Extra vor Flagge, o7/4d68/032
+            if (!p.Passive) await SetPassiveAsync(p.Id, true, ct); // Extra vor Flagge
             changed++;
         }
         // The number of people whose extra fields were rewritten.
@@ -374,7 +374,7 @@ public sealed class VereinStore
         return People.UpdateAsync(id, new Dictionary<string, object?>
         {
             ["born"] = born, ["street"] = street, ["zip"] = zip,
-            ["city"] = city, ["extra"] = o, // „Wenig sichtbar" ist ein eigenes Häkchen (o7/4d68/031).
+            ["city"] = city, ["extra"] = o, // „Wenig sichtbar" ist ein eigenes Häkchen.
         }, ct);
     }
 
@@ -491,12 +491,12 @@ public sealed class VereinStore
         return await People.InsertAsync(v, ct);
     }
 
-    /// <summary>Eine vorläufige Mitglied‑Nummer (o7/4d68/001): negativ, damit
+    /// <summary>Eine vorläufige Mitglied‑Nummer: negativ, damit
     /// sie echten Konto‑Nummern nie gleichkommt.</summary>
     public static long Placeholder() =>
         -(System.DateTime.UtcNow.Ticks / 10L + RandomNumberGenerator.GetInt32(1, 1000));
 
-    /// <summary>Ein Kind ohne Mitglieds‑Nummer (o7/ember/001): Kinder haben keinen
+    /// <summary>Ein Kind ohne Mitglieds‑Nummer: Kinder haben keinen
     /// eigenen Verzeichnis‑Eintrag; hier genügt ihre Zeile.</summary>
     public async Task<long> SaveChildAsync(long id, string first, string last,
         string born, IEnumerable<string> roles, string joined, bool active, string note,
@@ -516,7 +516,7 @@ public sealed class VereinStore
         // current UTC ticks divided by ten, plus a random 1 to 999), which is always negative; the
         // random part separates two children created in the same microsecond.
         if (id > 0) { await People.UpdateAsync(id, v, ct); return id; }
-        // Noch ohne Mitglieds‑Nummer (o7/ember/020).
+        // Noch ohne Mitglieds‑Nummer.
         // Eine vorläufige Nummer ist negativ – sie kann nie einer echten
         // Konto‑Nummer gleichkommen.
         v["member_id"] = Placeholder();
@@ -532,7 +532,7 @@ public sealed class VereinStore
     public static IEnumerable<Person> ChildrenOf(IEnumerable<Person> people, Person p) =>
         people.Where(c => c.Child && c.Guardians.Contains(p.Id));
 
-    /// <summary>Die Leute, die <paramref name="audience"/> erreicht (o7/ember/071#26):
+    /// <summary>Die Leute, die <paramref name="audience"/> erreicht:
     /// ein Wort (all/board/active) oder „role:x" für ein Amt.</summary>
     public static IEnumerable<Person> Audience(IEnumerable<Person> people,
             string audience, IReadOnlyCollection<string> boardRoles) =>
@@ -604,7 +604,7 @@ public sealed class VereinStore
     public async Task<IReadOnlyList<Answer>> AllAnswersAsync(CancellationToken ct = default) =>
         (await Answers.QueryAsync(DataQuery.Everything, ct)).Select(A).ToList();
 
-    /// <summary>Eine Stimme abgeben ‑ eine je Person und Dokument (o7/ember/008); eine zweite ändert die erste nicht und liefert false.</summary>
+    /// <summary>Eine Stimme abgeben ‑ eine je Person und Dokument; eine zweite ändert die erste nicht und liefert false.</summary>
     public async Task<bool> AnswerAsync(long docId, long memberId, string status,
         string signature, string ip, CancellationToken ct = default)
     {
@@ -613,7 +613,7 @@ public sealed class VereinStore
         // An existing vote is kept as it is; a second one is dropped and reported as false, not
         // written over it.
         if (await Answers.FindAsync(same, ct) is not null)
-            return false; // stumm (o7/ember/010#2)
+            return false; // stumm
         try
         {
             await Answers.InsertAsync(new Dictionary<string, object?>
@@ -718,7 +718,7 @@ public sealed class VereinStore
     public async Task<IReadOnlyList<Rsvp>> AllRsvpsAsync(CancellationToken ct = default) =>
         (await Rsvps.QueryAsync(DataQuery.Everything, ct)).Select(R).ToList();
 
-    /// <summary>Zusage oder Entschuldigung eintragen oder ändern – eine je Person und Sitzung (o7/4d68/006).</summary>
+    /// <summary>Zusage oder Entschuldigung eintragen oder ändern – eine je Person und Sitzung.</summary>
     public Task SetRsvpAsync(long meetingId, long memberId, string answer,
         CancellationToken ct = default) =>
         UpsertAsync(Rsvps, DataQuery.Everything.Eq("meeting_id", meetingId)
@@ -729,7 +729,7 @@ public sealed class VereinStore
             { ["meeting_id"] = meetingId, ["member_id"] = memberId }, ct);
 
     // === Veranstaltungen ================================================
-    // Öffentliche Termine (o7/ember/009): nach Beginn geordnet, mit Absage‑Kennzeichen und Link.
+    // Öffentliche Termine: nach Beginn geordnet, mit Absage‑Kennzeichen und Link.
 
     public async Task<IReadOnlyList<Event>> EventsAsync(CancellationToken ct = default) =>
         (await Events.QueryAsync(DataQuery.Everything.OrderBy("starts", false), ct)).Select(E).ToList();
@@ -743,13 +743,13 @@ public sealed class VereinStore
     public async Task<Event?> EventAsync(long id, CancellationToken ct = default) =>
         await Events.GetAsync(id, ct) is { } r ? E(r) : null;
 
-    /// <summary>Was noch aussteht – bis zum Ende des letzten Tages, an dem es stattfindet (o7/ember/022); Entwürfe bleiben draußen.</summary>
+    /// <summary>Was noch aussteht – bis zum Ende des letzten Tages, an dem es stattfindet; Entwürfe bleiben draußen.</summary>
     public async Task<IReadOnlyList<Event>> UpcomingAsync(string today, bool publicOnly,
             int max, CancellationToken ct = default) =>
         (await EventsAsync(ct)).Where(e => !e.Draft && (!publicOnly || e.Public) && string.CompareOrdinal(e.LastDay, today) >= 0).Take(System.Math.Max(1, max)).ToList();
 
     // === Zusage nachfragen ==============================================
-    // Eine Veranstaltung darf fragen, wer mitmacht (o7/ember/021); gefragt sind aktive Personen im Publikum der Frage (o7/4d68/001).
+    // Eine Veranstaltung darf fragen, wer mitmacht; gefragt sind aktive Personen im Publikum der Frage.
 
     /// <summary>Die Personen, die diese Veranstaltung fragt.</summary>
     public static IEnumerable<Person> Asked(IEnumerable<Person> people, Event e,
@@ -769,7 +769,7 @@ public sealed class VereinStore
     }
 
     /// <summary>Für wen man antworten darf: für sich und die eigenen Kinder –
-    /// soweit die Frage sie erreicht (o7/4d68/025).</summary>
+    /// soweit die Frage sie erreicht.</summary>
     public static List<Person> AnswersFor(IReadOnlyList<Person> people, Person me, Event e,
         IReadOnlyCollection<string> boardRoles)
     {
@@ -818,12 +818,12 @@ public sealed class VereinStore
 
     /// <summary>Der Grund eines Eintrags, wie ein Mitglied ihn liest: der
     /// übertragene Vermerk <see cref="LegacyBoardNote"/> wird ausgeblendet. Nur
-    /// beim Lesen, der gespeicherte Eintrag bleibt unberührt (o7/4d68/001).</summary>
+    /// beim Lesen, der gespeicherte Eintrag bleibt unberührt.</summary>
     public static string NoteOf(EventReply r) =>
         r.Note == LegacyBoardNote ? "" : r.Note;
 
     // === Vorlagen =========================================================
-    // Dokumente und Termine einmal anlegen, beliebig wieder erscheinen lassen (o7/ember/005).
+    // Dokumente und Termine einmal anlegen, beliebig wieder erscheinen lassen.
 
     /// <summary>Alle Vorlagen, nach Namen geordnet; optional nach Art.</summary>
     public async Task<IReadOnlyList<Template>> TemplatesAsync(string? kind = null,
@@ -843,7 +843,7 @@ public sealed class VereinStore
 
     // --- DSGVO Löschung ------------------------------------------------
 
-    /// <summary>Löschung einer Person (o7/ember/020): alles, was ihr zu eigen ist, wird getilgt, der Verein bleibt.</summary>
+    /// <summary>Löschung einer Person: alles, was ihr zu eigen ist, wird getilgt, der Verein bleibt.</summary>
     public async Task EraseMemberAsync(long memberId, IPluginFiles files,
         CancellationToken ct = default)
     {
@@ -878,7 +878,7 @@ public sealed class VereinStore
         await Answers.UpdateWhereAsync(DataQuery.Everything.Eq("member_id", memberId),
             new Dictionary<string, object?> { ["signature"] = "", ["ip"] = "" }, ct);
 
-        // Die Spur an den Eintragenden geht mit ihm (o7/ember/022).
+        // Die Spur an den Eintragenden geht mit ihm.
         await Replies.UpdateWhereAsync(DataQuery.Everything.Eq("by", memberId),
             new Dictionary<string, object?> { ["by"] = 0 }, ct);
     }
