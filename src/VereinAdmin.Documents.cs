@@ -22,7 +22,7 @@ public static partial class VereinAdmin
         // notices show up in the same place.
         string back = "/admin/p/verein/members/" + p.Id;
         // Eine Platzhalter-Adresse oder eine ohne @ taugt nicht für einen Zugang.
-        if (VereinMail.Parkable(p.Email) || !p.Email.Contains('@'))
+        if (VereinMail.IsParked(p.Email) || !p.Email.Contains('@'))
             return PluginResult.Redirect(back, ctx.T("verein.admin.err.realEmail"), true);
         // The address is trimmed before the invite, and the same trimmed value is stored below, so
         // the account and the person keep one spelling.
@@ -257,7 +257,7 @@ public static partial class VereinAdmin
     private static Dictionary<string, string> DocValues(IPluginContext ctx, Doc d) => new()
     {
         ["titel"] = d.Title,
-        ["aufgabe"] = VereinMail.Task(d.Kind),
+        ["aufgabe"] = VereinMail.TaskWord(d.Kind),
         ["frist"] = VereinMail.Due(d.Due),
         ["doc_url"] = VereinMail.Origin(ctx) + "/mitglied/dokumente/" + d.Id
     };

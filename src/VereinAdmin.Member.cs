@@ -161,8 +161,8 @@ public static partial class VereinAdmin
             if (editing)
             {
                 // An account needs a real address. An email without '@', or one that
-                // VereinMail.Parkable accepts, is refused before any account is created.
-                if (!email.Contains('@') || VereinMail.Parkable(email))
+                // VereinMail.IsParked finds parked, is refused before any account is created.
+                if (!email.Contains('@') || VereinMail.IsParked(email))
                     return PluginResult.Redirect("/admin/p/verein/members/new",
                         ctx.T("verein.admin.err.emailForAccess"), true);
                 var created = await ctx.Members.InviteAsync(email, (first + " " + last).Trim(), "/mitglied", ct);
@@ -329,13 +329,13 @@ public static partial class VereinAdmin
             // Zugang: einrichten oder erneut einladen – je nach Lage
             Ui.Card(person.HasAccount ? ctx.T("verein.admin.badge.access")
                 : ctx.T("verein.admin.access.setUp"), !person.HasAccount ? Ui.Form(
-                    Ui.Muted(VereinMail.Parkable(person.Email)
+                    Ui.Muted(VereinMail.IsParked(person.Email)
                         ? ctx.T("verein.admin.access.parked")
                         : ctx.T("verein.admin.access.with", person.Email)),
                     Ui.Input("initpw", ctx.T("verein.admin.f.initpw"), "") with
                         { Help = ctx.T("verein.admin.f.min8") },
                     Ui.Checkbox("sendInvite", ctx.T("verein.admin.f.sendInvite"), false),
-                    Ui.FormActions(VereinMail.Parkable(person.Email) ? null : Ui.Submit(ctx.T("verein.admin.access.setUp"), UiButtonKind.Primary, "action", "access", ctx.T("verein.admin.access.confirm", person.Email))))
+                    Ui.FormActions(VereinMail.IsParked(person.Email) ? null : Ui.Submit(ctx.T("verein.admin.access.setUp"), UiButtonKind.Primary, "action", "access", ctx.T("verein.admin.access.confirm", person.Email))))
                     : Ui.Inline(Act(ctx.T("verein.admin.invite.again"), "invite", kind: UiButtonKind.Subtle, icon: "ti-mail"))),
             person.HasAccount ? Ui.Card(ctx.T("verein.admin.pw.setTitle"),
                 Ui.Form(

@@ -848,7 +848,7 @@ public static partial class VereinEvents
         // Starts string is identical. "2027-01-09" and "2027-01-09T14:30" differ, so both could be
         // stored. The check loads every event to compare.
         var existing = (await store.EventsAsync(ct)).FirstOrDefault(e =>
-            string.Equals(e.Title, title, StringComparison.OrdinalIgnoreCase) && e.Starts == (string)v["starts"]);
+            string.Equals(e.Title, title, StringComparison.OrdinalIgnoreCase) && e.Starts == starts);
         if (existing is not null)
             return Answer("skipped-exists", "Den Termin „" + title + "“ gibt es schon.", new JsonObject { ["id"] = existing.Id });
 

@@ -2,7 +2,7 @@
  * Defines the club's mail templates and sends them to members. Specs yields one template spec per
  * key constant, each listing the three common placeholders plus its own. A caller passes a key and
  * a per-person values callback to SendAsync. SendAsync filters out people who cannot be mailed,
- * fills in the common values the callback left out, and mails the rest one at a time. Task maps
+ * fills in the common values the callback left out, and mails the rest one at a time. TaskWord maps
  * any kind other than sign or read, including an unknown one, to bestätigen, and Due returns an
  * empty string for an empty date.
  */
@@ -239,14 +239,14 @@ public static class VereinMail
 
     /// <summary>Versendbar an Personen mit Zugang, die keine Kinder sind und deren
     /// Adresse ein @ hat und nicht geparkt ist (xxx davor).</summary>
-    public static bool Sendable(Person p) => p.HasAccount && !p.Child && !Parkable(p.Email) && p.Email.Contains('@');
+    public static bool Sendable(Person p) => p.HasAccount && !p.Child && !IsParked(p.Email) && p.Email.Contains('@');
 
     /// <summary>Geparkt sind leere Adressen und solche, die mit xxx anfangen.</summary>
-    public static bool Parkable(string email) =>
+    public static bool IsParked(string email) =>
         string.IsNullOrWhiteSpace(email) || email.Trim().StartsWith("xxx", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>„bestätigen“, „unterschreiben“ oder „lesen“ für den Mailtext.</summary>
-    public static string Task(string kind) => kind switch { "sign" => "unterschreiben", "read" => "lesen", _ => "bestätigen" };
+    public static string TaskWord(string kind) => kind switch { "sign" => "unterschreiben", "read" => "lesen", _ => "bestätigen" };
 
     /// <summary>„ bis zum 5.6.2026“ oder leer – zum Anhängen an einen Satz.</summary>
     public static string Due(string due) => due.Length > 0 ? " bis zum " + V.Date(due) : "";

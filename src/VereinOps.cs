@@ -464,9 +464,9 @@ public static partial class VereinOps
         // ones; a present JSON null therefore clears the field. Notes collect input that was
         // ignored rather than rejected. The first validation error returns at once and leaves the
         // draft half changed, which is why every caller answers failed without saving.
-        if (Str(o, "first") is { } v1) d.First = V.Clip(v1, 80);
-        if (Str(o, "last") is { } v2) d.Last = V.Clip(v2, 80);
-        if (Str(o, "email") is { } v3)
+        if (Str(o, "first") is { } first) d.First = V.Clip(first, 80);
+        if (Str(o, "last") is { } last) d.Last = V.Clip(last, 80);
+        if (Str(o, "email") is { } email)
         {
             // A child's email is never taken. For a person with an account the stored email is
             // kept, and a note is added only when the given address differs from it ignoring case,
@@ -474,22 +474,22 @@ public static partial class VereinOps
             if (child) notes.Add("Ein Kind hat keine E-Mail – ignoriert.");
             else if (hasAccount)
             {
-                if (!string.Equals(v3.Trim(), d.Email, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(email.Trim(), d.Email, StringComparison.OrdinalIgnoreCase))
                     notes.Add("Die E-Mail eines Mitglieds mit Zugang ist die seines Kontos – unverändert.");
             }
-            else d.Email = V.Clip(v3, 200).ToLowerInvariant();
+            else d.Email = V.Clip(email, 200).ToLowerInvariant();
         }
-        if (Str(o, "phone") is { } v4)
+        if (Str(o, "phone") is { } phone)
         {
             if (child) notes.Add("Ein Kind hat kein Telefon – ignoriert.");
-            else d.Phone = V.Clip(v4, 40);
+            else d.Phone = V.Clip(phone, 40);
         }
         // Address fields are skipped for a child without a note, unlike email and phone; SaveAsync
         // writes them empty for children in any case.
-        if (Str(o, "street") is { } v5 && !child) d.Street = V.Clip(v5, 120);
-        if (Str(o, "zip") is { } v6 && !child) d.Zip = V.Clip(v6, 10);
-        if (Str(o, "city") is { } v7 && !child) d.City = V.Clip(v7, 80);
-        if (Str(o, "note") is { } v8) d.Note = V.Clip(v8, 2000);
+        if (Str(o, "street") is { } street && !child) d.Street = V.Clip(street, 120);
+        if (Str(o, "zip") is { } zip && !child) d.Zip = V.Clip(zip, 10);
+        if (Str(o, "city") is { } city && !child) d.City = V.Clip(city, 80);
+        if (Str(o, "note") is { } note) d.Note = V.Clip(note, 2000);
         if (!Date(o, "joined", out var joined)) return "„joined“ ist kein Datum (2020-03-01).";
         // Only the first ten characters of a cleaned date are kept, so a value that carries a time
         // keeps just its date part; an empty value clears the date.
@@ -609,7 +609,7 @@ public static partial class VereinOps
 
     /// <summary>Die E-Mail nur zeigen, wo sie zum Lesen dieser Person da ist (der Vorstand sieht
     /// sie im Admin).</summary>
-    private static string ShownEmail(Person p) => p.Child || VereinMail.Parkable(p.Email) ? "" : p.Email;
+    private static string ShownEmail(Person p) => p.Child || VereinMail.IsParked(p.Email) ? "" : p.Email;
 
     private static async Task<JsonNode?> MemberListAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
@@ -945,7 +945,7 @@ public static partial class VereinOps
         var err = MeetingValues(ctx, o, v);
         if (err != null) return Answer("failed", err, null, null);
         if (v.TryGetValue("title", out var t) && t is string s && s.Length < 3) return Answer("failed", "Der Titel braucht mindestens 3 Zeichen.", null, null);
-        if (v.TryGetValue("starts", out var st) && st is string s2 && s2 == "") return Answer("failed", "Eine Sitzung braucht einen Termin.", null, null);
+        if (v.TryGetValue("starts", out var st) && st is string starts && starts == "") return Answer("failed", "Eine Sitzung braucht einen Termin.", null, null);
         // Keys that MeetingValues does not know are ignored, so a call naming only such keys
         // answers skipped rather than failed.
         if (v.Count == 0) return Answer("skipped", "Nichts zu ändern.", null, null);

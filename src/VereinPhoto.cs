@@ -36,8 +36,8 @@ public static class VereinPhoto
         bool seeAddress, bool seeBirthday, bool board)
     {
         // Mail buttons and links appear only for a non-empty address for which
-        // VereinMail.Parkable returns false.
-        bool canMail = p.Email.Length > 0 && !VereinMail.Parkable(p.Email);
+        // VereinMail.IsParked returns false.
+        bool canMail = p.Email.Length > 0 && !VereinMail.IsParked(p.Email);
         // Phone may hold several numbers separated by " · " or ";". Entries are trimmed and
         // empty ones dropped, only the first feeds the quick call button, and no number at all
         // yields an empty string.
