@@ -18,18 +18,18 @@ public static partial class VereinAdmin
     /// translated notice. The boolean passed as the third argument marks that notice as an error.
     /// Only GET requests reach the page rendering at the end.
     /// </summary>
-    public static async Task<PluginResult> Members(IPluginContext ctx, CancellationToken ct)
+    public static async Task<PluginResult> MemberAsync(IPluginContext ctx, CancellationToken ct)
     {
         var store = new VereinStore(ctx.Data);
         var idText = ctx.Request.R("id");
-        // editing is true only for the literal id "new", so in this method it means creating. When
+        // isNew is true only for the literal id "new". When
         // it is false, person is non-null from the check below onward, which is what the later
         // person! uses rely on.
-        var editing = idText == "new";
-        var person = editing ? null : await store.PersonAsync(Id(ctx), ct);
+        var isNew = idText == "new";
+        var person = isNew ? null : await store.PersonAsync(Id(ctx), ct);
         // An unknown id ends here for both GET and POST, so none of the actions below can run
         // against a missing person.
-        if (!editing && person == null)
+        if (!isNew && person == null)
             return PluginResult.NotFound();
         // ein Kind wird auf seiner eigenen Seite unter "Kinder" bearbeitet
         if (person is { Child: true })
@@ -60,14 +60,14 @@ public static partial class VereinAdmin
             if (ctx.Request.Action == "invite" && person != null)
             {
                 var invite = await ctx.Members.InviteAsync(person.Email, person.Name, "/mitglied", ct);
-                var lost = await SendInviteAsync(ctx, person, invite.Link, ct);
+                var mail = await SendInviteAsync(ctx, person, invite.Link, ct);
                 return PluginResult.Redirect("/admin/p/verein/members/" + person.Id,
-                    lost.Refused > 0
+                    mail.Refused > 0
                         ? ctx.T("verein.admin.invite.failed")
                         : invite.Link == null
                             ? ctx.T("verein.admin.invite.reminded")
                             : ctx.T("verein.admin.invite.resent"),
-                    lost.Refused > 0);
+                    mail.Refused > 0);
             }
 
             // Zwei-Faktor-Anmeldung ausschalten und melden, was geschehen ist.
@@ -129,18 +129,18 @@ public static partial class VereinAdmin
             var phone = V.Clip(ctx.Request.F("phone"), 40);
             var joined = V.CleanDate(ctx.Request.F("joined"));
             var note = V.Clip(ctx.Request.F("note"), 2000);
-            // When creating, former is always true. When editing, it is true unless the "former"
+            // When creating, active is always true. When editing, it is true unless the "former"
             // box is ticked, so ticking that box stores false. Both create paths pass true
             // directly rather than using this value.
-            var former = editing || !V.Checked(ctx.Request.F("former"));
+            var active = isNew || !V.Checked(ctx.Request.F("former"));
             // This check applies to creating and editing alike. The error redirect goes back to
             // "new" or to the person's own page, and person is non-null in the second case because
-            // editing is false there.
+            // isNew is false there.
             if (first.Length == 0 && last.Length == 0)
-                return PluginResult.Redirect("/admin/p/verein/members/" + (editing ? "new" : person!.Id.ToString()),
+                return PluginResult.Redirect("/admin/p/verein/members/" + (isNew ? "new" : person!.Id.ToString()),
                     ctx.T("verein.admin.err.name"), true);
 
-            if (editing && !V.Checked(ctx.Request.F("access")))
+            if (isNew && !V.Checked(ctx.Request.F("access")))
             {
                 // Beim Anlegen muss nicht gleich ein Zugang her: das Mitglied kommt ins
                 // Adressbuch, bekommt Ämter und Felder – und einen Zugang dann, wenn jemand
@@ -158,7 +158,7 @@ public static partial class VereinAdmin
                     ctx.T("verein.admin.created.noAccess", (first + " " + last).Trim()));
             }
 
-            if (editing)
+            if (isNew)
             {
                 // An account needs a real address. An email without '@', or one that
                 // VereinMail.IsParked finds parked, is refused before any account is created.
@@ -217,8 +217,8 @@ public static partial class VereinAdmin
                 {
                     // The invite uses created.Link from the InviteAsync call above, so no second
                     // invitation is created.
-                    var lost = await SendInviteAsync(ctx, saved!, created.Link, ct);
-                    notice += " " + (lost.Refused == 0 ? ctx.T("verein.admin.invite.sent") : ctx.T("verein.admin.invite.notSent"));
+                    var mail = await SendInviteAsync(ctx, saved!, created.Link, ct);
+                    notice += " " + (mail.Refused == 0 ? ctx.T("verein.admin.invite.sent") : ctx.T("verein.admin.invite.notSent"));
                 }
                 ctx.Log("Mitglied " + saved!.Name + " angelegt von " + ctx.User.Name);
                 return PluginResult.Redirect("/admin/p/verein/members/" + personId, notice);
@@ -230,7 +230,7 @@ public static partial class VereinAdmin
             // email is clipped at 160 and stored as typed, without the lowercasing done when
             // creating.
             await store.SavePersonAsync(person.Id, person.MemberId,
-                first, last, keepMail, phone, chosenRoles, joined, former, note, ct);
+                first, last, keepMail, phone, chosenRoles, joined, active, note, ct);
             await store.SetPassiveAsync(person.Id, PostedPassive(ctx), ct);
             await store.SaveDetailsAsync(person.Id, V.CleanDate(ctx.Request.F("born")),
                 V.Clip(ctx.Request.F("street"), 120), V.Clip(ctx.Request.F("zip"), 10), V.Clip(ctx.Request.F("city"), 80),
@@ -251,7 +251,7 @@ public static partial class VereinAdmin
                 Ui.Input("joined", ctx.T("verein.admin.col.joined"), person?.Joined ?? "", UiInputType.Date)),
             Ui.Heading(ctx.T("verein.admin.contact"), 3),
             Ui.Grid(240,
-                editing
+                isNew
                     ? Ui.Input("email", ctx.T("verein.admin.f.email"), "", UiInputType.Email) with { Help = ctx.T("verein.admin.f.emailHelpNew") }
                     : person!.HasAccount
                         ? Ui.KeyValue((ctx.T("verein.admin.f.emailUser"), person.Email))
@@ -268,23 +268,23 @@ public static partial class VereinAdmin
             RolesField(ctx, person?.Roles ?? new[] { roles[^1] }),
             FieldInputs(ctx, person),
             Ui.TextArea("note", ctx.T("verein.admin.f.note"), person?.Note ?? "", 3) with
-            { Help = editing ? null : ctx.T("verein.admin.f.noteHelp") },
+            { Help = isNew ? null : ctx.T("verein.admin.f.noteHelp") },
             // Zugang – nur beim Anlegen; auf Wunsch gleich mit Kennwort und Einladungsmail.
-            editing ? Ui.Heading(ctx.T("verein.admin.access.heading"), 3) : null,
-            editing ? Ui.Checkbox("access", ctx.T("verein.admin.access.create", "/mitglied"), true) with
+            isNew ? Ui.Heading(ctx.T("verein.admin.access.heading"), 3) : null,
+            isNew ? Ui.Checkbox("access", ctx.T("verein.admin.access.create", "/mitglied"), true) with
                 { Help = ctx.T("verein.admin.access.createHelp") } : null,
-            editing ? Ui.Input("initpw", ctx.T("verein.admin.f.initpw"), "") with
+            isNew ? Ui.Input("initpw", ctx.T("verein.admin.f.initpw"), "") with
                 { Help = ctx.T("verein.admin.f.initpwHelp") } : null,
-            editing
+            isNew
                 ? Ui.Checkbox("sendInvite", ctx.T("verein.admin.f.sendInvite"), true)
                 : FormerBox(ctx, person),
             Ui.FormActions(
-                Ui.Submit(editing ? ctx.T("verein.admin.create") : ctx.T("verein.admin.save")),
+                Ui.Submit(isNew ? ctx.T("verein.admin.create") : ctx.T("verein.admin.save")),
                 Ui.Button(ctx.T("verein.admin.back"), "/admin/p/verein/members", UiButtonKind.Subtle)));
 
         // Creating a member shows only the form, so none of the store reads for answers, documents
         // or people below happen for a new member.
-        if (editing)
+        if (isNew)
             return Page(Ui.Card(form), ctx.T("verein.admin.members.new"));
 
         // Was das Mitglied zur Kenntnis genommen hat, unter seinem Namen

@@ -40,7 +40,7 @@ public static partial class VereinAdmin
             .Page("dashboard", null, VereinDashboard.PageAsync)
             .Page("members", null, MembersAsync)
             .Page("members/csv", null, MembersCsvAsync)
-            .Page("members/{id}", null, Members)
+            .Page("members/{id}", null, MemberAsync)
             .Page("members/{id}/photo", null, PhotoAsync) // privates Mitgliedsfoto (angemeldet)
             .Page("children/{id}", null, ChildAsync)
             .Page("docs", null, DocsAsync)
@@ -95,14 +95,14 @@ public static partial class VereinAdmin
 
     // ── Profilfelder ------------------------------------------------------
 
-    /// <summary>Ausgefüllte Qualifikationsfelder der Verein-Einstellungen als (Name, Wert)-Liste.</summary>
+    /// <summary>Ausgefüllte Profilfelder der Verein-Einstellungen als (Name, Wert)-Liste.</summary>
     private static Dictionary<string, string> PostedFields(IPluginContext ctx)
         => VereinSettings.Fields(ctx)
             .Select((f, i) => (Name: f.Label, Value: V.Clip(ctx.Request.F("x_" + i), 200)))
             .Where(x => x.Value.Length > 0)
             .ToDictionary(x => x.Name, x => x.Value);
 
-    /// <summary>Qualifikationsfelder als Eingabespalte, ausgefüllte Werte vorbelegt (Spaltenzahl je Breite).</summary>
+    /// <summary>Profilfelder als Eingabespalte, ausgefüllte Werte vorbelegt (Spaltenzahl je Breite).</summary>
     private static UiNode? FieldInputs(IPluginContext ctx, Person? p)
     {
         // Inputs are named "x_" plus the field's position, the same names PostedFields reads back;
@@ -252,7 +252,7 @@ public static partial class VereinAdmin
         var table = Ui.Table(
         [
             Ui.Column(ctx.T("verein.admin.col.name")), Ui.Column(ctx.T("verein.admin.roles"), false, false),
-            // die wichtigste Qualifikationsspalte
+            // die wichtigste Profilfeldspalte
             .. fields.Take(1).Select(f => Ui.Column(f.Label)),
             Ui.Column(ctx.T("verein.admin.col.born")), NotOnPhone(Ui.Column(ctx.T("verein.admin.col.joined"))),
             Ui.Column(ctx.T("verein.admin.col.phoneOrGuardian"), false, false), Ui.Column(ctx.T("verein.admin.col.status"), false, false)],
@@ -273,19 +273,19 @@ public static partial class VereinAdmin
                         .. (p.Passive ? new[] { Ui.Badge(ctx.T("verein.admin.badge.passive")) } : [])
                         // Kind = Altersbadge, sobald der Geburtstag gepflegt ist
                         .Append(p.Child ? (Age(p.Born) is { } a ? Ui.Badge(ctx.T("verein.admin.years", a), UiTone.Info) : Ui.Badge(ctx.T("verein.admin.badge.child"))) : null)]),
-                        RoleChips(ctx, roles, p.Roles), .. fields.Take(1).Select(f => Ui.Text(VJoin(p.Extra, f.Label), UiTone.Muted)),
+                        RoleChips(ctx, roles, p.Roles), .. fields.Take(1).Select(f => Ui.Text(FieldValue(p.Extra, f.Label), UiTone.Muted)),
                         Ui.Text(Age(p.Born) is { } y ? ctx.T("verein.admin.years", y) : ""),
                         // Jahr und Monat reichen für die Mitgliedsjahre
                         Ui.Text(p.Joined is { Length: >= 7 } j ? j[..7] : "", UiTone.Muted),
                         Ui.Text(p.Child ? string.Join(", ", p.Guardians.Select(g => byId.TryGetValue(g, out var gp) ? gp.Name : "").Where(n => n.Length > 0)) : p.Phone, UiTone.Muted),
-                        Ui.Text(string.Join(" · ", new[] { p.Active ? "" : State(), string.Join(", ", fields.Skip(1).Select(f => VJoin(p.Extra, f.Label))
+                        Ui.Text(string.Join(" · ", new[] { p.Active ? "" : State(), string.Join(", ", fields.Skip(1).Select(f => FieldValue(p.Extra, f.Label))
                             .Concat(p.HasAccount ? new[] { ctx.T("verein.admin.badge.access") } : [])) }
                             .Where(x => x.Length > 0)), UiTone.Muted)]) with
                 {
                     Href = "members/" + p.Id,
                     Cells = new Dictionary<string, string> { ["phone"] = p.Child ? "" : p.Phone },
                     Filters = [.. roles.Select((r, i) => p.Has(r) ? "r" + i : "")
-                        .Concat(filterFields.SelectMany(x => x.Values.Select((v, j) => VJoin(p.Extra, x.Field.Label).Split(", ").Contains(v, StringComparer.OrdinalIgnoreCase) ? "f" + x.Index + "-" + j : "")))
+                        .Concat(filterFields.SelectMany(x => x.Values.Select((v, j) => FieldValue(p.Extra, x.Field.Label).Split(", ").Contains(v, StringComparer.OrdinalIgnoreCase) ? "f" + x.Index + "-" + j : "")))
                         .Where(k => k.Length > 0)],
                 };
             }).ToArray(),
@@ -331,7 +331,7 @@ public static partial class VereinAdmin
             : Ui.Inline([.. roles.Where(r => !NotIn(held, r)).Concat(held.Where(h => NotIn(roles, h))).Select(r => Ui.Badge(r))]);
 
     /// <summary>Wert eines Profilfelds, mehrere Werte mit ", " verbunden; leer ohne Eintrag.</summary>
-    private static string VJoin(IReadOnlyDictionary<string, string> fields, string label)
+    private static string FieldValue(IReadOnlyDictionary<string, string> fields, string label)
         => fields.TryGetValue(label, out var v) ? string.Join(", ", VereinStore.SplitRoles(v)) : "";
 
     /// <summary>Geburtsdatum (JJJJ-MM-TT) → Alter "heute"; null bei unbekanntem Datum
