@@ -57,32 +57,32 @@ public static partial class VereinAdmin
 
             // An id of 0 creates a record, and the returned id is used by the later saves. A new
             // child is always stored active; an existing one is active unless "former" is ticked.
-            var id2 = await store.SaveChildAsync(person?.Id ?? 0, first, last,
+            var childId = await store.SaveChildAsync(person?.Id ?? 0, first, last,
                 V.CleanDate(ctx.Request.F("born")), PostedRoles(ctx),
                 V.CleanDate(ctx.Request.F("joined")), isNew || !V.Checked(ctx.Request.F("former")),
                 V.Clip(ctx.Request.F("note"), 2000), guardians, ct);
             // The born date is passed here as well, and the other three detail values are empty
             // strings.
-            await store.SaveDetailsAsync(id2, V.CleanDate(ctx.Request.F("born")), "", "", "", PostedFields(ctx), ct);
-            await store.SetPassiveAsync(id2, PostedPassive(ctx), ct);
-            return PluginResult.Redirect("/admin/p/verein/children/" + id2,
+            await store.SaveDetailsAsync(childId, V.CleanDate(ctx.Request.F("born")), "", "", "", PostedFields(ctx), ct);
+            await store.SetPassiveAsync(childId, PostedPassive(ctx), ct);
+            return PluginResult.Redirect("/admin/p/verein/children/" + childId,
                 isNew ? ctx.T("verein.admin.childAdded", first) : ctx.T("verein.admin.saved"));
         }
 
         // The "eltern" query value preselects that adult as guardian and fills in their last name;
         // a value that doesn't parse gives 0, which matches no adult.
-        var guest = long.TryParse(ctx.Request.Q("eltern"), out var preset) ? preset : 0;
+        var guardianId = long.TryParse(ctx.Request.Q("eltern"), out var preset) ? preset : 0;
         var byId = adults.ToDictionary(a => a.Id);
         // Guardian ids with no matching adult resolve to an empty name and are skipped.
         var sel = person is not null
             ? person.Guardians.Select(g => byId.GetValueOrDefault(g)?.Name ?? "").Where(n => n.Length > 0)
-            : adults.Where(a => a.Id == guest).Select(a => a.Name);
+            : adults.Where(a => a.Id == guardianId).Select(a => a.Name);
 
         var form = Ui.Form(
             Ui.Heading(ctx.T("verein.admin.badge.child"), 3),
             Ui.Grid(240,
                 Ui.Input("first", ctx.T("verein.admin.f.first"), person?.First ?? "", UiInputType.Text) with { Required = true },
-                Ui.Input("last", ctx.T("verein.admin.f.last"), person?.Last ?? (adults.FirstOrDefault(a => a.Id == guest)?.Last ?? ""))),
+                Ui.Input("last", ctx.T("verein.admin.f.last"), person?.Last ?? (adults.FirstOrDefault(a => a.Id == guardianId)?.Last ?? ""))),
             Ui.Grid(240,
                 Ui.Input("born", ctx.T("verein.admin.f.born"), person?.Born ?? "", UiInputType.Date),
                 Ui.Input("joined", ctx.T("verein.admin.col.joined"), person?.Joined ?? "", UiInputType.Date)),

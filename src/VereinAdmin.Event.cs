@@ -163,7 +163,7 @@ public static partial class VereinAdmin
                 ["ask_required"] = V.Checked(ctx.Request.F("ask_required")),
                 ["ask_due"] = V.CleanDate(ctx.Request.F("ask_due")),
                 // Nur ein Wert aus der Liste: der vom Browser angebotene
-                // Zugriff läßt sich umgehen, und `Target` wählt genau das,
+                // Zugriff läßt sich umgehen, und `VereinStore.Asked` wählt genau das,
                 // was er benennt.
                 ["ask_audience"] = AudienceOptions(ctx)
                     .Any(o => o.Value == ctx.Request.F("ask_audience"))

@@ -33,7 +33,7 @@ public static partial class VereinAdmin
     {
       // A meeting with no RSVPs gets an empty group from the lookup, not null, so Count is 0 and
       // the row shows a dash.
-      var rows_ = rsvps[m.Id].ToList();
+      var meetingRsvps = rsvps[m.Id].ToList();
       // The first argument joins the title, the raw kind and its label, so a search matches either
       // the stored kind or its translated name.
       rows.Add(Ui.RowFor(
@@ -42,9 +42,9 @@ public static partial class VereinAdmin
         V.When(ctx, m.Starts),
         MeetingKindLabel(ctx, m.Kind),
         AudienceLabel(ctx, m.Audience),
-        rows_.Count == 0
+        meetingRsvps.Count == 0
           ? Ui.Muted("–")
-          : Ui.Badge(ctx.T("verein.admin.rsvp.counts", rows_.Count(x => x.Answer == "yes"), rows_.Count(x => x.Answer == "no")), UiTone.Success),
+          : Ui.Badge(ctx.T("verein.admin.rsvp.counts", meetingRsvps.Count(x => x.Answer == "yes"), meetingRsvps.Count(x => x.Answer == "no")), UiTone.Success),
         m.Status switch
         {
           "held" => Ui.Badge(ctx.T("verein.admin.mstatus.held"), UiTone.Info),

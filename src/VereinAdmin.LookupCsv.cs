@@ -14,7 +14,7 @@ namespace NorreRo.Plugin.Verein;
 public static partial class VereinAdmin
 {
     /// <summary>Invariant culture for ids and numbers in URLs, form values and query strings.</summary>
-    private static readonly CultureInfo C = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>Fails open: a plain column on the phone is worse presentation, not a broken panel.</summary>
     private static UiColumn NotOnPhone(UiColumn c)
@@ -54,10 +54,10 @@ public static partial class VereinAdmin
             var events = all
                 .Where(e => !e.Draft || e.Id == current?.Id)
                 .OrderByDescending(e => e.Starts).Take(80)
-                .Select(e => Ui.Option(e.Id.ToString(C), V.Date(ctx, e.Starts) + " " + e.Title));
+                .Select(e => Ui.Option(e.Id.ToString(Inv), V.Date(ctx, e.Starts) + " " + e.Title));
             // Option "0" means no event. It is preselected when current is null.
             var options = new[] { Ui.Option("0", ctx.T("verein.admin.up.noEvent")) }.Concat(events).ToArray();
-            return Ui.Inline(Ui.Select("event", ctx.T("verein.admin.col.event"), (current?.Id ?? 0).ToString(C), options),
+            return Ui.Inline(Ui.Select("event", ctx.T("verein.admin.col.event"), (current?.Id ?? 0).ToString(Inv), options),
                 Ui.Submit("OK", UiButtonKind.Primary));
         }
     }
@@ -65,7 +65,7 @@ public static partial class VereinAdmin
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static UiNode LookupField(IPluginContext ctx, Event? current) =>
         Ui.Lookup("event", ctx.T("verein.admin.col.event"), "/admin/p/verein/events/lookup",
-                  current is null ? "" : current.Id.ToString(C), current is null ? "" : EventText(ctx, current)) with
+                  current is null ? "" : current.Id.ToString(Inv), current is null ? "" : EventText(ctx, current)) with
         { AutoSubmit = true, Placeholder = ctx.T("verein.admin.up.noEvent") };
 
     private static string EventText(IPluginContext ctx, Event e) => e.Title + " · " + V.Date(ctx, e.Starts);
@@ -79,8 +79,8 @@ public static partial class VereinAdmin
         var words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // skip is read first and a page above 1 overrides it, so page=3 gives skip 60.
         // NumberStyles.None rejects signs and spaces, so a failed parse leaves skip at 0.
-        int.TryParse(ctx.Request.Q("skip"), NumberStyles.None, C, out var skip);
-        if (int.TryParse(ctx.Request.Q("page"), NumberStyles.None, C, out var page) && page > 1) skip = (page - 1) * 30;
+        int.TryParse(ctx.Request.Q("skip"), NumberStyles.None, Inv, out var skip);
+        if (int.TryParse(ctx.Request.Q("page"), NumberStyles.None, Inv, out var page) && page > 1) skip = (page - 1) * 30;
         var upcomingOnly = ctx.Request.Q("scope") == "upcoming";
 
         var all = await new VereinStore(ctx.Data).EventsAsync(ct);
@@ -197,5 +197,5 @@ public static partial class VereinAdmin
         return "\"" + s.Replace("\"", "\"\"") + "\"";
     }
 
-    internal static string IdOf(Upload x) => x.Id.ToString(C);
+    internal static string IdOf(Upload x) => x.Id.ToString(Inv);
 }

@@ -17,9 +17,9 @@ public static partial class VereinAdmin
     public static async Task<PluginResult> MeetingAsync(IPluginContext ctx, CancellationToken ct)
     {
         var store = new VereinStore(ctx.Data);
-        var new_ = ctx.Request.R("id") == "new";
-        var m = new_ ? null : await store.MeetingAsync(Id(ctx), ct);
-        if (!new_ && m == null) return PluginResult.NotFound();
+        var isNew = ctx.Request.R("id") == "new";
+        var m = isNew ? null : await store.MeetingAsync(Id(ctx), ct);
+        if (!isNew && m == null) return PluginResult.NotFound();
         // The board list is passed to VereinStore.Audience in three places: the invitation mail,
         // the minutes mail and the replies table.
         var board = VereinSettings.BoardList(ctx);
@@ -30,10 +30,10 @@ public static partial class VereinAdmin
         {
             // Recipients are resolved fresh from the current people list, so people added after
             // the meeting was created are included. The third argument to Redirect is true only
-            // when no_mail is above zero.
+            // when failed is above zero.
             if (m != null && ctx.Request.Action == "invite")
             {
-                var (sent, no_mail) = await VereinMail.SendAsync(ctx, "verein.meeting",
+                var (sent, failed) = await VereinMail.SendAsync(ctx, "verein.meeting",
                     VereinStore.Audience(await store.PeopleAsync(ct), m.Audience, board),
                     MeetingValuesFor(ctx, m), ct);
                 // invited_at is stamped after sending, whatever the counts were. Sending again
@@ -41,7 +41,7 @@ public static partial class VereinAdmin
                 await store.Meetings.UpdateAsync(m.Id,
                     new Dictionary<string, object?> { ["invited_at"] = DateTime.UtcNow }, ct);
                 return PluginResult.Redirect($"/admin/p/verein/meetings/{m.Id}",
-                    ctx.T("verein.admin.invitationX", [Sent(ctx, sent, no_mail)]), no_mail > 0);
+                    ctx.T("verein.admin.invitationX", Sent(ctx, sent, failed)), failed > 0);
             }
             if (m != null && ctx.Request.Action == "minutes")
             {
@@ -57,16 +57,16 @@ public static partial class VereinAdmin
                     ["minutes_status"] = publish ? "final" : "draft",
                     ["status"] = m.Status == "planned" && publish ? "held" : m.Status
                 }, ct);
-                var done = publish ? ctx.T("verein.admin.minutes.publishedNotice", []) : ctx.T("verein.admin.minutes.draftNotice", []);
+                var done = publish ? ctx.T("verein.admin.minutes.publishedNotice") : ctx.T("verein.admin.minutes.draftNotice");
                 // m.MinutesStatus still holds the value from before the update. So mail goes out
                 // only on the first switch to final, and only if the notify checkbox was ticked.
                 // Saving minutes that are already final sends nothing.
                 if (publish && m.MinutesStatus != "final" && V.Checked(ctx.Request.F("notify")))
                 {
-                    var (sent, no_mail) = await VereinMail.SendAsync(ctx, "verein.minutes",
+                    var (sent, failed) = await VereinMail.SendAsync(ctx, "verein.minutes",
                         VereinStore.Audience(await store.PeopleAsync(ct), m.Audience, board),
                         MeetingValuesFor(ctx, m), ct);
-                    done += " " + Sent(ctx, sent, no_mail);
+                    done += " " + Sent(ctx, sent, failed);
                 }
                 return PluginResult.Redirect($"/admin/p/verein/meetings/{m.Id}", done, false);
             }
@@ -76,7 +76,7 @@ public static partial class VereinAdmin
                 // pointing at a meeting id that no longer exists.
                 await store.Rsvps.DeleteWhereAsync(DataQuery.Everything.Eq("meeting_id", m.Id), ct);
                 await store.Meetings.DeleteAsync(m.Id, ct);
-                return PluginResult.Redirect("/admin/p/verein/meetings", ctx.T("verein.admin.meeting.deleted", []), false);
+                return PluginResult.Redirect("/admin/p/verein/meetings", ctx.T("verein.admin.meeting.deleted"), false);
             }
             // The title must still be at least 3 characters after V.Clip, and starts must be
             // non-empty after V.CleanDate. On failure the redirect's GET rebuilds the form from
@@ -84,8 +84,8 @@ public static partial class VereinAdmin
             var title = V.Clip(ctx.Request.F("title"), 160);
             var starts = V.CleanDate(ctx.Request.F("starts"));
             if (title.Length < 3 || starts.Length == 0)
-                return PluginResult.Redirect($"/admin/p/verein/meetings/{(new_ ? "new" : m!.Id)}",
-                    ctx.T("verein.admin.err.titleAndDate", []), true);
+                return PluginResult.Redirect($"/admin/p/verein/meetings/{(isNew ? "new" : m!.Id)}",
+                    ctx.T("verein.admin.err.titleAndDate"), true);
             // Each choice field is checked against its allowed values. An unknown kind becomes the
             // first meeting kind, an unknown audience "board", and any status other than held or
             // cancelled becomes planned.
@@ -101,18 +101,18 @@ public static partial class VereinAdmin
                 ["status"] = ctx.Request.F("status") is "held" or "cancelled" ? ctx.Request.F("status") : "planned"
             };
             // Only a new meeting gets a created stamp, empty minutes and draft minutes status.
-            if (new_)
+            if (isNew)
             {
                 values["created"] = DateTime.UtcNow;
                 values["minutes"] = "";
                 values["minutes_status"] = "draft";
                 var id = await store.Meetings.InsertAsync(values, ct);
-                return PluginResult.Redirect($"/admin/p/verein/meetings/{id}", ctx.T("verein.admin.meeting.created", []), false);
+                return PluginResult.Redirect($"/admin/p/verein/meetings/{id}", ctx.T("verein.admin.meeting.created"), false);
             }
             // An update writes only the fields in values. Minutes, minutes_status and invited_at
             // are left as they were, so editing the details never resets them.
             await store.Meetings.UpdateAsync(m!.Id, values, ct);
-            return PluginResult.Redirect($"/admin/p/verein/meetings/{m.Id}", ctx.T("verein.admin.saved", []), false);
+            return PluginResult.Redirect($"/admin/p/verein/meetings/{m.Id}", ctx.T("verein.admin.saved"), false);
         }
 
         var templates = await store.TemplatesAsync("agenda", ct);
@@ -123,34 +123,34 @@ public static partial class VereinAdmin
         // The form's submit button sends no action, so posting it always reaches the save branch.
         // Fields take the meeting's value first, then the template's, then a fixed default.
         var form = Ui.Form(
-            Ui.Input("title", ctx.T("verein.admin.col.title", []), m?.Title ?? (template == null ? "" : V.Fill(template.Title, ctx))),
+            Ui.Input("title", ctx.T("verein.admin.col.title"), m?.Title ?? (template == null ? "" : V.Fill(template.Title, ctx))),
             Ui.Grid(220,
-                Ui.Select("kind", ctx.T("verein.admin.col.kind", []), m?.Kind ?? MeetingKinds[0],
+                Ui.Select("kind", ctx.T("verein.admin.col.kind"), m?.Kind ?? MeetingKinds[0],
                     MeetingKinds.Select(k => MeetingKindOption(ctx, k)).ToArray()),
-                Ui.Input("starts", ctx.T("verein.admin.f.starts", []), m?.Starts ?? "", UiInputType.DateTime),
-                Ui.Input("place", ctx.T("verein.admin.f.place", []), m?.Place ?? "")),
+                Ui.Input("starts", ctx.T("verein.admin.f.starts"), m?.Starts ?? "", UiInputType.DateTime),
+                Ui.Input("place", ctx.T("verein.admin.f.place"), m?.Place ?? "")),
             Ui.Grid(220,
-                Ui.Select("audience", ctx.T("verein.admin.f.invited", []), m?.Audience ?? "board",
+                Ui.Select("audience", ctx.T("verein.admin.f.invited"), m?.Audience ?? "board",
                     AudienceOptions(ctx)),
-                Ui.Select("status", ctx.T("verein.admin.col.status", []), m?.Status ?? "planned",
-                    Ui.Option("planned", ctx.T("verein.admin.mstatus.planned", [])),
-                    Ui.Option("held", ctx.T("verein.admin.mstatus.held", [])),
-                    Ui.Option("cancelled", ctx.T("verein.admin.mstatus.cancelled", [])))),
-            Ui.TextArea("agenda", ctx.T("verein.admin.f.agenda", []),
+                Ui.Select("status", ctx.T("verein.admin.col.status"), m?.Status ?? "planned",
+                    Ui.Option("planned", ctx.T("verein.admin.mstatus.planned")),
+                    Ui.Option("held", ctx.T("verein.admin.mstatus.held")),
+                    Ui.Option("cancelled", ctx.T("verein.admin.mstatus.cancelled")))),
+            Ui.TextArea("agenda", ctx.T("verein.admin.f.agenda"),
                 m?.Agenda ?? (template == null ? "" : V.Fill(template.Body, ctx)), 10),
             Ui.FormActions(
-                Ui.Submit(new_ ? ctx.T("verein.admin.create", []) : ctx.T("verein.admin.save", [])),
-                Ui.Button(ctx.T("verein.admin.back", []), "/admin/p/verein/meetings", UiButtonKind.Secondary)));
+                Ui.Submit(isNew ? ctx.T("verein.admin.create") : ctx.T("verein.admin.save")),
+                Ui.Button(ctx.T("verein.admin.back"), "/admin/p/verein/meetings", UiButtonKind.Secondary)));
 
         // In create mode a second card lists the agenda templates. Each link reloads this page
         // with vorlage set to that template's id.
-        if (new_) return Page(Ui.Stack(Ui.Columns(
+        if (isNew) return Page(Ui.Stack(Ui.Columns(
             [Ui.Card(form)],
-            [Ui.Card(ctx.T("verein.admin.agendaFromTpl", []),
+            [Ui.Card(ctx.T("verein.admin.agendaFromTpl"),
                 templates.Count != 0
                     ? Ui.Stack(templates.Select(t =>
                         TemplateButton(t, template, "/admin/p/verein/meetings/new")).ToArray())
-                    : Ui.Muted(ctx.T("verein.admin.tpl.none", [])))])), ctx.T("verein.admin.meetings.new", []));
+                    : Ui.Muted(ctx.T("verein.admin.tpl.none")))])), ctx.T("verein.admin.meetings.new"));
 
         var rsvps = await store.RsvpsAsync(m!.Id, ct);
         var people = await store.PeopleAsync(ct);
@@ -169,36 +169,36 @@ public static partial class VereinAdmin
         // text includes the audience count.
         return Page(Ui.Stack(Ui.Columns(
             [
-                Ui.Card(ctx.T("verein.admin.col.meeting", []), form),
-                Ui.Card(ctx.T("verein.admin.col.minutes", []),
+                Ui.Card(ctx.T("verein.admin.col.meeting"), form),
+                Ui.Card(ctx.T("verein.admin.col.minutes"),
                     Ui.Form(
-                        Ui.TextArea("minutes", ctx.T("verein.admin.text", []), minutes, 18) with
-                            { Help = m.Minutes.Length == 0 ? ctx.T("verein.admin.minutes.prefilled", []) : null },
-                        Ui.Select("minutes_status", ctx.T("verein.admin.visibility", []),
+                        Ui.TextArea("minutes", ctx.T("verein.admin.text"), minutes, 18) with
+                            { Help = m.Minutes.Length == 0 ? ctx.T("verein.admin.minutes.prefilled") : null },
+                        Ui.Select("minutes_status", ctx.T("verein.admin.visibility"),
                             m.MinutesStatus == "final" ? "final" : "draft",
-                            Ui.Option("draft", ctx.T("verein.admin.minutes.optDraft", [])),
-                            Ui.Option("final", ctx.T("verein.admin.minutes.optFinal", []))),
+                            Ui.Option("draft", ctx.T("verein.admin.minutes.optDraft")),
+                            Ui.Option("final", ctx.T("verein.admin.minutes.optFinal"))),
                         m.MinutesStatus == "final" ? null
-                            : Ui.Checkbox("notify", ctx.T("verein.admin.minutes.notify", []), true),
-                        Ui.FormActions(Ui.Submit(ctx.T("verein.admin.minutes.save", []), UiButtonKind.Primary, "action", "minutes"))))
+                            : Ui.Checkbox("notify", ctx.T("verein.admin.minutes.notify"), true),
+                        Ui.FormActions(Ui.Submit(ctx.T("verein.admin.minutes.save"), UiButtonKind.Primary, "action", "minutes"))))
             ],
             [
-                Ui.Card(ctx.T("verein.admin.file.invitation", []), Ui.KeyValue(
-                        (ctx.T("verein.admin.f.invited", []), audience.Count + " (" + AudienceLabel(ctx, m.Audience) + ")"),
-                        (ctx.T("verein.admin.sentLabel", []), m.InvitedAt == null ? ctx.T("verein.admin.notYet", []) : V.Stamp(ctx, m.InvitedAt))),
+                Ui.Card(ctx.T("verein.admin.file.invitation"), Ui.KeyValue(
+                        (ctx.T("verein.admin.f.invited"), audience.Count + " (" + AudienceLabel(ctx, m.Audience) + ")"),
+                        (ctx.T("verein.admin.sentLabel"), m.InvitedAt == null ? ctx.T("verein.admin.notYet") : V.Stamp(ctx, m.InvitedAt))),
                     m.Status != "planned" ? null : Act(m.InvitedAt == null
-                        ? ctx.T("verein.admin.meeting.invite", []) : ctx.T("verein.admin.invite.again", []),
-                        "invite", confirm: ctx.T("verein.admin.meeting.inviteConfirm", [audience.Count]), icon: "ti-mail"),
+                        ? ctx.T("verein.admin.meeting.invite") : ctx.T("verein.admin.invite.again"),
+                        "invite", confirm: ctx.T("verein.admin.meeting.inviteConfirm", audience.Count), icon: "ti-mail"),
                     Ui.Inline(
-                        Ui.Button(ctx.T("verein.admin.meeting.invitePdf", []), $"/admin/p/verein/meetings/{m.Id}/pdf", UiButtonKind.Secondary, "ti-printer", true),
-                        Ui.Button(ctx.T("verein.admin.meeting.minutesPdf", []), $"/admin/p/verein/meetings/{m.Id}/pdf?teil=protokoll", UiButtonKind.Secondary, "ti-printer", true))),
-                Ui.Card(ctx.T("verein.admin.col.replies", []),
-                    Ui.Table([Ui.Column(ctx.T("verein.admin.col.name", [])), Ui.Column(ctx.T("verein.admin.col.answer", []))],
+                        Ui.Button(ctx.T("verein.admin.meeting.invitePdf"), $"/admin/p/verein/meetings/{m.Id}/pdf", UiButtonKind.Secondary, "ti-printer", true),
+                        Ui.Button(ctx.T("verein.admin.meeting.minutesPdf"), $"/admin/p/verein/meetings/{m.Id}/pdf?teil=protokoll", UiButtonKind.Secondary, "ti-printer", true))),
+                Ui.Card(ctx.T("verein.admin.col.replies"),
+                    Ui.Table([Ui.Column(ctx.T("verein.admin.col.name")), Ui.Column(ctx.T("verein.admin.col.answer"))],
                         // Replies from people no longer in the audience are never listed.
                         audience.OrderBy(p => p.Last).Select(p => RsvpRow(ctx, rsvps, p)),
-                        emptyText: ctx.T("verein.admin.meeting.nobodyInvited", []))),
-                Ui.Card(ctx.T("verein.admin.delete", []), Act(ctx.T("verein.admin.meeting.delete", []),
-                    "delete", null, UiButtonKind.Danger, ctx.T("verein.admin.meeting.deleteConfirm", []), "ti-trash"))
+                        emptyText: ctx.T("verein.admin.meeting.nobodyInvited"))),
+                Ui.Card(ctx.T("verein.admin.delete"), Act(ctx.T("verein.admin.meeting.delete"),
+                    "delete", null, UiButtonKind.Danger, ctx.T("verein.admin.meeting.deleteConfirm"), "ti-trash"))
             ])), m.Title);
     }
 }

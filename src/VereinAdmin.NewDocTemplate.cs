@@ -182,16 +182,15 @@ public static partial class VereinAdmin
         }
 
         {
-            var cur = current;
             var form = Ui.Form(
                 Ui.Grid(220,
-                    Ui.Input("name", ctx.T("verein.admin.tpl.name"), cur?.Name ?? ""),
-                    Ui.Select("kind", ctx.T("verein.admin.col.for"), cur?.Kind ?? "document",
+                    Ui.Input("name", ctx.T("verein.admin.tpl.name"), current?.Name ?? ""),
+                    Ui.Select("kind", ctx.T("verein.admin.col.for"), current?.Kind ?? "document",
                         Ui.Option("document", ctx.T("verein.admin.col.doc")),
                         Ui.Option("agenda", ctx.T("verein.admin.tpl.agendaMeeting")),
                         Ui.Option("minutes", ctx.T("verein.admin.col.minutes")))),
-                Ui.Input("title", ctx.T("verein.admin.tpl.title"), cur?.Title ?? ""),
-                Ui.TextArea("body", ctx.T("verein.admin.text"), cur?.Body ?? "", rows: 18) with { Help = ctx.T("verein.admin.tpl.placeholders") },
+                Ui.Input("title", ctx.T("verein.admin.tpl.title"), current?.Title ?? ""),
+                Ui.TextArea("body", ctx.T("verein.admin.text"), current?.Body ?? "", rows: 18) with { Help = ctx.T("verein.admin.tpl.placeholders") },
                 Ui.FormActions(
                     Ui.Submit(isNew ? ctx.T("verein.admin.create") : ctx.T("verein.admin.save")),
                     Ui.Button(ctx.T("verein.admin.back"), "/admin/p/verein/templates", UiButtonKind.Secondary)));
@@ -201,7 +200,7 @@ public static partial class VereinAdmin
                 Ui.Stack([
                     Ui.Card([form]),
                     isNew ? null : Ui.Card(ctx.T("verein.admin.delete"), Act(ctx.T("verein.admin.tpl.delete"), "delete", null, UiButtonKind.Danger, ctx.T("verein.admin.tpl.deleteConfirm"), "ti-trash"))]),
-                isNew ? ctx.T("verein.admin.tpl.new") : cur!.Name);
+                isNew ? ctx.T("verein.admin.tpl.new") : current!.Name);
         }
     }
 }
