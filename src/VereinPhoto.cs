@@ -41,23 +41,23 @@ public static class VereinPhoto
         // Phone may hold several numbers separated by " · " or ";". Entries are trimmed and
         // empty ones dropped, only the first feeds the quick call button, and no number at all
         // yields an empty string.
-        var firstPhone = p.Phone.Split(new string[2] { " · ", ";" }, System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
+        var firstPhone = p.Phone.Split(new[] { " · ", ";" }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .FirstOrDefault() ?? "";
         // The body collects every phone link, a plain mail link and the detail line; if all of
         // them are empty, the div below is left out.
         var more = VereinPublic.PhoneLinks(p.Phone) + (canMail ? "<a href=\"mailto:" + V.H(p.Email) + "\">" + V.Mail(p.Email) + "</a>" : "") + Details(p, ctx, fields, seeAddress, seeBirthday, board);
         return "<details class=\"vm-person\"><summary>" + VereinPhoto.Avatar(p, url,
                initials, 40) + "<span class=\"vm-person-main\"><strong>" + V.H(p.Name) + "</strong><small>"
-               + V.H(string.Join(", ", (System.Collections.Generic.IEnumerable<string>)p.Roles))
+               + V.H(string.Join(", ", p.Roles))
                + (p.Passive ? " · " + V.H(ctx.T("verein.pub.passive")) : "")
-               + "</small></span><span class=\"vm-person-acts\">" + (firstPhone.Length > 0 ? "<a class=\"vm-icon-btn\" href=\"tel:" + V.H(new string(Enumerable.ToArray<char>(Enumerable.Where<char>((System.Collections.Generic.IEnumerable<char>)firstPhone, new System.Func<char, bool>(c =>
+               + "</small></span><span class=\"vm-person-acts\">" + (firstPhone.Length > 0 ? "<a class=\"vm-icon-btn\" href=\"tel:" + V.H(new string(firstPhone.Where(c =>
         {
             // The tel: href keeps only digits and plus signs, so "+49 (0)30 123" becomes
             // "+49030123", while the title still shows the number as entered.
             if (!char.IsDigit(c))
                 return c == '+';
             return true;
-        }))))) + "\" title=\"" + V.H(ctx.T("verein.pub.callTitle", firstPhone)) + "\" aria-label=\"" + V.H(ctx.T("verein.pub.callLabel", p.Name)) + "\">" +
+        }).ToArray())) + "\" title=\"" + V.H(ctx.T("verein.pub.callTitle", firstPhone)) + "\" aria-label=\"" + V.H(ctx.T("verein.pub.callLabel", p.Name)) + "\">" +
                "<i class=\"ti ti-phone\" aria-hidden=\"true\"></i></a>" : "") + (canMail ? "<a class=\"vm-icon-btn\" href=\"mailto:" + V.H(p.Email) + "\" title=\"" + V.H(ctx.T("verein.pub.mailTitle", p.Email)) + "\" aria-label=\"" + V.H(ctx.T("verein.pub.mailLabel", p.Name)) + "\"><i class=\"ti ti-mail\" aria-hidden=\"true\"></i></a>" : "") +
                "</span></summary>" + (more.Length > 0 ? "<div class=\"vm-person-more\">" + more + "</div>" : "") + "</details>";
     }
@@ -65,26 +65,26 @@ public static class VereinPhoto
     /// <summary>Adresse / Geburtstag / freigegebene Zusatzfelder (unter dem Kontaktkopf).</summary>
     private static string Details(Person p, IPluginContext ctx, IReadOnlyList<VereinSettings.Field> fields, bool seeAddress, bool seeBirthday, bool board)
     {
-        System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         if (seeAddress && p.Address.Length > 0)
-            list.Add(V.H(p.Address));
+            parts.Add(V.H(p.Address));
         if (seeBirthday && p.Born.Length > 0)
-            list.Add(V.H(ctx.T("verein.pub.bornShort", V.Date(ctx, p.Born))));
+            parts.Add(V.H(ctx.T("verein.pub.bornShort", V.Date(ctx, p.Born))));
         foreach (VereinSettings.Field field in fields)
         {
             // Fields not marked ForAll are shown only when the viewer is on the board.
             if (board || field.ForAll)
             {
-                string? str;
+                string? value;
                 // Values are looked up by the field's label, and missing or empty values are
                 // skipped.
-                if (p.Extra.TryGetValue(field.Label, out str) && str.Length > 0)
-                    list.Add(V.H(field.Label) + " " + V.H(str));
+                if (p.Extra.TryGetValue(field.Label, out value) && value.Length > 0)
+                    parts.Add(V.H(field.Label) + " " + V.H(value));
             }
         }
         // When nothing may be shown, the empty string lets Card drop the body.
-        if (list.Count != 0)
-            return "<small>" + string.Join(" · ", (IEnumerable<string>)list) + "</small>";
+        if (parts.Count != 0)
+            return "<small>" + string.Join(" · ", parts) + "</small>";
         return "";
     }
 

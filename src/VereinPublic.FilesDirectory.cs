@@ -104,10 +104,9 @@ public static partial class VereinPublic
                     var eventId = chosenEvent == "auto" || chosenEvent.Length == 0
                         ? EventForDay(events, taken)
                         : long.TryParse(chosenEvent, out var ev) && events.Any(e => e.Id == ev) ? ev : 0;
-                    var dbm = "u/";
                     // The stored name is a fresh GUID plus the checked extension, so client file
                     // names never reach storage paths; the sanitized original goes to file_name.
-                    var name = dbm + Guid.NewGuid().ToString("N") + ext;
+                    var name = "u/" + Guid.NewGuid().ToString("N") + ext;
                     using (var dest = new MemoryStream(bytes)) await ctx.Files.SaveAsync(name, dest, ct);
                     // A file is shared unless "private" was posted as 1, and it is approved at
                     // once unless needsApproval is set.
@@ -146,13 +145,12 @@ public static partial class VereinPublic
         var awaiting = who.Board ? all.Where(u => !u.Approved).ToList() : [];
 
         var sb = new StringBuilder(Notice(ctx));
-        // Pending items get both approve and delete buttons; the loop variable holds an upload,
-        // not an id.
+        // Pending items get both approve and delete buttons.
         if (awaiting.Count > 0)
         {
             sb.Append("<section class=\"vm-card\"><h2><i class=\"ti ti-hourglass\"></i> ").Append(V.H(ctx.T("verein.pub.pendingN", awaiting.Count))).Append("</h2><div class=\"vm-gallery\">");
-            foreach (var id in awaiting)
-                sb.Append("<figure>").Append(Thumb(id)).Append("<figcaption>").Append(V.H(people.TryGetValue(id.MemberId, out var who2) ? who2 : "")).Append(" · ").Append(V.H(V.Date(ctx, id.Taken))).Append(ApproveButton(ctx, id.Id)).Append(DeleteButton(ctx, id.Id)).Append("</figcaption></figure>");
+            foreach (var u in awaiting)
+                sb.Append("<figure>").Append(Thumb(u)).Append("<figcaption>").Append(V.H(people.TryGetValue(u.MemberId, out var uploader) ? uploader : "")).Append(" · ").Append(V.H(V.Date(ctx, u.Taken))).Append(ApproveButton(ctx, u.Id)).Append(DeleteButton(ctx, u.Id)).Append("</figcaption></figure>");
             sb.Append("</div></section>");
         }
 
@@ -224,7 +222,7 @@ public static partial class VereinPublic
                     .Append(V.H(u.Title.Length > 0 ? u.Title : u.FileName)).Append("</a>")
                     .Append(u.Shared ? "" : " <span class=\"vm-badge\">" + V.H(ctx.T("verein.pub.private")) + "</span>")
                     .Append(u.Approved ? "" : " <span class=\"vm-badge warn\">" + V.H(ctx.T("verein.pub.awaitingApproval")) + "</span>").Append("</td>")
-                    .Append("<td>").Append(V.H(people.TryGetValue(u.MemberId, out var who2) ? who2 : "")).Append("</td>")
+                    .Append("<td>").Append(V.H(people.TryGetValue(u.MemberId, out var uploader) ? uploader : "")).Append("</td>")
                     .Append("<td>").Append(V.H(eventTitle.TryGetValue(u.EventId, out var et) ? et : "–")).Append("</td>")
                     .Append("<td>").Append(V.H(V.Size(ctx, u.Size))).Append("</td>")
                     .Append("<td>").Append(V.H(V.Stamp(ctx, u.Created))).Append("</td>")
@@ -279,7 +277,7 @@ public static partial class VereinPublic
         // need board rights or directoryForAll.
         var showAll = who.Board || ctx.Settings.GetBool("directoryForAll");
         // Sorted by BoardRank, the board-list position of the first office the person holds.
-        var boardList = adults.Where(p => p.Roles.Intersect(board, StringComparer.OrdinalIgnoreCase).Any())
+        var boardMembers = adults.Where(p => p.Roles.Intersect(board, StringComparer.OrdinalIgnoreCase).Any())
             .OrderBy(p => BoardRank(p, board)).ToList();
         var fields = VereinSettings.Fields(ctx);
         // Address and birthday visibility are separate settings, both always on for the board.
@@ -296,7 +294,7 @@ public static partial class VereinPublic
               .Append(V.H(ctx.T("verein.pub.searchLabel"))).Append("\"></label>")
               .Append("<script>(function(){var i=document.querySelector('[data-vm-filter]');if(!i)return;i.addEventListener('input',function(){var q=i.value.trim().toLowerCase();document.querySelectorAll(i.getAttribute('data-vm-filter')).forEach(function(c){c.hidden=q.length>0&&c.textContent.toLowerCase().indexOf(q)<0;});});})();</script>");
         sb.Append("<section class=\"vm-card\"><h2><i class=\"ti ti-star\"></i> ").Append(V.H(ctx.T("verein.pub.board"))).Append("</h2>");
-        sb.Append(boardList.Count == 0 ? "<p class=\"vm-muted\">" + V.H(ctx.T("verein.pub.nobodyYet")) + "</p>" : "<div class=\"vm-people\">" + string.Concat(boardList.Select(Card)) + "</div>")
+        sb.Append(boardMembers.Count == 0 ? "<p class=\"vm-muted\">" + V.H(ctx.T("verein.pub.nobodyYet")) + "</p>" : "<div class=\"vm-people\">" + string.Concat(boardMembers.Select(Card)) + "</div>")
           .Append("</section>");
         if (showAll)
             sb.Append("<section class=\"vm-card\"><h2><i class=\"ti ti-users\"></i> ").Append(V.H(ctx.T("verein.pub.allMembersN", adults.Count))).Append("</h2><div class=\"vm-people\">")
@@ -343,10 +341,10 @@ public static partial class VereinPublic
         // FindIndex walks the board list in order and returns the index of the first office
         // the person holds, or -1 if they hold none. For example, board [Vorsitz, Kasse] with
         // roles [kasse] gives 1, because the comparison ignores case.
-        return board.ToList().FindIndex(new System.Predicate<string>(r =>
+        return board.ToList().FindIndex(r =>
         {
-            return Enumerable.Contains<string>((System.Collections.Generic.IEnumerable<string>)p.Roles, r, (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
-        }));
+            return p.Roles.Contains(r, StringComparer.OrdinalIgnoreCase);
+        });
     }
 
     /// <summary>Telefonnummern klickbar machen (tel:).</summary>
