@@ -222,12 +222,12 @@ public static partial class VereinPublic
             sb.Append("<h3>").Append(V.H(ctx.T("verein.pub.repliesBoard"))).Append("</h3><p class=\"vm-muted\">").Append(V.H(ctx.T("verein.pub.replyCounts", replies.Values.Count(r => r.Answer == "yes"), replies.Values.Count(r => r.Answer == "maybe"), replies.Values.Count(r => r.Answer == "no"), asked.Count(p => !replies.ContainsKey(p.MemberId))))).Append("</p>");
             // The groups are yes, maybe, no and still open, where an empty answer string selects
             // people without a reply. Only the yes group starts expanded.
-            foreach (var (answer, label, open2) in new[] { ("yes", ctx.T("verein.pub.in"), true), ("maybe", ctx.T("verein.pub.maybeCap"), false), ("no", ctx.T("verein.pub.out"), false), ("", ctx.T("verein.pub.stillOpen"), false) })
+            foreach (var (answer, label, expanded) in new[] { ("yes", ctx.T("verein.pub.in"), true), ("maybe", ctx.T("verein.pub.maybeCap"), false), ("no", ctx.T("verein.pub.out"), false), ("", ctx.T("verein.pub.stillOpen"), false) })
             {
                 // Members in each group are sorted by last name and then first name.
                 var group = asked.Where(p => answer.Length == 0 ? !replies.ContainsKey(p.MemberId) : replies.TryGetValue(p.MemberId, out var got) && got.Answer == answer).OrderBy(p => p.Last).ThenBy(p => p.First).ToList();
                 if (group.Count == 0) continue;
-                sb.Append("<details class=\"vm-group\"").Append(open2 ? " open" : "").Append("><summary>").Append(V.H(label)).Append(" <span class=\"vm-badge\">").Append(group.Count).Append("</span></summary><ul class=\"vm-names\">");
+                sb.Append("<details class=\"vm-group\"").Append(expanded ? " open" : "").Append("><summary>").Append(V.H(label)).Append(" <span class=\"vm-badge\">").Append(group.Count).Append("</span></summary><ul class=\"vm-names\">");
                 foreach (var p in group)
                 {
                     replies.TryGetValue(p.MemberId, out var got);
@@ -254,9 +254,9 @@ public static partial class VereinPublic
         // id.
         if (m is null || (!who.Board && !VereinStore.InAudience(who.Person, m.Audience, VereinSettings.BoardList(ctx)))) return PluginResult.NotFound();
         // RSVPs are accepted only while the meeting is "planned" and dated today or later.
-        var takes = m.Status == "planned" && string.CompareOrdinal(m.Starts.Length >= 10 ? m.Starts[..10] : m.Starts, V.Today) >= 0;
+        var rsvpOpen = m.Status == "planned" && string.CompareOrdinal(m.Starts.Length >= 10 ? m.Starts[..10] : m.Starts, V.Today) >= 0;
         // A POST that does not meet these conditions falls through and simply renders the page.
-        if (ctx.Request.IsPost && takes && ctx.Request.Action is "yes" or "no" or "maybe")
+        if (ctx.Request.IsPost && rsvpOpen && ctx.Request.Action is "yes" or "no" or "maybe")
         {
             // The button's action value is stored as the answer, and the redirect shows the page
             // again with ok=zusage.
@@ -277,7 +277,7 @@ public static partial class VereinPublic
         if (m.Agenda.Length > 0) sb.Append("<h2>").Append(V.H(ctx.T("verein.pub.agenda"))).Append("</h2><div class=\"vm-text\">").Append(V.Paragraphs(m.Agenda)).Append("</div>");
         // Each button submits its own answer as the action value. The chosen one gets the "on"
         // class and aria-pressed="true".
-        if (takes)
+        if (rsvpOpen)
         {
             sb.Append("<form method=\"post\" class=\"vm-rsvp\">").Append(ctx.Antiforgery).Append("<span>").Append(V.H(ctx.T("verein.pub.comingQ"))).Append("</span><span class=\"vm-seg\">");
             foreach (var (value, label) in new[] { ("yes", ctx.T("verein.pub.imComing")), ("maybe", ctx.T("verein.pub.maybeCap")), ("no", ctx.T("verein.pub.cantCome")) })

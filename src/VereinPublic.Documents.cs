@@ -117,14 +117,14 @@ public static partial class VereinPublic
     /// und doppelte Leerzeichen zählen nicht. Beide Seiten werden gleich aufbereitet, bevor sie verglichen werden.</summary>
     private static bool SameName(string typed, string name)
     {
-        // N normalizes to Unicode form C, splits only on plain spaces while dropping empty pieces,
+        // Normalize turns to Unicode form C, splits only on plain spaces while dropping empty pieces,
         // rejoins with single spaces and lowercases invariantly. For example, "  Anna   MÜLLER "
         // becomes "anna müller". Tabs and other whitespace are not collapsed.
-        static string N(string s) => string.Join(' ', s.Normalize(System.Text.NormalizationForm.FormC)
+        static string Normalize(string s) => string.Join(' ', s.Normalize(System.Text.NormalizationForm.FormC)
             .Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToLowerInvariant();
         // Input shorter than three characters after trimming is always rejected, whatever the
         // stored name is.
-        return typed.Trim().Length >= 3 && N(typed) == N(name);
+        return typed.Trim().Length >= 3 && Normalize(typed) == Normalize(name);
     }
 
     private static async Task<PluginResult> DocFileAsync(IPluginContext ctx, CancellationToken ct)
@@ -355,9 +355,9 @@ public static partial class VereinPublic
                 {
                     // Eine Frage an mich allein – der häufigste Fall: zwei Tasten reichen.
                     // Ohne JavaScript sendet das Formular wie gewohnt (POST).
-                    var me1 = pending[0];
+                    var self = pending[0];
                     // mine stays null when this person has not replied yet.
-                    answers.TryGetValue((e.Id, me1.MemberId), out var mine);
+                    answers.TryGetValue((e.Id, self.MemberId), out var mine);
                     if (e.AskRequired && mine is null)
                         b.Append("<span class=\"vm-badge warn\">").Append(V.H(ctx.T("verein.pub.required"))).Append("</span>");
                     // The form posts to the event page with action "reply" and a return target.
@@ -366,8 +366,8 @@ public static partial class VereinPublic
                     b.Append("<form method=\"post\" action=\"").Append(Base).Append("/termine/").Append(e.Id)
                      .Append("\" class=\"vm-quick\" aria-label=\"").Append(V.H(ctx.T("verein.pub.areYouIn"))).Append("\">")
                      .Append(ctx.Antiforgery).Append("<input type=\"hidden\" name=\"action\" value=\"reply\"><input type=\"hidden\" name=\"back\" value=\"").Append(back).Append("\">")
-                     .Append("<button class=\"vm-pick yes").Append(mine == "yes" ? " on" : "").Append("\" name=\"a.").Append(me1.Id).Append("\" value=\"yes\" aria-pressed=\"").Append(mine == "yes" ? "true" : "false").Append("\"><i class=\"ti ti-check\" aria-hidden=\"true\"></i> ").Append(V.H(ctx.T("verein.pub.in"))).Append("</button>")
-                     .Append("<button class=\"vm-pick no").Append(mine == "no" ? " on" : "").Append("\" name=\"a.").Append(me1.Id).Append("\" value=\"no\" aria-pressed=\"").Append(mine == "no" ? "true" : "false").Append("\">").Append(V.H(ctx.T("verein.pub.out"))).Append("</button></form>");
+                     .Append("<button class=\"vm-pick yes").Append(mine == "yes" ? " on" : "").Append("\" name=\"a.").Append(self.Id).Append("\" value=\"yes\" aria-pressed=\"").Append(mine == "yes" ? "true" : "false").Append("\"><i class=\"ti ti-check\" aria-hidden=\"true\"></i> ").Append(V.H(ctx.T("verein.pub.in"))).Append("</button>")
+                     .Append("<button class=\"vm-pick no").Append(mine == "no" ? " on" : "").Append("\" name=\"a.").Append(self.Id).Append("\" value=\"no\" aria-pressed=\"").Append(mine == "no" ? "true" : "false").Append("\">").Append(V.H(ctx.T("verein.pub.out"))).Append("</button></form>");
                     // "maybe" has no button here, so an earlier maybe answer is shown as a badge
                     // next to the form.
                     if (mine == "maybe")

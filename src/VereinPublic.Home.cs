@@ -112,14 +112,14 @@ public static partial class VereinPublic
         // result.
         if (gate.Result is not null) return gate.Result!;
         var store = new VereinStore(ctx.Data);
-        // Despite its name this holds every non-draft event, past or future.
-        var future = (await store.EventsAsync(ct)).Where(e => !e.Draft).ToList();
+        // Every non-draft event, past or future.
+        var published = (await store.EventsAsync(ct)).Where(e => !e.Draft).ToList();
         // The event comes from the "termin" query value. A missing, non-numeric or unknown id
         // leaves chosen null, and any non-draft event can be chosen, even one outside the list of
         // choices below.
-        Event? chosen = long.TryParse(ctx.Request.Q("termin"), out var id) ? future.FirstOrDefault(e => e.Id == id) : null;
+        Event? chosen = long.TryParse(ctx.Request.Q("termin"), out var id) ? published.FirstOrDefault(e => e.Id == id) : null;
         // Veranstaltungen der letzten 120 Tage bis heute, die neuesten zuerst.
-        var choices = future.Where(e => string.CompareOrdinal(e.Day, V.Local(DateTime.UtcNow).AddDays(-120).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) >= 0 &&
+        var choices = published.Where(e => string.CompareOrdinal(e.Day, V.Local(DateTime.UtcNow).AddDays(-120).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)) >= 0 &&
                                         string.CompareOrdinal(e.Day, V.Today) <= 0)
             .OrderByDescending(e => e.Starts).ToList();
         // Only with a chosen event are the already uploaded photos loaded: those of kind "photo"
@@ -228,14 +228,14 @@ public static partial class VereinPublic
         var store = new VereinStore(ctx.Data);
         var p = who.Person;
         var open = await OpenDocsAsync(ctx, store, p, ct);
-        var open_replies = await OpenRepliesAsync(ctx, store, p, ct);
+        var openReplies = await OpenRepliesAsync(ctx, store, p, ct);
         // Only events that require an answer become tasks.
-        var replies = open_replies.Where(e => e.AskRequired).ToList();
-        var open_meetings = await MeetingsForAsync(ctx, store, who, ct);
+        var requiredReplies = openReplies.Where(e => e.AskRequired).ToList();
+        var myMeetings = await MeetingsForAsync(ctx, store, who, ct);
         // From a Starts value with a time, only the first ten characters are compared with today,
         // so a planned meeting later today still counts. Shorter values are compared whole. The
         // result is the earliest three.
-        var meetings = open_meetings.Where(m => m.Status == "planned" && String.CompareOrdinal(m.Starts.Length >= 10 ? m.Starts.Substring(0, 10) : m.Starts, V.Today) >= 0)
+        var meetings = myMeetings.Where(m => m.Status == "planned" && String.CompareOrdinal(m.Starts.Length >= 10 ? m.Starts.Substring(0, 10) : m.Starts, V.Today) >= 0)
             .OrderBy(m => m.Starts).Take(3).ToList();
         var events = await store.UpcomingAsync(V.Today, false, 4, ct);
         // Keyed by meeting, so each meeting may have at most one RSVP from this member.
@@ -265,15 +265,15 @@ public static partial class VereinPublic
         sb.Append("<div class=\"vm-grid2\">");
         // The section gets "is-empty" when there are neither open documents nor required replies.
         // Replies are listed before documents.
-        sb.Append("<section class=\"vm-card vm-todo" + (open.Count == 0 && replies.Count == 0 ? " is-empty" : "") + "\"><h2><i class=\"ti ti-file-check\"></i> " + V.H(ctx.T("verein.pub.todo")) + "</h2>");
-        if (open.Count == 0 && replies.Count == 0)
+        sb.Append("<section class=\"vm-card vm-todo" + (open.Count == 0 && requiredReplies.Count == 0 ? " is-empty" : "") + "\"><h2><i class=\"ti ti-file-check\"></i> " + V.H(ctx.T("verein.pub.todo")) + "</h2>");
+        if (open.Count == 0 && requiredReplies.Count == 0)
             sb.Append("<p class=\"vm-muted\">" + V.H(ctx.T("verein.pub.allDoneThanks")) + "</p>");
         else
         {
             sb.Append("<ul class=\"vm-list\">");
             // Each required reply links to its event and adds the answer deadline when AskDue is
             // set.
-            foreach (var e in replies)
+            foreach (var e in requiredReplies)
                 sb.Append("<li><a href=\"" + Base + "/termine/" + e.Id + "\"><strong>" + V.H(e.Title) + "</strong>" +
                              "<span>" + V.H(ctx.T("verein.pub.replyRequired")) + " · " + V.H(V.When(ctx, e.Starts, true)) +
                              (e.AskDue.Length > 0 ? " · " + V.H(ctx.T("verein.pub.pleaseBy", V.Date(ctx, e.AskDue))) : "") + "</span></a></li>");

@@ -67,9 +67,9 @@ public static partial class VereinPublic
 	static async Task<PluginResult> ProfileAsync(IPluginContext ctx, CancellationToken ct)
 	{
 		// GateAsync yields either a Who or a result to return as is; the who! below relies on Who
-		// being set whenever back is null.
-		var (who, back) = await GateAsync(ctx, ct);
-		if (back is not null) return back;
+		// being set whenever result is null.
+		var (who, result) = await GateAsync(ctx, ct);
+		if (result is not null) return result;
 		var store = new VereinStore(ctx.Data);
 		Person p = who!.Person;
 		string? error = null;
@@ -213,8 +213,8 @@ public static partial class VereinPublic
 	/// <summary>/mitglied/vorstand – answer overview for all non-archived documents.</summary>
 	static async Task<PluginResult> BoardAsync(IPluginContext ctx, CancellationToken ct)
 	{
-		var (who, back) = await GateAsync(ctx, ct);
-		if (back is not null) return back;
+		var (who, result) = await GateAsync(ctx, ct);
+		if (result is not null) return result;
 		// Non-board members get NotFound rather than a refusal.
 		if (!who!.Board) return PluginResult.NotFound();
 		var store = new VereinStore(ctx.Data);
@@ -236,22 +236,22 @@ public static partial class VereinPublic
 			IReadOnlyList<Person> audience = VereinStore.Audience(people, doc.Audience, board).ToList();
 			// Answers are keyed by MemberId, one per member and document; a second answer by the
 			// same member to the same document would make ToDictionary throw.
-			Dictionary<long, Answer> mine = answers.Where(a => a.DocId == doc.Id).ToDictionary(a => a.MemberId);
-			// ok counts audience members with any answer, declines included, so the bar measures
+			Dictionary<long, Answer> byMember = answers.Where(a => a.DocId == doc.Id).ToDictionary(a => a.MemberId);
+			// answered counts audience members with any answer, declines included, so the bar measures
 			// responses, not approvals.
-			int ok = audience.Count(p => mine.ContainsKey(p.MemberId));
+			int answered = audience.Count(p => byMember.ContainsKey(p.MemberId));
 			// The width is computed in integers, so 2 of 3 gives 66%; an empty audience gives 0
 			// instead of dividing by zero.
 			sb.Append($"<details class=\"vm-card vm-details\"><summary><strong>{V.H(doc.Title)}</strong>"
-				+ $"<span class=\"vm-progress\"><span style=\"width:{(audience.Count == 0 ? 0 : ok * 100 / audience.Count)}%\"></span></span><span>{V.H(ctx.T("verein.pub.nOfM", ok, audience.Count))}</span></summary>"
+				+ $"<span class=\"vm-progress\"><span style=\"width:{(audience.Count == 0 ? 0 : answered * 100 / audience.Count)}%\"></span></span><span>{V.H(ctx.T("verein.pub.nOfM", answered, audience.Count))}</span></summary>"
 				+ $"<table class=\"vm-table\"><thead><tr><th>{V.H(ctx.T("verein.pub.col.name"))}</th><th>{V.H(ctx.T("verein.pub.col.answer"))}</th><th>{V.H(ctx.T("verein.pub.when"))}</th></tr></thead><tbody>");
 			// Ordering by the bool puts false first, so open answers lead, then each group is
 			// sorted by last name.
-			foreach (Person p in audience.OrderBy(p => mine.ContainsKey(p.MemberId)).ThenBy(p => p.Last))
+			foreach (Person p in audience.OrderBy(p => byMember.ContainsKey(p.MemberId)).ThenBy(p => p.Last))
 			{
 				// When no answer exists, a stays null; the row then shows the open badge and
 				// V.Stamp receives a null time.
-				mine.TryGetValue(p.MemberId, out Answer? a);
+				byMember.TryGetValue(p.MemberId, out Answer? a);
 				// Status and signature pick the badge in the same way as the member's own table.
 				sb.Append($"<tr><td>{V.H(p.Name)}</td><td>{(a is null ? $"<span class=\"vm-badge warn\">{V.H(ctx.T("verein.pub.open"))}</span>" : a.Status == "accepted" ? $"<span class=\"vm-badge ok\">{V.H(ctx.T(a.Signature.Length > 0 ? "verein.pub.signed" : "verein.pub.confirmed"))}</span>" : $"<span class=\"vm-badge err\">{V.H(ctx.T("verein.pub.declined"))}</span>")}</td><td>{V.H(V.Stamp(ctx, a?.At))}</td></tr>");
 			}
