@@ -207,7 +207,7 @@ internal static class VereinCalendar
         var html = $"""<section class="mat-schedule verein-cal" data-schedule data-view="month" data-views="month agenda week" data-agenda="month" data-week-numbers data-date="{today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}" data-locale="{(V.En(ctx) ? "en-GB" : "de-DE")}" aria-label="{V.H(ctx.T("verein.cal.title"))}" data-empty-title="{V.H(ctx.T("verein.cal.emptyTitle"))}" data-empty="{V.H(ctx.T("verein.cal.emptyText"))}" data-events="{V.H(json.ToJsonString())}">{upcoming}</section>""";
         // The public feed address is this origin plus a fixed path; the button below leads to the
         // other feeds.
-        var feed = VereinMail.Origin(ctx);
+        var origin = VereinMail.Origin(ctx);
         return PluginResult.Page(Ui.Stack(
             Ui.PageHead(null, ctx.T("verein.cal.title"),
                 Ui.Button(ctx.T("verein.cal.newEvent"), "/admin/p/verein/events/new", UiButtonKind.Primary, "ti-calendar-plus", true)),
@@ -218,7 +218,7 @@ internal static class VereinCalendar
             // Abo-Adressen der Kalender-Feeds.
             Ui.Card(ctx.T("verein.cal.feeds"),
                 Ui.Stack(Ui.Muted(ctx.T("verein.cal.feedsHint")),
-                    Ui.KeyValue((ctx.T("verein.cal.feedPublic"), feed + "/verein/termine.ics")),
+                    Ui.KeyValue((ctx.T("verein.cal.feedPublic"), origin + "/verein/termine.ics")),
                     Ui.Button(ctx.T("verein.cal.feedMore"), VereinExport.Url("kalender"), UiButtonKind.Primary, "ti-calendar-plus", true)))),
             ctx.T("verein.cal.title"));
     }
@@ -396,7 +396,7 @@ internal static class VereinCalendar
         foreach (var i in items)
         {
             // Only the first and third parts of the badge are used.
-            var (day, _, dMonth) = V.Badge(ctx, i.Day);
+            var (day, _, weekday) = V.Badge(ctx, i.Day);
             // The type label always comes first, then time, place and cancellation when present,
             // joined with " · ".
             var meta = new List<string> { OneLabel(ctx, i.Type) };
@@ -404,7 +404,7 @@ internal static class VereinCalendar
             if (i.Place.Length > 0) meta.Add(i.Place);
             if (i.Cancelled) meta.Add(ctx.T("verein.cal.cancelled"));
             sb.Append("<div class=\"vm-agenda-row").Append(i.Cancelled ? " is-cancelled" : "").Append("\"><a class=\"vm-agenda-main\" href=\"").Append(V.H(i.Url)).Append("\"><span class=\"vm-date sm\"><b>")
-                .Append(V.H(day)).Append("</b><em>").Append(V.H(dMonth)).Append("</em></span><span class=\"vm-agenda-text\"><strong>")
+                .Append(V.H(day)).Append("</b><em>").Append(V.H(weekday)).Append("</em></span><span class=\"vm-agenda-text\"><strong>")
                 .Append(Icon(i.Type)).Append(V.H(i.Title)).Append("</strong><small>").Append(V.H(string.Join(" · ", meta))).Append("</small></span></a></div>");
         }
         return sb.Append("</div>").ToString();

@@ -76,7 +76,7 @@ internal static class VereinPages
     Vars.Where(v => v.Role == role && v.Html).Select(v => v.Name).ToList();
 
   /// <summary>Ob ein Baustein-Feld (<c>rolle.name</c>) auf einen <i>HTML</i>-Wert zeigt, den der Baustein drucken darf.</summary>
-  public static bool IsHtml(string complete) => Vars.Any(v => v.Html && v.Role + "." + v.Name == complete);
+  public static bool IsHtml(string slot) => Vars.Any(v => v.Html && v.Role + "." + v.Name == slot);
 
   /// <summary>Trägt die beiden Rollen und den Baustein ein. Gestützt auf <see cref="RegisterCore"/>: fehlt dem CMS eine
   /// Schnittstelle, bleibt es bei keiner Rolle, statt das Plugin umzustürzen.</summary>
@@ -161,17 +161,17 @@ internal static class VereinPages
     // A null Block, or a missing "slot" field, becomes an empty string. An empty string never
     // matches a "role.name" key, so the first check below rejects it. Trim removes surrounding
     // whitespace from the stored choice before the exact, case-sensitive comparison in IsHtml.
-    var complete = (ctx.Block?.Get("slot") ?? "").Trim();
+    var slot = (ctx.Block?.Get("slot") ?? "").Trim();
     // Three conditions must hold, in this order, before anything is printed. The choice must be a
     // listed HTML variable: "area.title" fails here even though the page has that value. The page
     // scope must hold that exact "role.name" key: on a sign-in page, "area.me_html" is absent. The
     // value must not be blank. Any failure returns an empty fragment rather than a message. The
     // IsHtml check comes first, so a plain-text value is never written out as markup.
-    if (!IsHtml(complete) || !ctx.PageScope.TryGetValue(complete, out var html) || string.IsNullOrWhiteSpace(html))
+    if (!IsHtml(slot) || !ctx.PageScope.TryGetValue(slot, out var html) || string.IsNullOrWhiteSpace(html))
       return Task.FromResult(PluginResult.Fragment(""));
 
     // Ein ganzes Seitenstück (.page_html) bringt sein Aussehen schon mit und kommt unverändert.
-    if (complete.EndsWith(".page_html", StringComparison.Ordinal))
+    if (slot.EndsWith(".page_html", StringComparison.Ordinal))
       return Task.FromResult(PluginResult.Fragment(html));
 
     // Die übrigen Stücke tragen ihre Farben und ihre Haltung nicht selbst — sie bekommen hier die Regeln
@@ -510,9 +510,9 @@ internal static class VereinPages
   {
     // The translated sample name serves twice: as the member's full name, and (its first
     // space-separated word) as the first name.
-    var title = ctx.T("verein.page.sampleName");
-    // Translated label for the area page, passed as the page argument of AreaValues.
-    var page = ctx.T("verein.pub.area");
+    var name = ctx.T("verein.page.sampleName");
+    // Translated label for the area page, passed as the title argument of AreaValues.
+    var title = ctx.T("verein.pub.area");
     // Sample body for the preview: one card with a calendar icon, a translated heading and a
     // translated line of text. Only the translated strings pass through V.H before they are placed
     // in the markup. The surrounding tags are fixed literals, so this string is treated as HTML
@@ -525,6 +525,6 @@ internal static class VereinPages
     // word; an empty name gives an empty string, since Split always returns at least one element.
     // The initials "EM" and the avatar span are fixed literals, independent of the translated
     // name. The false argument is passed as given.
-    return VereinPublic.AreaValues(ctx, page, "home", title, title.Split(' ')[0], "EM", false, "<span class=\"vm-avatar\">EM</span>", content);
+    return VereinPublic.AreaValues(ctx, title, "home", name, name.Split(' ')[0], "EM", false, "<span class=\"vm-avatar\">EM</span>", content);
   }
 }
