@@ -8,7 +8,7 @@
  */
 namespace NorreRo.Plugin.Verein;
 
-/// <summary>Editor-Leitstand des Vereins unter /admin/p/verein (Sidebar-Stehbild).</summary>
+/// <summary>Editor-Leitstand des Vereins unter /admin/p/verein.</summary>
 public static class VereinDashboard
 {
     /// <summary>
@@ -186,20 +186,20 @@ public static class VereinDashboard
             Ui.Columns(left, right)), ctx.T("verein.dash.title"));
     }
 
-    /// <summary>Eine Zeile fürs Startseiten-Stehbild (Mitgliederfläche der Moderierenden).</summary>
+    /// <summary>Die Karte (DashboardCard) für die Startseite des Verwaltungsbereichs /admin.</summary>
     public static async Task<DashboardCard?> CardAsync(IPluginContext ctx, CancellationToken ct)
     {
         var store = new VereinStore(ctx.Data);
         // Fewer events than the page shows, to keep the card short.
-        var ev = await store.UpcomingAsync(V.Today, false, 4, ct);
+        var events = await store.UpcomingAsync(V.Today, false, 4, ct);
         // Gets all people; Birthdays itself drops the inactive ones and keeps an 8-day window.
-        var bd = Birthdays(await store.PeopleAsync(ct), 8);
+        var birthdays = Birthdays(await store.PeopleAsync(ct), 8);
         // Returns null, meaning no card, when there are neither events nor birthdays.
-        if (ev.Count == 0 && bd.Count == 0) return null;
+        if (events.Count == 0 && birthdays.Count == 0) return null;
         // Event rows come first, followed by at most four birthday rows. Non-public events get the
         // internal badge.
-        var rows = ev.Select(e => new DashboardRow(e.Title, R + "events/" + e.Id) { Icon = "ti-calendar-event", Meta = V.Date(ctx, e.Starts), Badge = e.Public ? null : ctx.T("verein.dash.internal") })
-            .Concat(bd.Take(4).Select(b => new DashboardRow(ctx.T("verein.dash.turns", b.Who.Name, b.Age), R + (b.Who.Child ? "children/" : "members/") + b.Who.Id) { Icon = "ti-cake", Meta = When(ctx, b.When) }))
+        var rows = events.Select(e => new DashboardRow(e.Title, R + "events/" + e.Id) { Icon = "ti-calendar-event", Meta = V.Date(ctx, e.Starts), Badge = e.Public ? null : ctx.T("verein.dash.internal") })
+            .Concat(birthdays.Take(4).Select(b => new DashboardRow(ctx.T("verein.dash.turns", b.Who.Name, b.Age), R + (b.Who.Child ? "children/" : "members/") + b.Who.Id) { Icon = "ti-cake", Meta = When(ctx, b.When) }))
             .ToList();
         return new DashboardCard(ctx.T("verein.dash.cardTitle"), rows) { AllUrl = R + "dashboard", AllLabel = ctx.T("verein.dash.cardAll") };
     }

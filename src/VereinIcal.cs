@@ -19,7 +19,7 @@ namespace NorreRo.Plugin.Verein;
 /// • <b>Öffentlicher Feed</b> /verein/termine.ics — nur öffentliche Termine, keine Gästelisten,
 ///   keine Sitzungen, kein interner Text. Für den externen Kalender-Abo, Clubnews und Website.
 /// • <b>Persönlicher Feed</b> /verein/kalender/&lt;token&gt;.ics — alles, was der Person nach
-///   &lt;c&gt;VereinAccess&lt;/c&gt; angezeigt würde: nicht öffentliche Termine, alle Meldestatus,
+///   <c>VereinStore.InAudience</c> angezeigt würde: nicht öffentliche Termine, alle Meldestatus,
 ///   dazu die Sitzungen des eigenen Gremiums. Adresse enthält ein 160-Bit-Geheimnis.
 ///
 /// Alle Zeiten sind Europe/Berlin, als UTC ausgedrückt. <c>VALUE=DATE</c>· heißt in ICS exklusives
@@ -116,13 +116,13 @@ public static class VereinIcal
         foreach (var e in events)
         {
             // Entries whose start V.TryParse rejects are left out without notice.
-            if (!V.TryParse(e.Starts, out var s, out bool ht)) continue;
+            if (!V.TryParse(e.Starts, out var s, out bool hasTime)) continue;
             L("BEGIN:VEVENT");
             // The UID depends only on the id and host, so clients update an entry on refresh
             // instead of duplicating it.
             L("UID:event-" + e.Id + "@" + host);
             L("DTSTAMP:" + stamp);
-            Times(L, s, ht, e.Ends, defaultHours: 2);
+            Times(L, s, hasTime, e.Ends, defaultHours: 2);
             L("SUMMARY:" + Esc(e.Title + (e.Cancelled ? ctx.T("verein.ical.cancelled") : "")));
             if (e.Place.Length > 0) L("LOCATION:" + Esc(e.Place));
             var desc = new List<string>();
@@ -139,12 +139,12 @@ public static class VereinIcal
 
         foreach (var m in meetings)
         {
-            if (!V.TryParse(m.Starts, out var s, out bool ht)) continue;
+            if (!V.TryParse(m.Starts, out var s, out bool hasTime)) continue;
             L("BEGIN:VEVENT");
             L("UID:meeting-" + m.Id + "@" + host);
             L("DTSTAMP:" + stamp);
             // Meetings carry no end, so they become either an all-day entry or a two-hour slot.
-            Times(L, s, ht, "", defaultHours: 2);
+            Times(L, s, hasTime, "", defaultHours: 2);
             L("SUMMARY:" + Esc($"{m.Title}{(m.Status == "cancelled" ? ctx.T("verein.ical.cancelled") : "")}"));
             if (m.Place.Length > 0) L("LOCATION:" + Esc(m.Place));
             if (m.Agenda.Length > 0) L("DESCRIPTION:" + Esc(ctx.T("verein.ical.agenda") + "\n" + m.Agenda));
@@ -163,16 +163,16 @@ public static class VereinIcal
 
     private static void Times(Action<string> L, DateTime start, bool hasTime, string? ends, int defaultHours)
     {
-        bool he = V.TryParse(ends, out var e, out bool heTime);
+        bool hasEnd = V.TryParse(ends, out var e, out bool endHasTime);
         // The end counts as whole-day when it is missing, has no time, or falls exactly at
         // midnight.
-        bool whole = !he || !heTime || e.TimeOfDay == TimeSpan.Zero;
+        bool whole = !hasEnd || !endHasTime || e.TimeOfDay == TimeSpan.Zero;
         // An untimed start, or a midnight start with a whole-day end, gives an all-day entry.
         if (!hasTime || (start.TimeOfDay == TimeSpan.Zero && whole))
         {
             // DTEND is exclusive: an entry from day 1 to day 3 gets DTEND day 4, and an end before
             // the start collapses to a one-day entry.
-            var last = he && e.Date >= start.Date ? e.Date : start.Date;   // „bis 23:59" oder derselbe Tag → am letzten Tag enden
+            var last = hasEnd && e.Date >= start.Date ? e.Date : start.Date;   // „bis 23:59" oder derselbe Tag → am letzten Tag enden
             L("DTSTART;VALUE=DATE:" + start.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
             L("DTEND;VALUE=DATE:" + last.AddDays(1).ToString("yyyyMMdd", CultureInfo.InvariantCulture));
             return;
@@ -191,8 +191,8 @@ public static class VereinIcal
         // A timed start with a whole-day end more than one day later ends at midnight after the
         // end date; a later timed end is used as given; otherwise the default applies. For
         // example, a start at 18:00 with an end at 17:00 the same day ends at 20:00 local.
-        var endUtc = he && whole && e.Date > start.Date.AddDays(1) ? Utc(e.Date.AddDays(1))
-            : he && heTime && e > start ? Utc(e)
+        var endUtc = hasEnd && whole && e.Date > start.Date.AddDays(1) ? Utc(e.Date.AddDays(1))
+            : hasEnd && endHasTime && e > start ? Utc(e)
             : s.AddHours(defaultHours);
         L("DTSTART:" + s.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture));
         L("DTEND:" + endUtc.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture));
@@ -217,7 +217,7 @@ public static class VereinIcal
         return sb.ToString();
     }
 
-    /// <summary>Rfc5545 §3.1: Zeilen höchstens 75 Oktetten, Fortsetzung mit Leerzeichen — nicht mitten in einem Zeichen.</summary>
+    /// <summary>RFC 5545 §3.1: Zeilen höchstens 75 Oktetten, Fortsetzung mit Leerzeichen — nicht mitten in einem Zeichen.</summary>
     private static string Fold(string line)
     {
         // Lines of up to 75 octets are returned unchanged.
