@@ -97,7 +97,7 @@ public static class VereinExport
             ctx.T("verein.export.csv.place"), ctx.T("verein.export.csv.meetingPoint"), ctx.T("verein.export.csv.visible"),
             ctx.T("verein.export.csv.description")]);
         foreach (var e in list)
-            Line(csv, [V.Date(ctx, e.Day), V.Badge(ctx, e.Starts).Item3, Time(e.Starts), End(ctx, e), e.Title, e.Kind,
+            Line(csv, [V.Date(ctx, e.Day), V.Badge(ctx, e.Starts).Weekday, Time(e.Starts), End(ctx, e), e.Title, e.Kind,
                 e.Place, e.Meeting, ctx.T(e.Public ? "verein.export.public" : "verein.export.internal"), e.Description]);
         return PluginResult.File(Encoding.UTF8.GetBytes(csv.ToString()), "text/csv; charset=utf-8",
             "termine-" + sel.From + "-" + sel.To + ".csv");

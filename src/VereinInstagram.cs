@@ -83,8 +83,8 @@ public static class VereinInstagram
         IReadOnlyList<string> monthNames = V.MonthNames(ctx);
         // Only a cleaned value of exactly ten characters (yyyy-MM-dd) replaces the default window
         // edge; anything else keeps the season default.
-        string from = V.CleanDate(Param("von")) is { Length: 10 } f2 ? f2! : defFrom;
-        string to = V.CleanDate(Param("bis")) is { Length: 10 } t2 ? t2! : defTo;
+        string from = V.CleanDate(Param("von")) is { Length: 10 } f2 ? f2 : defFrom;
+        string to = V.CleanDate(Param("bis")) is { Length: 10 } t2 ? t2 : defTo;
         // A reversed window is swapped rather than rejected, so the later date always ends the
         // range.
         if (string.CompareOrdinal(to, from) < 0) (from, to) = (to, from);
@@ -224,12 +224,12 @@ public static class VereinInstagram
             body.Append("<div class=\"vm-ig-list\" style=\"display:flex;flex-direction:column;gap:22px\">");
             // Tall formats get a narrower preview so portrait and story images are not oversized
             // on screen.
-            int ratio = format.H > format.W ? 360 : 460;
+            int previewWidth = format.H > format.W ? 360 : 460;
             // The preview style is inserted right after "<svg ", which makes it the first style
             // attribute; the export script strips exactly that first match, so the PNG is drawn
             // without the rounded corners and shadow.
             for (int i = 0; i < images.Count; i++)
-                body.Append("<div class=\"vm-ig-item\" style=\"max-width:" + ratio + "px\">")
+                body.Append("<div class=\"vm-ig-item\" style=\"max-width:" + previewWidth + "px\">")
                     .Append(images[i].Replace("<svg ", "<svg style=\"width:100%;height:auto;display:block;border-radius:12px;box-shadow:0 10px 30px rgba(0,0,0,.18)\" "))
                     .Append("<p style=\"margin-top:12px\"><button type=\"button\" class=\"btn vm-ig-dl\" data-name=\"")
                     .Append(baseName).Append(images.Count > 1 ? "-" + (i + 1) : "").Append("\"><i class=\"ti ti-download\"></i> ")
@@ -340,7 +340,7 @@ public static class VereinInstagram
             // Each box is ticked from the current chosen list, so the state carries over from one
             // submission to the next; non-public events get a marker.
             fields.Add(Ui.Grid(300, candidates.Select(e => Ui.Checkbox("e_" + e.Id,
-                    V.Badge(ctx, e.Starts).Item3 + " " + V.Date(ctx, e.Starts) + " – " + e.Title
+                    V.Badge(ctx, e.Starts).Weekday + " " + V.Date(ctx, e.Starts) + " – " + e.Title
                         + (e.Public ? "" : ctx.T("verein.insta.internal")),
                     chosen.Any(c => c.Id == e.Id))).ToArray()));
             return Ui.Stack(fields.ToArray());
@@ -428,26 +428,26 @@ public static class VereinInstagram
         {
             // The event start is parsed for the row; hasTime says whether it carries a time.
             V.TryParse(e.Starts, out DateTime at, out bool hasTime);
-            string badge = V.Badge(ctx, e.Starts).Item3;
+            string weekday = V.Badge(ctx, e.Starts).Weekday;
             s.Append("<rect x=\"80\" y=\"").Append(y).Append("\" width=\"190\" height=\"").Append(SeasonRow - 18).Append("\" rx=\"16\" fill=\"#fff\"/>");
-            // The date box shows the badge's third value and the day and month, written as dd/MM
+            // The date box shows the weekday and the day and month, written as dd/MM
             // in English and dd.MM. otherwise.
-            s.Append("<text x=\"175\" y=\"").Append(y + 49).Append("\" text-anchor=\"middle\" font-family=\"").Append(Head).Append("\" font-size=\"34\" fill=\"").Append(color).Append("\">").Append(X(badge + " " + at.ToString(V.En(ctx) ? "dd/MM" : "dd.MM.", CultureInfo.InvariantCulture))).Append("</text>");
+            s.Append("<text x=\"175\" y=\"").Append(y + 49).Append("\" text-anchor=\"middle\" font-family=\"").Append(Head).Append("\" font-size=\"34\" fill=\"").Append(color).Append("\">").Append(X(weekday + " " + at.ToString(V.En(ctx) ? "dd/MM" : "dd.MM.", CultureInfo.InvariantCulture))).Append("</text>");
             const int tx = 300;
             // Rough characters per line at this font size: for width 1080, (1080 − 300 − 60) / 24
             // = 30 characters of title.
-            int hw = (w - tx - 60) / 24;
-            s.Append("<text x=\"").Append(tx).Append("\" y=\"").Append(y + 34).Append("\" font-family=\"").Append(Head).Append("\" font-size=\"38\" fill=\"#fff\">").Append(X(Wrap(e.Title, hw, 1)[0])).Append("</text>");
+            int perLine = (w - tx - 60) / 24;
+            s.Append("<text x=\"").Append(tx).Append("\" y=\"").Append(y + 34).Append("\" font-family=\"").Append(Head).Append("\" font-size=\"38\" fill=\"#fff\">").Append(X(Wrap(e.Title, perLine, 1)[0])).Append("</text>");
             // A time at exactly midnight is treated as no time, so all-day events show only their
             // place.
             string time = hasTime && (at.Hour != 0 || at.Minute != 0) ? ctx.T("verein.insta.time", at.ToString("HH:mm", CultureInfo.InvariantCulture)) : "";
             string meta = string.Join(" · ", new[] { time, e.Place }.Where(x => x.Length > 0));
             if (meta.Length > 0)
-                s.Append("<text x=\"").Append(tx).Append("\" y=\"").Append(y + 68).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"28\" fill=\"#fff\" opacity=\".85\">").Append(X(Wrap(meta, hw + 8, 1)[0])).Append("</text>");
+                s.Append("<text x=\"").Append(tx).Append("\" y=\"").Append(y + 68).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"28\" fill=\"#fff\" opacity=\".85\">").Append(X(Wrap(meta, perLine + 8, 1)[0])).Append("</text>");
             // Rows advance by a fixed 92 pixels.
-            y += 92;
+            y += SeasonRow;
         }
-        s.Append("<text x=\"80\" y=\"").Append(h - (h >= 1900 ? 290 : 70)).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"30\" font-weight=\"700\" fill=\"#fff\" opacity=\".85\">").Append(X(footer)).Append("</text>");
+        s.Append("<text x=\"80\" y=\"").Append(SeasonBottom(h)).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"30\" font-weight=\"700\" fill=\"#fff\" opacity=\".85\">").Append(X(footer)).Append("</text>");
         return Frame(w, h, color, photo, s.ToString());
     }
 
@@ -564,14 +564,14 @@ public static class VereinInstagram
             int x = 80 + square + 34;
             // Characters per line for the title: for width 1080 and a 140-pixel square, (1080 −
             // 254 − 70) / 26 = 29.
-            int hw = (w - x - 70) / 26;
-            string title = Wrap(e.Title, hw, 1)[0];
+            int perLine = (w - x - 70) / 26;
+            string title = Wrap(e.Title, perLine, 1)[0];
             s.Append("<text x=\"").Append(x).Append("\" y=\"").Append((y + square * .45).ToString(CultureInfo.InvariantCulture)).Append("\" font-family=\"").Append(Head).Append("\" font-size=\"44\" fill=\"#fff\">").Append(X(title)).Append("</text>");
             // Keeps only the text after the first ", " of the formatted start, and is empty when
             // there is no such part.
             string when = V.When(ctx, e.Starts, false).Split(", ").Skip(1).FirstOrDefault() ?? "";
             string meta = string.Join(" · ", new[] { when, e.Place }.Where(x => x.Length > 0));
-            s.Append("<text x=\"").Append(x).Append("\" y=\"").Append((y + square * .80).ToString(CultureInfo.InvariantCulture)).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"32\" fill=\"#fff\" opacity=\".85\">").Append(X(Wrap(meta, hw + 6, 1).FirstOrDefault() ?? "")).Append("</text>");
+            s.Append("<text x=\"").Append(x).Append("\" y=\"").Append((y + square * .80).ToString(CultureInfo.InvariantCulture)).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"32\" fill=\"#fff\" opacity=\".85\">").Append(X(Wrap(meta, perLine + 6, 1).FirstOrDefault() ?? "")).Append("</text>");
             y += row;
         }
         s.Append("<text x=\"80\" y=\"").Append(h - (h >= 1900 ? 220 : 70)).Append("\" font-family=\"").Append(Body).Append("\" font-size=\"30\" font-weight=\"700\" fill=\"#fff\" opacity=\".85\">").Append(X(footer)).Append("</text>");

@@ -250,7 +250,7 @@ public static class VereinPrint
         return pr.ToBytes();
         string[] row(Event e) => new[]
         {
-            V.Badge(ctx, e.Starts).Item3 + " " + V.Date(ctx, e.Day) + (e.Ends.Length >= 10 && e.Ends[..10] != e.Day ? " – " + V.Date(ctx, e.Ends[..10]) : ""),
+            V.Badge(ctx, e.Starts).Weekday + " " + V.Date(ctx, e.Day) + (e.Ends.Length >= 10 && e.Ends[..10] != e.Day ? " – " + V.Date(ctx, e.Ends[..10]) : ""),
             TimeRange(e), e.Title + (e.Kind.Length > 0 ? " (" + e.Kind + ")" : "") + (e.Public ? "" : lh.T("verein.print.internal")), e.Place
         };
     }
