@@ -16,7 +16,7 @@ using NorreRo.Plugin;
 namespace NorreRo.Plugin.Verein;
 
 /// <summary>
-/// Operationen des Vereins: die Mitglieder, die Sitzungen, der Sicherheitsordner, die Vorlagen und
+/// Operationen des Vereins: die Mitglieder, die Sitzungen, die Dokumente, die Vorlagen und
 /// die Uploads der Mitglieder. Mitglieder und Uploads sind <b>personenbezogene</b> Daten. Eine
 /// Person wird nie über eine Operation gelöscht – zum Beenden der Mitgliedschaft gibt es active.
 /// </summary>
@@ -118,7 +118,7 @@ public static partial class VereinOps
         "Stellt eine Sitzung aus einer Rückgängig-Aufzeichnung wieder her.",
         "{}", Write: true, Personal: false, Undoable: true);
 
-    // ---- Sicherheitsordner (Dokumente zum Bestätigen, Unterschreiben, Lesen) ---------------------
+    // ---- Dokumente (zum Bestätigen, Unterschreiben, Lesen) -------------------------------------
 
     public static readonly PluginOperationSpec DocList = new("doc.list",
         "Dokumente zum Bestätigen, Unterschreiben oder Lesen auflisten: id, Titel, Art (confirm/sign/read), Zielgruppe, Frist, " +
@@ -231,7 +231,7 @@ public static partial class VereinOps
         b.Operation(MeetingUpdate, MeetingUpdateAsync);
         b.Operation(MeetingRemove, MeetingRemoveAsync);
         b.Operation(MeetingRestore, MeetingRestoreAsync);
-        // Sicherheitsordner
+        // Dokumente
         b.Operation(DocList, DocListAsync);
         b.Operation(DocRead, DocReadAsync);
         b.Operation(DocCreate, DocCreateAsync);

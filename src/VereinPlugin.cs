@@ -110,7 +110,7 @@ public sealed class VereinPlugin : IPlugin
         b.On("member.roles.list", (ctx, _, _) => Task.FromResult<JsonNode>(new JsonObject
         {
             ["roles"] = new JsonArray(VereinSettings.RoleList(ctx).Append(MemberRole).Append(BoardRole)
-                .Select(r => (JsonNode)JsonValue.Create(r)!).ToArray()),
+                .Select(r => JsonValue.Create(r)).ToArray()),
         }));
 
         // Existing sites: members marked passive by a field value are taken
@@ -206,7 +206,7 @@ public sealed class VereinPlugin : IPlugin
         // vorstand before this step and Kassierer, Mitglied, vorstand after it. The person's own
         // spelling survives, and the appended fixed role drops out.
         return new JsonObject { ["roles"] = new JsonArray(roles.Distinct(StringComparer.OrdinalIgnoreCase)
-            .Select(r => (JsonNode)JsonValue.Create(r)!).ToArray()) };
+            .Select(r => JsonValue.Create(r)).ToArray()) };
     }
 
     /// <summary>The events block: upcoming events, optionally only one kind.</summary>
@@ -240,7 +240,7 @@ public sealed class VereinPlugin : IPlugin
         // ctx.T with verein.block.defaultHeading, used when Shown returns an empty string.
         var heading = Get("heading").Trim() is { Length: > 0 } h ? h
             : VereinSettings.Shown(ctx, "eventsTitle", "Kommende Termine", "verein.block.defaultHeading")
-              is { Length: > 0 } fromPage ? fromPage : ctx.T("verein.block.defaultHeading");
+              is { Length: > 0 } fromSetting ? fromSetting : ctx.T("verein.block.defaultHeading");
 
         // The whole stylesheet is written inline into every rendered block, so the fragment
         // carries its own styles and two blocks on one page repeat it. It also holds the

@@ -116,7 +116,7 @@ public sealed class VereinStore
     /// </summary>
     public static void Declare(IDataBuilder b)
     {
-        // roles and guardians are comma-joined text; SplitRoles and P parse them back and drop
+        // roles and guardians are comma-joined text; SplitRoles and ReadPerson parse them back and drop
         // empty and repeated entries.
         b.Table(TPeople, t => t
             .Int("member_id", required: true)
@@ -280,7 +280,7 @@ public sealed class VereinStore
     /// negatives and repeats, so "12,x,12,0" yields only 12. These numbers are people row ids,
     /// because ChildrenOf compares them with Person.Id.
     /// </summary>
-    private static Person P(DataRow r) => new(r.Id, r.Int("member_id"),
+    private static Person ReadPerson(DataRow r) => new(r.Id, r.Int("member_id"),
         r.Text("first"), r.Text("last"), r.Text("email"), r.Text("phone"),
         SplitRoles(r.Text("roles")), r.Text("joined"),
         r.Bool(AudienceActive), r.Text("note"), r.Timestamp("created"),
@@ -312,7 +312,7 @@ public sealed class VereinStore
         foreach (var p in await PeopleAsync(ct))
         {
             // Edits go into a copy, so the loop over p.Extra never changes the map it enumerates.
-            var rehomed = new System.Collections.Generic.Dictionary<string, string>(p.Extra);
+            var cleaned = new System.Collections.Generic.Dictionary<string, string>(p.Extra);
             var any = false;
             foreach (var (key, value) in p.Extra)
             {
@@ -329,14 +329,14 @@ public sealed class VereinStore
                 any = true;
                 // An empty remainder is dropped later by SaveDetailsAsync, so a field that held
                 // only the note disappears.
-                rehomed[key] = m.Groups[1].Value.Trim();
+                cleaned[key] = m.Groups[1].Value.Trim();
             }
             // People with no matching field are not written and not counted.
             if (!any) continue;
             // Writes the cleaned fields back with the person's own born and address values, which
             // stay unchanged. SaveDetailsAsync replaces the whole extra object, so the copy must
             // hold every field.
-            await SaveDetailsAsync(p.Id, p.Born, p.Street, p.Zip, p.City, rehomed, ct);
+            await SaveDetailsAsync(p.Id, p.Born, p.Street, p.Zip, p.City, cleaned, ct);
             // The note leaves the fields before the flag is set, and the flag is written only when
             // it is not already on.
             if (!p.Passive) await SetPassiveAsync(p.Id, true, ct); // Extra vor Flagge
@@ -381,7 +381,7 @@ public sealed class VereinStore
     /// <summary>
     /// Positional mapper for docs rows; the order must follow the Doc constructor.
     /// </summary>
-    private static Doc D(DataRow r) => new(r.Id, r.Text("title"), r.Text("body"),
+    private static Doc ReadDoc(DataRow r) => new(r.Id, r.Text("title"), r.Text("body"),
         r.Text("kind"), r.Text("audience"),
         r.Text("file"), r.Text("file_name"), r.Text("file_type"),
         r.Text("due"), r.Bool("archived"), r.Timestamp("created"),
@@ -391,7 +391,7 @@ public sealed class VereinStore
     /// Positional mapper for one vote, including the typed signature and the ip that erasure
     /// blanks.
     /// </summary>
-    private static Answer A(DataRow r) => new(r.Id, r.Int("doc_id"),
+    private static Answer ReadAnswer(DataRow r) => new(r.Id, r.Int("doc_id"),
         r.Int("member_id"), r.Text("status"), r.Text("signature"),
         r.Text("ip"), r.Timestamp("at"));
 
@@ -399,7 +399,7 @@ public sealed class VereinStore
     /// size and event_id are integers that default to 0, so an upload not tied to an event carries
     /// event_id 0.
     /// </summary>
-    private static Upload U(DataRow r) => new(r.Id, r.Int("member_id"),
+    private static Upload ReadUpload(DataRow r) => new(r.Id, r.Int("member_id"),
         r.Text("kind"), r.Text("title"), r.Text("file"), r.Text("file_name"),
         r.Text("file_type"), r.Int("size"), r.Bool("shared"), r.Timestamp("created"),
         r.Bool("approved"), r.Int("event_id"), r.Text("taken"));
@@ -408,7 +408,7 @@ public sealed class VereinStore
     /// The agenda and minutes columns are read through TplAgenda and TplMinutes, which hold those
     /// column names.
     /// </summary>
-    private static Meeting M(DataRow r) => new(r.Id, r.Text("title"),
+    private static Meeting ReadMeeting(DataRow r) => new(r.Id, r.Text("title"),
         r.Text("kind"), r.Text("starts"), r.Text("place"),
         r.Text(TplAgenda), r.Text("audience"),
         r.Text("status"), r.Text(TplMinutes), r.Text("minutes_status"),
@@ -417,14 +417,14 @@ public sealed class VereinStore
     /// <summary>
     /// Positional mapper for one attendance answer.
     /// </summary>
-    private static Rsvp R(DataRow r) => new(r.Id, r.Int("meeting_id"),
+    private static Rsvp ReadRsvp(DataRow r) => new(r.Id, r.Int("meeting_id"),
         r.Int("member_id"), r.Text("answer"), r.Timestamp("at"));
 
     /// <summary>
     /// The public, cancelled, draft, ask and ask_required flags come from bool columns; an empty
     /// ask_audience is read as "all" by Asked.
     /// </summary>
-    private static Event E(DataRow r) => new(r.Id, r.Text("title"),
+    private static Event ReadEvent(DataRow r) => new(r.Id, r.Text("title"),
         r.Text("kind"), r.Text("starts"), r.Text("ends"), r.Text("place"),
         r.Text("description"), r.Bool("public"), r.Text("link"), r.Bool(Cancelled), r.Timestamp("created"),
         r.Bool(Draft),
@@ -436,32 +436,32 @@ public sealed class VereinStore
     /// by is 0 when the person answered for themself; otherwise it holds the member number of
     /// whoever entered the reply.
     /// </summary>
-    private static EventReply ER(DataRow r) => new(r.Id, r.Int("event_id"), r.Int("member_id"), r.Text("answer"), r.Text("note"), r.Int("by"), r.Timestamp("at"));
+    private static EventReply ReadReply(DataRow r) => new(r.Id, r.Int("event_id"), r.Int("member_id"), r.Text("answer"), r.Text("note"), r.Int("by"), r.Timestamp("at"));
 
     /// <summary>
     /// Positional mapper for a template row.
     /// </summary>
-    private static Template T(DataRow r) => new(r.Id, r.Text("name"),
+    private static Template ReadTemplate(DataRow r) => new(r.Id, r.Text("name"),
         r.Text("kind"), r.Text("title"), r.Text("body"), r.Timestamp("created"));
 
     // --- Mitglieder ---------------------------------------------------
 
     public async Task<IReadOnlyList<Person>> PeopleAsync(CancellationToken ct = default) =>
         (await People.QueryAsync(DataQuery.Everything.OrderBy("last").OrderBy("first"),
-            ct)).Select(P).ToList();
+            ct)).Select(ReadPerson).ToList();
 
     /// <summary>
     /// Null when no row has this id.
     /// </summary>
     public async Task<Person?> PersonAsync(long id, CancellationToken ct = default) =>
-        await People.GetAsync(id, ct) is { } r ? P(r) : null;
+        await People.GetAsync(id, ct) is { } r ? ReadPerson(r) : null;
 
     /// <summary>
     /// Looks up by member_id, not by row id; the unique index allows at most one match.
     /// </summary>
     public async Task<Person?> PersonOfMemberAsync(long memberId, CancellationToken ct = default) =>
         await People.FindAsync(DataQuery.Everything.Eq("member_id", memberId),
-            ct) is { } r ? P(r) : null;
+            ct) is { } r ? ReadPerson(r) : null;
 
     /// <summary>
     /// An id above 0 updates that row and returns it; otherwise a row is inserted and its new id
@@ -561,13 +561,13 @@ public sealed class VereinStore
 
     public async Task<IReadOnlyList<Doc>> DocsAsync(bool archived, CancellationToken ct = default) =>
         (await Docs.QueryAsync(DataQuery.Everything.Eq("archived", archived)
-            .OrderBy("created", descending: true), ct)).Select(D).ToList();
+            .OrderBy("created", descending: true), ct)).Select(ReadDoc).ToList();
 
     /// <summary>
     /// Null when no document has this id.
     /// </summary>
     public async Task<Doc?> DocAsync(long id, CancellationToken ct = default) =>
-        await Docs.GetAsync(id, ct) is { } r ? D(r) : null;
+        await Docs.GetAsync(id, ct) is { } r ? ReadDoc(r) : null;
 
     /// <summary>
     /// The file columns are not set, so a new document starts unarchived and without an attachment;
@@ -588,7 +588,7 @@ public sealed class VereinStore
     public async Task<IReadOnlyList<Answer>> AnswersOfDocAsync(long docId,
             CancellationToken ct = default) =>
         (await Answers.QueryAsync(DataQuery.Everything.Eq("doc_id", docId),
-            ct)).Select(A).ToList();
+            ct)).Select(ReadAnswer).ToList();
 
     /// <summary>
     /// Every vote a member cast, by member_id.
@@ -596,13 +596,13 @@ public sealed class VereinStore
     public async Task<IReadOnlyList<Answer>> AnswersOfMemberAsync(long memberId,
             CancellationToken ct = default) =>
         (await Answers.QueryAsync(DataQuery.Everything.Eq("member_id", memberId),
-            ct)).Select(A).ToList();
+            ct)).Select(ReadAnswer).ToList();
 
     /// <summary>
     /// Every vote in the table, unfiltered.
     /// </summary>
     public async Task<IReadOnlyList<Answer>> AllAnswersAsync(CancellationToken ct = default) =>
-        (await Answers.QueryAsync(DataQuery.Everything, ct)).Select(A).ToList();
+        (await Answers.QueryAsync(DataQuery.Everything, ct)).Select(ReadAnswer).ToList();
 
     /// <summary>Eine Stimme abgeben ‑ eine je Person und Dokument; eine zweite ändert die erste nicht und liefert false.</summary>
     public async Task<bool> AnswerAsync(long docId, long memberId, string status,
@@ -675,26 +675,26 @@ public sealed class VereinStore
         // Newest uploads come first; a null kind returns every kind.
         var q = DataQuery.Everything.OrderBy("created", descending: true);
         if (kind is not null) q = q.Eq("kind", kind);
-        return (await Uploads.QueryAsync(q, ct)).Select(U).ToList();
+        return (await Uploads.QueryAsync(q, ct)).Select(ReadUpload).ToList();
     }
 
     /// <summary>
     /// Null when no upload has this id.
     /// </summary>
     public async Task<Upload?> UploadAsync(long id, CancellationToken ct = default) =>
-        await Uploads.GetAsync(id, ct) is { } r ? U(r) : null;
+        await Uploads.GetAsync(id, ct) is { } r ? ReadUpload(r) : null;
 
     // --- Sitzungen ----------------------------------------------------
 
     public async Task<IReadOnlyList<Meeting>> MeetingsAsync(CancellationToken ct = default) =>
-        (await Meetings.QueryAsync(DataQuery.Everything.OrderBy("starts", descending: true), ct)).Select(M).ToList();
+        (await Meetings.QueryAsync(DataQuery.Everything.OrderBy("starts", descending: true), ct)).Select(ReadMeeting).ToList();
 
     /// <summary>
     /// Null when no meeting has this id; MeetingsAsync lists the latest start first, by text order
     /// on starts.
     /// </summary>
     public async Task<Meeting?> MeetingAsync(long id, CancellationToken ct = default) =>
-        await Meetings.GetAsync(id, ct) is { } r ? M(r) : null;
+        await Meetings.GetAsync(id, ct) is { } r ? ReadMeeting(r) : null;
 
     /// <summary>
     /// Attendance answers for one meeting.
@@ -702,7 +702,7 @@ public sealed class VereinStore
     public async Task<IReadOnlyList<Rsvp>> RsvpsAsync(long meetingId,
             CancellationToken ct = default) =>
         (await Rsvps.QueryAsync(DataQuery.Everything.Eq("meeting_id", meetingId),
-            ct)).Select(R).ToList();
+            ct)).Select(ReadRsvp).ToList();
 
     /// <summary>
     /// Attendance answers one member gave, by member_id.
@@ -710,13 +710,13 @@ public sealed class VereinStore
     public async Task<IReadOnlyList<Rsvp>> RsvpsOfMemberAsync(long memberId,
             CancellationToken ct = default) =>
         (await Rsvps.QueryAsync(DataQuery.Everything.Eq("member_id", memberId),
-            ct)).Select(R).ToList();
+            ct)).Select(ReadRsvp).ToList();
 
     /// <summary>
     /// Every attendance answer, unfiltered.
     /// </summary>
     public async Task<IReadOnlyList<Rsvp>> AllRsvpsAsync(CancellationToken ct = default) =>
-        (await Rsvps.QueryAsync(DataQuery.Everything, ct)).Select(R).ToList();
+        (await Rsvps.QueryAsync(DataQuery.Everything, ct)).Select(ReadRsvp).ToList();
 
     /// <summary>Zusage oder Entschuldigung eintragen oder ändern – eine je Person und Sitzung.</summary>
     public Task SetRsvpAsync(long meetingId, long memberId, string answer,
@@ -732,7 +732,7 @@ public sealed class VereinStore
     // Öffentliche Termine: nach Beginn geordnet, mit Absage‑Kennzeichen und Link.
 
     public async Task<IReadOnlyList<Event>> EventsAsync(CancellationToken ct = default) =>
-        (await Events.QueryAsync(DataQuery.Everything.OrderBy("starts", false), ct)).Select(E).ToList();
+        (await Events.QueryAsync(DataQuery.Everything.OrderBy("starts", false), ct)).Select(ReadEvent).ToList();
 
     /// <summary>
     /// Null when no event has this id. EventsAsync sorts by starts, earliest first. UpcomingAsync
@@ -741,7 +741,7 @@ public sealed class VereinStore
     /// max of 0 still returns one event if any remain.
     /// </summary>
     public async Task<Event?> EventAsync(long id, CancellationToken ct = default) =>
-        await Events.GetAsync(id, ct) is { } r ? E(r) : null;
+        await Events.GetAsync(id, ct) is { } r ? ReadEvent(r) : null;
 
     /// <summary>Was noch aussteht – bis zum Ende des letzten Tages, an dem es stattfindet; Entwürfe bleiben draußen.</summary>
     public async Task<IReadOnlyList<Event>> UpcomingAsync(string today, bool publicOnly,
@@ -787,14 +787,14 @@ public sealed class VereinStore
     public async Task<IReadOnlyList<EventReply>> RepliesAsync(long eventId,
             CancellationToken ct = default) =>
         (await Replies.QueryAsync(DataQuery.Everything.Eq("event_id", eventId), ct))
-        .Select(ER).ToList();
+        .Select(ReadReply).ToList();
 
     /// <summary>
     /// Every reply in the table, unfiltered.
     /// </summary>
     public async Task<IReadOnlyList<EventReply>> AllRepliesAsync(
             CancellationToken ct = default) =>
-        (await Replies.QueryAsync(DataQuery.Everything, ct)).Select(ER).ToList();
+        (await Replies.QueryAsync(DataQuery.Everything, ct)).Select(ReadReply).ToList();
 
     /// <summary>
     /// Replies about one member, by member_id; this is not the person who entered them.
@@ -802,7 +802,7 @@ public sealed class VereinStore
     public async Task<IReadOnlyList<EventReply>> RepliesOfMemberAsync(long memberId,
             CancellationToken ct = default) =>
         (await Replies.QueryAsync(DataQuery.Everything.Eq("member_id", memberId), ct))
-        .Select(ER).ToList();
+        .Select(ReadReply).ToList();
 
     /// <summary>Die Rückmeldung eintragen oder ändern – je Person und
     /// Veranstaltung eine, wie <see cref="SetRsvpAsync"/> bei den Sitzungen.</summary>
@@ -832,14 +832,14 @@ public sealed class VereinStore
         // Ordered by name; a null kind returns templates of every kind.
         var q = DataQuery.Everything.OrderBy("name");
         if (kind is not null) q = q.Eq("kind", kind);
-        return (await Templates.QueryAsync(q, ct)).Select(T).ToList();
+        return (await Templates.QueryAsync(q, ct)).Select(ReadTemplate).ToList();
     }
 
     /// <summary>
     /// Null when no template has this id.
     /// </summary>
     public async Task<Template?> TemplateAsync(long id, CancellationToken ct = default) =>
-        await Templates.GetAsync(id, ct) is { } r ? T(r) : null;
+        await Templates.GetAsync(id, ct) is { } r ? ReadTemplate(r) : null;
 
     // --- DSGVO Löschung ------------------------------------------------
 
@@ -849,9 +849,9 @@ public sealed class VereinStore
     {
         // The people rows are read first because the photo file names live in them; deleting the
         // rows first would lose those names.
-        var fotos = await People.QueryAsync(DataQuery.Everything.Eq("member_id",
+        var peopleRows = await People.QueryAsync(DataQuery.Everything.Eq("member_id",
             memberId), ct);
-        foreach (var f in fotos)
+        foreach (var f in peopleRows)
         {
             var file = f.Text(Photo);
             // A row without a photo touches no file.
@@ -866,9 +866,9 @@ public sealed class VereinStore
 
         // Each upload's file is deleted before its row, one upload at a time, so if a file
         // deletion throws, that row and the uploads after it stay in place.
-        var dateien = await Uploads.QueryAsync(DataQuery.Everything.Eq("member_id",
+        var uploadRows = await Uploads.QueryAsync(DataQuery.Everything.Eq("member_id",
             memberId), ct);
-        foreach (var u in dateien.Select(U))
+        foreach (var u in uploadRows.Select(ReadUpload))
         {
             await files.DeleteAsync(u.File, ct);
             await Uploads.DeleteAsync(u.Id, ct);

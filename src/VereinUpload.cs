@@ -136,7 +136,7 @@ public static class VereinUpload
     // Each key in ScriptWords becomes a JSON property holding the text under verein.upload.js.
     // plus that key. The script's t function reads these and replaces the first {0} with a count,
     // and a key missing here yields an empty string in the browser.
-    foreach (var w in ScriptWords) words[w] = (JsonNode?)ctx.T("verein.upload.js." + w);
+    foreach (var w in ScriptWords) words[w] = ctx.T("verein.upload.js." + w);
     // The form carries data-vm-up, which the script selects on, and the script marks each bound
     // form with data-ready, so Script appended more than once on a page still binds every form
     // only once.
