@@ -162,7 +162,7 @@ public static partial class VereinAdmin
         var store = new VereinStore(ctx.Data);
         // The literal route id new is checked before Id parses the route, so it opens the creation
         // form instead of a lookup.
-        if (ctx.Request.R("id") == "new") return await NewDoc(ctx, ct, store);
+        if (ctx.Request.R("id") == "new") return await NewDocAsync(ctx, ct, store);
         Doc? d = await store.DocAsync(Id(ctx), ct);
         if (d == null) return PluginResult.NotFound();
         IReadOnlyList<string> board = VereinSettings.BoardList(ctx);

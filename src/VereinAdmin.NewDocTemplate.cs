@@ -1,5 +1,5 @@
 /*
- * Serves two admin pages of the club plugin. NewDoc shows a document form on GET, optionally
+ * Serves two admin pages of the club plugin. NewDocAsync shows a document form on GET, optionally
  * prefilled from a stored template chosen by the vorlage query value. On POST it validates the
  * fields, stores an optional attachment, inserts the document and can mail the chosen audience.
  * TemplateAsync shows, creates, updates or deletes one template, switching to create mode when the
@@ -16,7 +16,7 @@ public static partial class VereinAdmin
     // ------------------------------------------------------------------
 
     /// <summary>Dokument verfassen: Vorlage holen, ausfüllen, verschicken.</summary>
-    public static async Task<PluginResult> NewDoc(IPluginContext ctx, CancellationToken ct, VereinStore store)
+    public static async Task<PluginResult> NewDocAsync(IPluginContext ctx, CancellationToken ct, VereinStore store)
     {
         // Any non-POST request only renders the form; everything after this block handles a
         // submission.
@@ -127,7 +127,7 @@ public static partial class VereinAdmin
     /// <summary>Vorlagen pflegen: Name, Art, Betreff und Text.</summary>
     public static async Task<PluginResult> TemplateAsync(IPluginContext ctx, CancellationToken ct)
     {
-        // Unlike NewDoc, which receives its store, this method builds one from ctx.Data.
+        // Unlike NewDocAsync, which receives its store, this method builds one from ctx.Data.
         var store = new VereinStore(ctx.Data);
         // Only the route id "new" selects create mode; any other id goes through Id(ctx) and must
         // match an existing template, or the result is 404.

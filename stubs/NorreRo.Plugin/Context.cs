@@ -98,7 +98,7 @@ internal sealed class RequestView(HostRequest req, IReadOnlyDictionary<string, s
     public string R(string name) => route.TryGetValue(name, out var v) ? v : "";
     public string ClientIp => req.ClientIp;
     public IReadOnlyDictionary<string, string> Form => req.Form;
-    public IReadOnlyList<IPluginUpload> Files { get; } = req.Files.Select(f => (IPluginUpload)new HostUpload(f)).ToList();
+    public IReadOnlyList<IPluginUpload> Files { get; } = req.Files.Select(f => new HostUpload(f)).ToList();
     public IPluginUpload? File(string field) => Files.FirstOrDefault(f => f.Field == field);
 }
 
