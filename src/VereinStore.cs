@@ -661,9 +661,9 @@ public sealed class VereinStore
         {
             // A row found after a failed insert means a concurrent call inserted first, and it
             // receives these values; with no row, the error is rethrown.
-            if (await table.FindAsync(same, ct) is not { } hit2)
+            if (await table.FindAsync(same, ct) is not { } concurrent)
                 throw;
-            await table.UpdateAsync(hit2.Id, values, ct);
+            await table.UpdateAsync(concurrent.Id, values, ct);
         }
     }
 
