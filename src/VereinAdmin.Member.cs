@@ -22,9 +22,8 @@ public static partial class VereinAdmin
     {
         var store = new VereinStore(ctx.Data);
         var idText = ctx.Request.R("id");
-        // isNew is true only for the literal id "new". When
-        // it is false, person is non-null from the check below onward, which is what the later
-        // person! uses rely on.
+        // isNew is true only for the literal id "new". When it is false, person is non-null from
+        // the check below onward, which is what the later person! uses rely on.
         var isNew = idText == "new";
         var person = isNew ? null : await store.PersonAsync(Id(ctx), ct);
         // An unknown id ends here for both GET and POST, so none of the actions below can run
